@@ -282,6 +282,8 @@ static class Theme
     public static readonly Font Nav = new Font("맑은 고딕", 11f, FontStyle.Bold);
     public static readonly Font Mono = new Font("Consolas", 9f);
 
+    public const int BtnPrimary = 1, BtnWarn = 2;
+
     // kind: 0 보통(흰 바탕·회색 테두리) 1 강조(파랑) 2 경고(주황) 3 성공(초록) 4 위험(빨강) 5 진한 주황(큰 글씨)
     public static void StyleButton(Button b, int kind)
     {
