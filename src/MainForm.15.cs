@@ -86,13 +86,13 @@ internal partial class MainForm : Form {
         }
         internal void GoUpdateRepair() { ur.Nav(0); ur.ToolUpdateRepair(); }
         internal void GoHome() { ur.Nav(0); }
-        internal void FixConnectionSettings() { ur.ApplyFixes(ur.Preset("4cf"), "연결 설정 복구"); }
-        internal void FixConnectionSettingsAgain() { ur.ApplyFixes(ur.Preset("4cf"), "연결 설정 복구"); }
+        internal void FixConnectionSettings() { ur.ApplyFixes(ur.Preset("base"), "연결 설정 복구"); }
+        internal void FixConnectionSettingsAgain() { ur.ApplyFixes(ur.Preset("base"), "연결 설정 복구"); }
         internal void OpenShareTool() { ur.ToolShare(null); }
         internal void OpenShareDiag() { ur.ToolShareDiag(); }
         internal void OpenCreds() { ur.ToolCreds(); }
         internal void OpenShareToolAgain() { ur.ToolShare(null); }
-        internal void FixLegacyDevices() { ur.ApplyFixes(ur.Preset("35"), "구형 장치 호환 설정"); }
+        internal void FixLegacyDevices() { ur.ApplyFixes(ur.Preset("legacy"), "구형 장치 호환 설정"); }
         /// <summary>
         /// The selected index of lbSym is used directly as an index into syms, so both must hold
         /// the same entries in the same order. An index of -1 means nothing is selected, and the

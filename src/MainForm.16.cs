@@ -76,6 +76,38 @@ internal partial class MainForm : Form
     private string repairReport = string.Empty;
     private DateTime lastDiagAt = DateTime.MinValue;
 
+    // 화면 상태: 작업 번호, 스캔, 요청 받기, 최근 진단·보고서, 횟수권·온라인 확인
+    private Label lblHow;
+    private Button bConnect, bRecent, bRescan, bAbort;
+    private TabPage tp0, tp1, tp2;
+    private be view;
+    private int workSeq;
+    private DateTime workStarted;
+    private List<uint> scanMissed = new List<uint>();
+    private string scanGw;
+    private PeerHost peerHost;
+    private string peerCode = string.Empty;
+    private DateTime peerUntil;
+    private System.Windows.Forms.Timer peerTimer;
+    private volatile bool peerNoticeOpen;
+    private int? lastAnonRc;
+    private string lastAnonHost = string.Empty;
+    private List<string> lastBindEvidence = new List<string>();
+    private string lastCompatReportText, lastKeyDetail;
+    private SmbProbe.Result lastProbe;
+    private DateTime? lastSid6167;
+    private bool ticketMode;
+    private TicketLogic.Decision ticketDec;
+    private string ticketUsb;
+    private string onlineState = string.Empty;
+    private long onlineOkAt;
+    private string smbApplyPlan, pendingShareAction;
+    private bool autoPwPending;
+    private const string OnlineBlockValue = "OnlineBlock", OnlineOkValue = "OnlineOk";   // LicRegKey 아래 값 이름
+    private const string RecentKey = @"Software\ShareMedic";                             // HKCU 최근 접속·선택 기억
+    private string ipconfig { get { return Path.Combine(Sys32, "ipconfig.exe"); } }
+    private string netsh { get { return Path.Combine(Sys32, "netsh.exe"); } }
+
     private const int SW = 184; // v3.7.7: 작업 버튼 한 줄 고정
 
     public MainForm()
@@ -148,13 +180,29 @@ internal partial class MainForm : Form
     }
     private static void SetDword(string sub, string name, int value)
     {
+        bool wasString; object old = OldValue(HKLM, sub, name, out wasString);
         using (RegistryKey k = HKLM)
         using (RegistryKey s = k.CreateSubKey(sub)) s.SetValue(name, value, RegistryValueKind.DWord);
+        NoteReg("HKLM", sub, name, old, wasString, value, false);
     }
     private static void SetUserDword(string sub, string name, int value)
     {
+        bool wasString; object old = OldValue(HKCU, sub, name, out wasString);
         using (RegistryKey k = HKCU)
         using (RegistryKey s = k.CreateSubKey(sub)) s.SetValue(name, value, RegistryValueKind.DWord);
+        NoteReg("HKCU", sub, name, old, wasString, value, false);
+    }
+    // 바꾸기 전 값 (되돌리기 기록용). 없으면 null.
+    private static object OldValue(RegistryKey root, string sub, string name, out bool isText)
+    {
+        isText = false;
+        using (root)
+        using (RegistryKey s = root.OpenSubKey(sub))
+        {
+            object o = s == null ? null : s.GetValue(name);
+            if (o != null) isText = s.GetValueKind(name) != RegistryValueKind.DWord;
+            return o;
+        }
     }
 
     #endregion

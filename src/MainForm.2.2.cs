@@ -19,7 +19,6 @@ using System.Collections;
 
 partial class MainForm : Form
 {
-
     // 선택적 기능 상태: SmbDirect + SMB1Protocol 계열 (WMI 1회 조회)
     static Dictionary<string, int> GetFeatures()
     {
@@ -32,19 +31,8 @@ partial class MainForm : Form
 
     static List<object> GetShareFwRules()
     {
-        List<object> list = new List<object>();
-        object fw = Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FwPolicy2"));
-        foreach (object r in (IEnumerable)Prop(fw, "Rules"))
-        {
-            string grp = Prop(r, "Grouping") as string;
-            if (string.IsNullOrEmpty(grp)) continue;                // 그룹 없는 규칙은 건너뜀
-            grp = grp.ToLowerInvariant();
-            if (!grp.Contains("firewallapi.dll")) continue;         // 파일 및 프린터 공유 / 네트워크 검색 (@FirewallAPI.dll,-32752 / -28502)
-            if (!grp.EndsWith(",-32752") && !grp.EndsWith(",-28502")) continue;
-            int profiles = Convert.ToInt32(Prop(r, "Profiles"));
-            if ((profiles & 3) != 0) list.Add(r);
-        }
-        return list;
+        // 파일 및 프린터 공유 / 네트워크 검색 (@FirewallAPI.dll,-32752 / -28502) 중 도메인·개인 프로필 규칙
+        return GetShareFwRulesAll().Where(r => (Convert.ToInt32(Prop(r, "Profiles")) & 3) != 0).ToList();
     }
 
     // 네트워크 범주 Private ↔ Public (NAS 네트워크 검색이 '공용'에서 막히는 증상)

@@ -510,7 +510,7 @@ internal partial class MainForm : Form {
     int TrialLeft() { return 3 - TrialUsedCount(); }
 
     // Pro가 필요한(돈을 버는) 기능 시작 시 호출. 무료 체험이 남으면 한 번 소모하고 true 를 돌려준다.
-    bool ProGate(string feature, bool allowTrial) {
+    bool ProGate(string feature, bool allowTrial = false) {
         // Re-evaluates before every gated start so an expired 24-hour window is not still treated
         // as active.
         if (ticketMode) { LoadLicense(); RefreshLicenseUi(); }   // 한 화면이 열린 채 24시간이 지났을 수 있으니 시작할 때마다 다시 판정한다

@@ -31,6 +31,7 @@ class TicketRecord {
 }
 static class TicketLogic {
     public const int WindowSec = 24 * 60 * 60;   // 1회 = 1 PC · 24시간
+    public const int DaySeconds = WindowSec;     // 차감 안내의 사용 기한 = 시작부터 세션 한 번(24시간)
     public const int ClockSlackSec = 5 * 60;     // 시각 오차 허용(5분) — 이보다 크게 과거면 역행으로 본다
     public const int TouchSec = 10 * 60;         // LastSeen 갱신 간격
     /// <summary>
