@@ -424,6 +424,12 @@ internal partial class MainForm : Form
                 }
             }
         });
+        // 목록에 없는 항목: [게스트 접속 허용 (한 번에)] 버튼(비밀번호 없는 공유 복구 창, 공유 결과 창)이 ApplyFixes 로 적용한다.
+        itemById["guesthost"] = new FixItem {
+            Id = "guesthost", Group = "계정", Warn = warnMitigation,
+            Name = "공유 제공 PC: 게스트 접속 허용 (Guest 계정 켜기 · 네트워크 액세스 거부 목록에서 Guest 빼기, 접속 시험으로 확인)",
+            Fix = FixGuest
+        };
     }
 
 }

@@ -607,7 +607,6 @@ internal partial class MainForm
         if (id == "guest-open")
         {
             FixItem gf;
-            // If no guesthost item exists, nothing happens.
             if (itemById.TryGetValue("guesthost", out gf))
                 ApplyFixes(new List<FixItem> { gf }, "\uAC8C\uC2A4\uD2B8 \uC811\uC18D \uD5C8\uC6A9");
             return;
