@@ -6,7 +6,8 @@
  * rights and the Lsa values of the state folder; a connection to another PC is made for real through
  * libsmbclient, and its errno is turned into the Win32 code Windows gives. Either way this PC's client
  * policy applies to a guest session (AllowInsecureGuestAuth, RequireSecuritySignature). A connection
- * that succeeds is recorded in uses.tsv (remote, local, user); WNetCancelConnection2W removes it.
+ * that succeeds is recorded in uses.tsv (remote, local, the account given or the saved credential's);
+ * WNetCancelConnection2W removes it.
  */
 #include "sm_state.h"
 #include <pthread.h>
@@ -255,7 +256,7 @@ uint32_t WNetAddConnection2W(const NETRESOURCEW *nr, const WCHAR16 *wpass, const
     char *remote, *local, *user, *pass, host[256], share[256], name[256], other[256], cuser[256], cpass[256];
     const char *effuser, *effpass;
     sm_tab uses;
-    int i;
+    int i, saved = 0;
     uint32_t rc = 0;
     ext_code = 0;
     ext_text[0] = 0;
@@ -273,7 +274,7 @@ uint32_t WNetAddConnection2W(const NETRESOURCEW *nr, const WCHAR16 *wpass, const
 
     /* no name given: the saved credential for this server, else the login user's own */
     if (user && *user) { effuser = user; effpass = pass ? pass : ""; }
-    else if (saved_cred(host, cuser, sizeof cuser, cpass, sizeof cpass)) { effuser = cuser; effpass = cpass; }
+    else if ((saved = saved_cred(host, cuser, sizeof cuser, cpass, sizeof cpass))) { effuser = cuser; effpass = cpass; }
     else {
         sm_tab u = sm_read("users.tsv");
         int k = sm_find(&u, sm_login_user());
@@ -306,7 +307,7 @@ uint32_t WNetAddConnection2W(const NETRESOURCEW *nr, const WCHAR16 *wpass, const
             sm_row *r = sm_add(&uses);
             sm_set(r, 0, remote);
             sm_set(r, 1, local ? local : "");
-            sm_set(r, 2, user ? user : "");
+            sm_set(r, 2, user && *user ? user : saved ? cuser : "");   /* the saved credential's account */
             sm_write("uses.tsv", &uses);
         }
     }
