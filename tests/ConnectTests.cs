@@ -27,13 +27,6 @@ public class ConnectTests
     }
     static string Text(MainForm f, string field) { return App.Ui(() => ((Control)App.Get(f, field)).Text); }
     static List<Recent.Item> Recents() { return (List<Recent.Item>)App.Call(typeof(MainForm), "LoadRecent"); }
-    // A program the job started records its call once it runs: waits a little for the line.
-    static bool Called(string line)
-    {
-        for (int i = 0; i < 50 && !App.ReadState("calls.log").Contains(line); i++) System.Threading.Thread.Sleep(100);
-        return App.ReadState("calls.log").Contains(line);
-    }
-
     // The menu ShowRecentMenu opens (Mono keeps every ToolStrip in ToolStripManager.toolstrips).
     static ContextMenuStrip OpenMenu()
     {
@@ -67,7 +60,7 @@ public class ConnectTests
         Assert.Contains("10.213.7.2\tOTHERPC\\shareuser\tshare-pass-1\t2", App.ReadState("creds.tsv"));
         Assert.Contains(Recents(), r => r.Host == Other && r.Share == "docs" && r.Account == "shareuser" && r.Machine == "OTHERPC");
         // Mono splits the argument string by shell rules: \\10.213.7.2\docs reaches Explorer as this
-        Assert.True(Called("explorer.exe \\10.213.7.2docs"));
+        Assert.Contains("explorer.exe \\10.213.7.2docs", App.WaitFor(() => App.ReadState("calls.log"), "explorer.exe \\10.213.7.2docs"));
     }
 
     [Fact]
@@ -295,15 +288,6 @@ static class Listener {
     }
 }";
 
-    static string Run(string file, string args)
-    {
-        using (Process p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true }))
-        {
-            string o = p.StandardOutput.ReadToEnd();
-            p.WaitForExit();
-            return o.Trim();
-        }
-    }
 
     [Fact]
     public void Job20_HelpRequestReachesTheOtherPcsListener()
@@ -313,8 +297,8 @@ static class Listener {
         string dir = App.StateFile("peer"), seen = Path.Combine(dir, "request.txt");
         Directory.CreateDirectory(dir);
         File.WriteAllText(Path.Combine(dir, "listener.cs"), Listener);
-        Run("mcs", "-out:" + dir + "/listener.exe " + dir + "/listener.cs");
-        string otherNs = Run("ip", "netns identify").Replace("sm-this", "sm-other");
+        Assert.StartsWith("rc=0", App.Run("mcs", "-out:" + dir + "/listener.exe " + dir + "/listener.cs"));
+        string otherNs = App.OtherPc;
         string creds = App.ReadState("creds.tsv");
         // an old password saved for the other PC: the logon without an account is refused (1326)
         File.WriteAllText(App.StateFile("creds.tsv"), Other + "\tshareuser\told-password\t2\n");

@@ -26,7 +26,9 @@ internal static class App
     static readonly object gate = new object();
     static readonly List<KeyValuePair<Func<Seen, bool>, Func<Form, Seen, bool>>> rules = new List<KeyValuePair<Func<Seen, bool>, Func<Form, Seen, bool>>>();
     static readonly HashSet<Form> handled = new HashSet<Form>();
-    public static readonly List<Seen> Dialogs = new List<Seen>();
+    static readonly List<Seen> seen = new List<Seen>();
+    // A copy of the dialogs seen since the last Reset (the UI thread adds to the list).
+    public static List<Seen> Dialogs { get { lock (rules) return seen.ToList(); } }
 
     public static string State { get { return Environment.GetEnvironmentVariable("SHAREMEDIC_STATE"); } }
     public static string StateFile(string name) { return Path.Combine(State, name); }
@@ -105,9 +107,10 @@ internal static class App
     {
         lock (rules) rules.Add(new KeyValuePair<Func<Seen, bool>, Func<Form, Seen, bool>>(match, act));
     }
+    public static void ClearDialogs() { lock (rules) seen.Clear(); }
     public static void Reset()
     {
-        lock (rules) { rules.Clear(); Dialogs.Clear(); }
+        lock (rules) { rules.Clear(); seen.Clear(); }
     }
 
     static void AnswerDialogs()
@@ -117,7 +120,7 @@ internal static class App
             if (f is MainForm || !f.Modal || handled.Contains(f) || !f.Visible) continue;
             object text = f.GetType().GetField("msgbox_text", Any) != null ? f.GetType().GetField("msgbox_text", Any).GetValue(f) : null;
             var s = new Seen { Type = f.GetType().Name, Title = f.Text, Text = text as string ?? AllText(f) };
-            lock (rules) Dialogs.Add(s);
+            lock (rules) seen.Add(s);
             handled.Add(f);
             f.FormClosed += delegate { handled.Remove(f); };
             KeyValuePair<Func<Seen, bool>, Func<Form, Seen, bool>> rule;
@@ -137,6 +140,39 @@ internal static class App
             if (k.HasChildren) parts.Add(AllText(k));
         }
         return string.Join("\n", parts.Where(p => p.Length > 0));
+    }
+
+    // Waits up to 5 s for text that a job writes late (after RunWork, or through a started program).
+    public static string WaitFor(Func<string> read, string part)
+    {
+        for (int i = 0; i < 50 && !read().Contains(part); i++) Thread.Sleep(100);
+        return read();
+    }
+
+    // The first dialog seen that matches, waiting up to 30 s for it.
+    public static Seen WaitDialog(Func<Seen, bool> match)
+    {
+        for (int i = 0; i < 150; i++, Thread.Sleep(200))
+        {
+            Seen s = Dialogs.FirstOrDefault(match);
+            if (s != null) return s;
+        }
+        throw new TimeoutException("no such dialog; seen: " + string.Join(" | ", Dialogs));
+    }
+
+    // Runs a program and waits for it; the answer is "rc=<exit code> <output>".
+    public static string Run(string file, string args)
+    {
+        var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+        string s = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+        p.WaitForExit();
+        return "rc=" + p.ExitCode + " " + s;
+    }
+
+    // The network namespace of "the other PC" of this run (stubs/net names it after this PC's).
+    public static string OtherPc
+    {
+        get { return Run("ip", "netns identify " + System.Diagnostics.Process.GetCurrentProcess().Id).Substring(5).Trim().Replace("sm-this", "sm-other"); }
     }
 
     // The window's log text.

@@ -32,13 +32,6 @@ public class RepairTests
     static string CallsSince(int mark) { return App.ReadState("calls.log").Substring(mark); }
     static string Seen() { return string.Join("\n", App.Dialogs.Select(d => d.ToString())); }
 
-    // Waits for what a job does after RunWork (its prompt) or through a started program (calls.log).
-    static string WaitFor(Func<string> read, string part)
-    {
-        for (int i = 0; i < 50 && !read().Contains(part); i++) Thread.Sleep(100);
-        return read();
-    }
-
     // ApplyFixes hands RunWork its work (backup, one change-log session per item with rollback of a
     // failing item, re-diagnosis) and AskReboot after the licence gate. Without a key the gate
     // stops a free user, so the test builds that same closure and gives it to RunWork.
@@ -112,7 +105,7 @@ public class RepairTests
         for (int i = 0; i < expect.Length; i++)
         {
             App.Ui(() => { App.Call(f, "Nav", 2); Part<ListBox>(v, "lbSym").SelectedIndex = i; });
-            App.Dialogs.Clear();
+            App.ClearDialogs();
             App.Click(Part<Panel[]>(f, "pages")[2], App.Ui(() => Part<Button>(v, "bSymAct").Text));
             string outcome = App.Ui(() => "page" + App.Get(f, "curPage") + " " + Part<TabControl>(f, "tabAdv").SelectedTab.Text + "\n" + Seen());
             Assert.True(outcome.Contains(expect[i]), i + ": " + outcome);
@@ -180,7 +173,7 @@ public class RepairTests
             string key = buttons[i, 2];
             List<string> names = presets.ContainsKey(key) ? presets[key].Select(id => Item(f, id).Name).ToList()
                 : App.Ui(() => { foreach (ListView l in lists) foreach (ListViewItem r in l.Items) r.Checked = r.Index == 1 && l == lists[int.Parse(key)]; return new List<string> { lists[int.Parse(key)].Items[1].Text }; });
-            App.Dialogs.Clear();
+            App.ClearDialogs();
             App.Click(Part<TabPage>(f, buttons[i, 0]), buttons[i, 1]);
             Assert.Equal(2, App.Dialogs.Count);
             Assert.Equal(buttons[i, 1], App.Dialogs[0].Title);
@@ -225,8 +218,8 @@ public class RepairTests
                 string log = App.Log(f);
                 for (int k = 0; k < run.Count; k++)
                     Assert.Contains(expect[run[k].Id], Segment(log, k + 1, run.Count, run[k].Name));
-                Assert.Contains("[재부팅 필요]", WaitFor(Seen, "[재부팅 필요]"));
-                App.Dialogs.Clear();
+                Assert.Contains("[재부팅 필요]", App.WaitFor(Seen, "[재부팅 필요]"));
+                App.ClearDialogs();
             }
             string fail = Segment(App.Log(f), 3, 15, failing.Name);
             Assert.Contains("'도중에 실패하는 항목' 적용 중 오류 → 이번 작업이 바꾼 설정 2개를 원래대로 되돌립니다", fail);
@@ -342,7 +335,7 @@ public class RepairTests
             Assert.Contains("✔ 복원  " + line, App.Log(f));
             Assert.DoesNotContain(Journal(), e => e.Target.EndsWith(@"Parameters\RequireSecuritySignature") && e.Target.Contains("LanmanWorkstation"));
             Assert.Equal("사용 (서명 필수) → 조치 필요", RowText(f, "sign"));
-            Assert.Contains("[재부팅 필요]", WaitFor(Seen, "[재부팅 필요]"));
+            Assert.Contains("[재부팅 필요]", App.WaitFor(Seen, "[재부팅 필요]"));
         }
         finally { RevertJournal(f); }
     }
@@ -389,7 +382,7 @@ public class RepairTests
         App.On("지금 재부팅할까요?", DialogResult.Yes);
         int mark = CallsMark();
         App.Click(f, "재부팅");
-        Assert.Equal("shutdown.exe /r /t 0\n", WaitFor(() => CallsSince(mark), "shutdown.exe"));
+        Assert.Equal("shutdown.exe /r /t 0\n", App.WaitFor(() => CallsSince(mark), "shutdown.exe"));
     }
 
     [Fact]
@@ -460,7 +453,7 @@ public class RepairTests
         App.Click(f, "백업 폴더 열기");
         string root = Environment.GetEnvironmentVariable("SystemRoot");
         string[] expect = { "control.exe /name Microsoft.CredentialManager", "explorer.exe " + backup, "notepad.exe " + Path.Combine(root, @"System32\drivers\etc\hosts") };
-        WaitFor(() => CallsSince(mark).Split('\n').Length > expect.Length ? "all" : "", "all");
+        App.WaitFor(() => CallsSince(mark).Split('\n').Length > expect.Length ? "all" : "", "all");
         Assert.Equal(expect, CallsSince(mark).Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).OrderBy(l => l));
     }
 

@@ -76,7 +76,7 @@ public class ShareTests
     {
         MainForm f = App.Form;
         App.Reset();
-        int left = TrialLeft(f);
+        int left = TrialLeft(f), logLength = App.Log(f).Length;
         App.Set(f, "lastShare", null);
         App.Click(f, button);
         App.Set(f, "lastShare", LastShare("ShareUser"));
@@ -87,7 +87,7 @@ public class ShareTests
         Assert.Equal("Pro 기능", App.Dialogs[1].Title);
         Assert.StartsWith("'" + feature + "' 기능은 Pro 라이선스에서 사용할 수 있습니다.", App.Dialogs[1].Text);
         Assert.Equal(left, TrialLeft(f));
-        Assert.DoesNotContain("복사했습니다", App.Log(f));
+        Assert.DoesNotContain("복사했습니다", App.Log(f).Substring(logLength));
     }
 
     // 25: the share list is read through WMI, which Mono lacks; the IP line still follows.
@@ -109,7 +109,7 @@ public class ShareTests
         MainForm f = App.Form;
         App.Reset();
         string dir = Folder("old");
-        Assert.Contains("old was shared successfully.", Run("net.exe", "share old=" + dir));
+        Assert.Contains("old was shared successfully.", App.Run("net.exe", "share old=" + dir));
         App.On(s => s.Type == "UnshareDialog", (d, s) =>
         {
             ListViewItem row = App.Find<ListView>(d, x => true).Items.Cast<ListViewItem>().First(i => i.Text == "old");
@@ -121,7 +121,7 @@ public class ShareTests
         App.Click(f, "공유 해제하기");
         App.WaitIdle(f);
         Assert.Contains("✔ 'old' 공유를 해제했습니다.", App.Log(f));
-        Assert.DoesNotMatch(@"(?m)^old\s", Run("net.exe", "share"));
+        Assert.DoesNotMatch(@"(?m)^old\s", App.Run("net.exe", "share"));
         Assert.True(Directory.Exists(dir));
     }
 
@@ -135,7 +135,7 @@ public class ShareTests
         App.On("공유 접속 조건을 점검", DialogResult.Yes);
         App.Click(f, "공유 접속 진단 (이 PC)");
         App.WaitIdle(f);
-        Seen report = WaitFor(d => d.Type == "TextDialog");
+        Seen report = App.WaitDialog(d => d.Type == "TextDialog");
         Assert.Equal("공유 접속 진단 (이 PC)", report.Title);
         Assert.Contains("✖ Server 서비스가 실행되고 있지 않습니다.", report.Text);
         Assert.Contains("계정 목록을 읽지 못했습니다.", report.Text);
@@ -162,7 +162,7 @@ public class ShareTests
         App.Reset();
         string exe = Path.Combine(App.State, "tmp", "peersend.exe");
         File.WriteAllText(Path.ChangeExtension(exe, ".cs"), PeerSender);
-        Assert.StartsWith("rc=0", Run("mcs", "-out:" + exe + " " + Path.ChangeExtension(exe, ".cs")));
+        Assert.StartsWith("rc=0", App.Run("mcs", "-out:" + exe + " " + Path.ChangeExtension(exe, ".cs")));
         App.On(s => s.Type == "PeerHostDialog" && s.Text.Contains("켜면"), (d, s) => { ((PeerHostDialog)d).StartRequested = true; d.DialogResult = DialogResult.OK; return true; });
         App.On("요청 받기'를 켭니다", DialogResult.Yes);
         App.Click(f, "요청 받기 켜기");
@@ -170,9 +170,9 @@ public class ShareTests
         Assert.Matches("^[0-9]{6}$", code);
         Assert.StartsWith("ShareMedic Peer (TCP 47310)\tdir=in", App.ReadState("firewall.tsv"));
 
-        string other = Run("ip", "netns identify " + Process.GetCurrentProcess().Id).Substring(5).Trim().Replace("sm-this", "sm-other");
-        Assert.Equal("rc=0 ok", Run("ip", "netns exec " + other + " mono " + exe + " " + typeof(PeerClient).Assembly.Location + " 10.213.7.1 " + code).Trim());
-        Seen notice = WaitFor(d => d.Type == "PeerNoticeDialog");
+        string other = App.OtherPc;
+        Assert.Equal("rc=0 ok", App.Run("ip", "netns exec " + other + " mono " + exe + " " + typeof(PeerClient).Assembly.Location + " 10.213.7.1 " + code).Trim());
+        Seen notice = App.WaitDialog(d => d.Type == "PeerNoticeDialog");
         Assert.Contains("OTHERPC (10.213.7.2)  에서 이 PC 의 공유 'docs' 에 접속하려 했는데 거절되었습니다 (오류 1326).", notice.Text);
 
         App.On(s => s.Type == "PeerHostDialog", (d, s) => { ((PeerHostDialog)d).StopRequested = true; d.DialogResult = DialogResult.OK; return true; });
@@ -344,13 +344,6 @@ public class ShareTests
     static int TrialLeft(MainForm f) { return App.Ui(() => (int)App.Call(f, "TrialLeft")); }
     static int Count(string text, string part) { return (text.Length - text.Replace(part, "").Length) / part.Length; }
 
-    // The first dialog seen that matches, waiting up to 10 s for it.
-    static Seen WaitFor(Func<Seen, bool> match)
-    {
-        for (int i = 0; i < 100 && !App.Dialogs.ToList().Any(match); i++) Thread.Sleep(100);
-        return App.Dialogs.ToList().First(match);
-    }
-
     static string Folder(string name)
     {
         string dir = Path.Combine(App.State, "data", name);
@@ -363,15 +356,6 @@ public class ShareTests
     {
         return new ShareInfo { Name = "docs", Account = account, Password = account == null ? null : "pw-12345678",
             Ip = "10.213.7.1", Machine = Environment.MachineName };
-    }
-
-    // Runs a program; the answer starts with rc=<exit code>.
-    static string Run(string file, string args)
-    {
-        var p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
-        string s = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
-        p.WaitForExit();
-        return "rc=" + p.ExitCode + " " + s;
     }
 
     // Runs a on the UI thread after ms, once (for a dialog that must stay open for a while).

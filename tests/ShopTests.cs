@@ -24,16 +24,6 @@ public class ShopTests
         typeof(Button).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(b, new object[] { EventArgs.Empty });
     }
 
-    internal static Seen WaitDialog(string title)
-    {
-        for (int i = 0; i < 150; i++, Thread.Sleep(200))
-        {
-            Seen s = App.Dialogs.ToList().FirstOrDefault(d => d.Title == title);
-            if (s != null) return s;
-        }
-        throw new TimeoutException("no dialog '" + title + "': " + string.Join(" | ", App.Dialogs));
-    }
-
     // What the browser stand-in (explorer.exe) is given by the action (it starts asynchronously).
     internal static string Browser(Action act)
     {
@@ -145,7 +135,7 @@ public class ShopTests
         MainForm f = App.Form;
         App.Reset();
         App.Click(f, "업데이트 확인");
-        Seen d = WaitDialog("업데이트");
+        Seen d = App.WaitDialog(x => x.Title == "업데이트");
         Assert.StartsWith("업데이트 정보의 서명이 이 프로그램의 서명 키(지문 F57B-8251-4C7E)와 맞지 않습니다.", d.Text);
         Assert.Contains("업데이트 확인: 업데이트 정보의 서명이", App.Log(f));
     }
