@@ -98,8 +98,9 @@ public class ShareTests
         App.Click(f, "④ 내 공유 목록 / IP 보기");
         App.WaitIdle(f);
         string log = App.Log(f);
-        Assert.Contains("공유 목록 조회 실패: The method or operation is not implemented.", log);
-        Assert.Contains("이 PC의 IP: 10.213.7.1", log);
+        log = log.Substring(log.LastIndexOf("──── 이 PC의 공유 목록 ────"));
+        Assert.Contains("  공유 목록 조회 실패: The method or operation is not implemented.", log);
+        Assert.Contains("  이 PC의 IP: 10.213.7.1", log);
     }
 
     // 26: the share picked in UnshareDialog is gone from the next `net share`; the folder stays.

@@ -337,29 +337,23 @@ uint32_t WNetCancelConnection2W(const WCHAR16 *wname, uint32_t flags, int force)
     return gone ? 0 : ERROR_NOT_CONNECTED;
 }
 
+/* s as UTF-16 into buf of size characters, cut to fit and terminated */
+static void copy_u16(const char *s, WCHAR16 *buf, uint32_t size)
+{
+    WCHAR16 *w = malloc((sm_u16(s, NULL) + 1) * 2);
+    size_t n = sm_u16(s, w);
+    if (n >= size) n = size - 1;
+    memcpy(buf, w, n * 2);
+    buf[n] = 0;
+    free(w);
+}
+
 uint32_t WNetGetLastErrorW(uint32_t *error, WCHAR16 *buf, uint32_t size, WCHAR16 *namebuf, uint32_t namesize)
 {
-    WCHAR16 *w;
-    size_t n;
     sm_log("WNetGetLastErrorW");
     if (!error || (!buf && size) || (!namebuf && namesize)) return ERROR_INVALID_PARAMETER;
     *error = ext_code;
-    if (buf && size) {
-        w = malloc((sm_u16(ext_text, NULL) + 1) * 2);
-        n = sm_u16(ext_text, w);
-        if (n >= size) n = size - 1;
-        memcpy(buf, w, n * 2);
-        buf[n] = 0;
-        free(w);
-    }
-    if (namebuf && namesize) {
-        const char *prov = "Microsoft Windows Network";
-        w = malloc((sm_u16(prov, NULL) + 1) * 2);
-        n = sm_u16(prov, w);
-        if (n >= namesize) n = namesize - 1;
-        memcpy(namebuf, w, n * 2);
-        namebuf[n] = 0;
-        free(w);
-    }
+    if (buf && size) copy_u16(ext_text, buf, size);
+    if (namebuf && namesize) copy_u16("Microsoft Windows Network", namebuf, namesize);
     return 0;
 }
