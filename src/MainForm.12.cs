@@ -421,6 +421,8 @@ partial class MainForm : Form
     // 공유 생성 단계는 ShareRunner.Run으로 넘긴다(작업 스레드에서 실행)
     void CreateShare(string folder, string name, bool write, bool setup, bool usePw, string acct, string pw)
     {
+        // The access code is handed on only by a run that makes the share (set again below).
+        bool autoPw = autoPwPending; autoPwPending = false;
         // A backup is taken before any setting is changed.
         Backup();
         Log("──── 공유 폴더 만들기 ────", Color.Navy);
@@ -530,6 +532,7 @@ partial class MainForm : Form
             // used, or empty if none.
             lastShare = new ShareInfo { Name = name, Account = usePw ? acct : null, Password = usePw ? pw : null,
                 Ip = ips.Count > 0 ? ips[0] : "", Machine = Environment.MachineName };
+            autoPwPending = autoPw;
             // The recent value is stored as name|UNC path, falling back to the machine name when
             // there is no IP.
             try { WriteRecentValue("LastShare", name + "|\\\\" + (ips.Count > 0 ? ips[0] : Environment.MachineName) + "\\" + name); } catch { }

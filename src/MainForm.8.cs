@@ -335,9 +335,10 @@ internal partial class MainForm
 
     protected override void OnFormClosing(FormClosingEventArgs e)
     {
-        // Stopping here deletes the temporary rule so it does not outlive the process.
-        if (peerHost != null) StopPeerHost("프로그램 종료");
+        // base raises FormClosing, which may cancel the close; only a close that goes ahead stops
+        // the listener, deleting the temporary rule so it does not outlive the process.
         base.OnFormClosing(e);
+        if (!e.Cancel && peerHost != null) StopPeerHost("프로그램 종료");
     }
 
     // 워커 스레드에서 불린다. 보낸 쪽에는 곧바로 "busy" 또는 "ok"로 답하고,

@@ -135,21 +135,28 @@ public class ReportTests
     }
 
     [Fact]
-    public void CloseIsRefusedWhileBusyAndSavesTheLogAfterABackup()
+    public void CloseIsRefusedWhileBusyKeepingTheListenerAndSavesTheLogAfterABackup()
     {
         MainForm f = App.NewForm();
         var hold = new ManualResetEvent(false);
         App.Reset();
+        App.On(s => s.Type == "PeerHostDialog", (d, s) => { ((PeerHostDialog)d).StartRequested = true; d.DialogResult = DialogResult.OK; return true; });
+        App.On("요청 받기'를 켭니다", DialogResult.Yes);
+        App.Click(f, "요청 받기 켜기");
         App.Ui(() => App.Call(f, "RunWork", (Action)(() => hold.WaitOne()), null));
         App.Ui(() => f.Close());
+        object listener = App.Ui(() => App.Get(f, "peerHost"));
+        hold.Set();
         Assert.Contains(App.Dialogs, d => d.Text == "작업이 진행 중입니다. 완료 후 닫아주세요.");
         Assert.False(f.IsDisposed);
-        hold.Set();
+        Assert.NotNull(listener);
+        Assert.Contains("ShareMedic Peer (TCP 47310)", App.ReadState("firewall.tsv"));
         App.WaitIdle(f);
         App.Ui(() => App.Call(f, "RunWork", (Action)(() => App.Call(f, "Backup")), null));
         App.WaitIdle(f);
         App.Ui(() => f.Close());
         Assert.True(f.IsDisposed);
+        Assert.DoesNotContain("ShareMedic Peer", App.ReadState("firewall.tsv"));
         string saved = File.ReadAllText(Path.Combine((string)App.Get(f, "WorkDir"), "log.txt"));
         Assert.Contains("프로그램 시작 - 현재 설정을 진단합니다.", saved);
         Assert.Contains("레지스트리 백업 완료: ", saved);
