@@ -504,7 +504,7 @@ partial class MainForm : Form
         t.AppendLine("(ShareMedic이 없으면 탐색기 주소창에 \\\\" + ip + "\\" + s.Name + " 을 입력하고, 사용자 이름 "
             + (s.Account != null ? s.Machine + "\\" + s.Account : "(공유 PC의 계정)") + " 와 비밀번호를 입력하세요.)");
         // lastClipCode is updated only after the clipboard write succeeds.
-        try { Clipboard.SetText(t.ToString().Replace("\n", "\r\n")); Log("접속 코드를 클립보드에 복사했습니다. 메신저로 붙여넣어 보내세요." + ((s.Account != null && !includePw) ? " (비밀번호는 포함하지 않았습니다)" : (includePw ? " (비밀번호 포함 - 안전하게 전달하세요)" : "")), Color.SteelBlue); lastClipCode = code; }
+        try { Clipboard.SetText(t.ToString().Replace("\r\n", "\n").Replace("\n", "\r\n")); Log("접속 코드를 클립보드에 복사했습니다. 메신저로 붙여넣어 보내세요." + ((s.Account != null && !includePw) ? " (비밀번호는 포함하지 않았습니다)" : (includePw ? " (비밀번호 포함 - 안전하게 전달하세요)" : "")), Color.SteelBlue); lastClipCode = code; }
         catch (Exception ex) { Log("복사 실패: " + ex.Message, Color.Red); }
     }
 
@@ -580,7 +580,7 @@ partial class MainForm : Form
         t.AppendLine("");
         t.AppendLine("접속 방법: 접속하는 PC에서 ShareMedic를 실행 → [접속하기] → 상대 PC 칸에 IP 입력, 계정/비밀번호 입력 → [연결하기]");
         t.AppendLine("또는 탐색기 주소창에 위 주소를 입력하고 사용자 이름/비밀번호를 입력하세요.");
-        try { Clipboard.SetText(t.ToString().Replace("\n", "\r\n")); Log("공유 접속 정보를 클립보드에 복사했습니다. 메신저 등에 붙여넣어 보내세요." + (s.Account != null && !chkIncludePw.Checked ? " (비밀번호는 포함하지 않았습니다)" : ""), Color.SteelBlue); }
+        try { Clipboard.SetText(t.ToString().Replace("\r\n", "\n").Replace("\n", "\r\n")); Log("공유 접속 정보를 클립보드에 복사했습니다. 메신저 등에 붙여넣어 보내세요." + (s.Account != null && !chkIncludePw.Checked ? " (비밀번호는 포함하지 않았습니다)" : ""), Color.SteelBlue); }
         catch (Exception ex) { Log("복사 실패: " + ex.Message, Color.Red); }
     }
 

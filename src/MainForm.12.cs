@@ -402,17 +402,18 @@ partial class MainForm : Form
 
         // 성공하면 이후 사용자의 직접 선택을 기본값으로 쓰고, 실패하거나 다른 기능을 쓴 경우에는 유지한다.
         string nextShareMode = ShareMode.SaveChoice(wasAuto, switched);
-        // The share mode is stored before the work starts; a null choice leaves the stored value
-        // as it is.
-        if (nextShareMode != null) WriteRecentValue("ShareMode", nextShareMode);
+        // The share mode is stored after the work, only when the run made the share (it then
+        // replaces lastShare); a null choice leaves the stored value as it is.
+        ShareInfo before = lastShare;
         // This flag is set only when the password was generated, not typed by the user.
         autoPwPending = (setAuto && usePw);
         pendingShareAction = null;
         // CreateShare runs on the worker; the second delegate runs afterwards, in this order:
-        // post-share handling, reboot prompt, then any pending share action.
+        // the share mode, post-share handling, reboot prompt, then any pending share action.
         RunWork(delegate { CreateShare(folder, name, write, setup, usePw, acct, pw); },
                 // 작업이 끝난 뒤 공유 후 처리, 재부팅 안내, 대기 중인 작업을 이어서 실행한다.
                 delegate {
+                    if (nextShareMode != null && lastShare != before) WriteRecentValue("ShareMode", nextShareMode);
                     try { AfterShareCreated(); } catch { }   // 기록은 보강일 뿐, 실패해도 재부팅 안내는 실행
                     AskReboot();
                     RunPendingShareAction(); });

@@ -437,7 +437,7 @@ partial class MainForm : Form
             string output;
             // Recreates share n on path p granting only Everyone read access, and returns the net
             // share code.
-            return ShareLogic.RunWithPatience(net, "share " + MainForm.Q(n) + "=" + MainForm.Q(p) + " /GRANT:" + everyone + ",READ", f.OemEncoding, 30, 30, null, out output);
+            return ShareLogic.RunWithPatience(net, "share " + MainForm.Q(n) + "=" + MainForm.Q(p) + " \"/GRANT:" + everyone + ",READ\"", f.OemEncoding, 30, 30, null, out output);
         }
 
         public bool Port445Open()

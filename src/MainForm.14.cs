@@ -213,10 +213,10 @@ internal partial class MainForm
             parts.Add(ni.Name + ": 클라이언트 " + mark(cli.Bound) + " / 파일공유 " + mark(srv.Bound));
             evidence.Add("[근거] " + ni.Name + " 어댑터 ID=" + ni.Id + " | 클라이언트: " + cli.Evidence + " | 서버: " + srv.Evidence);
         }
-        // With no adapters, the check returns unknown before lastBindEvidence is replaced, so
-        // FixBinding would print the evidence from an earlier check.
-        if (count == 0) return new CheckResult(null, "연결된 물리 어댑터 없음");
+        // lastBindEvidence is replaced first, so with no adapters FixBinding prints no evidence
+        // from an earlier check.
         lastBindEvidence = evidence;
+        if (count == 0) return new CheckResult(null, "연결된 물리 어댑터 없음");
         return new CheckResult(ok, string.Join(", ", parts) + (!ok.HasValue ? "  (목록을 읽지 못해 판정 불가)" : ""));
     }
     /// <summary>

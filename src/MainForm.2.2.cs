@@ -64,8 +64,8 @@ partial class MainForm : Form
         }
         catch (WebException we)
         {
-            HttpWebResponse hr = we.Response as HttpWebResponse;
-            return hr != null ? ((int)hr.StatusCode).ToString() : "실패";
+            using (HttpWebResponse hr = we.Response as HttpWebResponse)
+                return hr != null ? ((int)hr.StatusCode).ToString() : "실패";
         }
         catch { return "실패"; }
     }

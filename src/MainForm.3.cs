@@ -87,7 +87,7 @@ internal partial class MainForm : System.Windows.Forms.Form {
                           "증상별 안내와 자동 복구 도구입니다.",
                           "설정 목록 · 인터넷 복구 · 프린터 · 도구" };
         curPage = i;
-        for (int k = 0; k < pages.Length; k++) { pages[k].Visible = (k == i); StyleNav(navBtns[k], k == i); }
+        for (int k = 0; k < pages.Length; k++) { if (pages[k] != null) pages[k].Visible = (k == i); StyleNav(navBtns[k], k == i); }
         // Moves navBar to the selected button's height and keeps it drawn above the buttons.
         navBar.Top = navBtns[i].Top; navBar.BringToFront();
         lblPageTitle.Text = titles[i]; lblPageSub.Text = subs[i];

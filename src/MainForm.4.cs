@@ -137,9 +137,9 @@ internal partial class MainForm : Form
     {
         try
         {
-            // The report is built with LF breaks and converted to CRLF here, so pasted text keeps
-            // its line breaks in Windows programs.
-            Clipboard.SetText(BuildErrorReport().Replace("\n", "\r\n"));
+            // The report's breaks (CRLF from AppendLine, LF from the log lines) all become one CRLF
+            // here, so pasted text keeps its line breaks in Windows programs.
+            Clipboard.SetText(BuildErrorReport().Replace("\r\n", "\n").Replace("\n", "\r\n"));
             Log("오류 보고서를 클립보드에 복사했습니다. 채팅/메일에 붙여넣어(Ctrl+V) 보내 주세요. (공유 이름/계정 이름/IP가 포함될 수 있으니 확인 후 보내세요)", Color.SteelBlue);
             MessageBox.Show("오류 보고서를 클립보드에 복사했습니다.\n\n붙여넣기(Ctrl+V)로 보내 주세요.\n공유 이름 / 계정 이름 / IP 주소가 포함될 수 있으니 확인 후 보내세요.\n(비밀번호와 라이선스 키는 포함되지 않습니다)",
                 "오류 보고서", MessageBoxButtons.OK, MessageBoxIcon.Information);

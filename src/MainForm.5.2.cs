@@ -200,7 +200,7 @@ internal partial class MainForm : Form
         sb.AppendLine("(ShareMedic이 없으면 탐색기 주소창에 \\\\" + host + @"\" + s.Name + " 을 입력하고, 사용자 이름 " + (s.Account != null ? s.Machine + "\\" + s.Account : "(공유 PC의 계정)") + " 와 비밀번호를 입력하세요.)");
         try
         {
-            Clipboard.SetText(sb.ToString().Replace("\n", "\r\n"));
+            Clipboard.SetText(sb.ToString().Replace("\r\n", "\n").Replace("\n", "\r\n"));
             Log("접속 코드를 클립보드에 복사했습니다. 메신저로 붙여넣어 보내세요." + (s.Account != null && !inc ? " (비밀번호는 포함하지 않았습니다)" : (inc ? " (비밀번호 포함 - 안전하게 전달하세요)" : string.Empty)), Color.SteelBlue);
             lastClipCode = code;
         }
@@ -260,7 +260,7 @@ internal partial class MainForm : Form
 
         try
         {
-            Clipboard.SetText(sb.ToString().Replace("\n", "\r\n"));
+            Clipboard.SetText(sb.ToString().Replace("\r\n", "\n").Replace("\n", "\r\n"));
             Log("공유 접속 정보를 클립보드에 복사했습니다. 메신저 등에 붙여넣어 보내세요." + (s.Account != null && !chkIncludePw.Checked ? " (비밀번호는 포함하지 않았습니다)" : string.Empty), Color.SteelBlue);
         }
         catch (Exception ex) { Log("복사 실패: " + ex.Message, Color.Red); }

@@ -227,9 +227,9 @@ partial class MainForm : Form {
         string host = path.TrimStart('\\').Split('\\')[0];
         if (user.Length > 0) {
             if (pass.Length == 0) Log("  ※ 비밀번호가 비어 있으면 Windows가 네트워크 접속을 차단합니다 (계정 제한).", Color.DarkOrange);
-            string pw = pass.EndsWith("\\") ? pass + "\\" : pass;   // 끝이 \ 면 CMD에서 "" 로 인식 → \\ 처리
-            string us = user.EndsWith("\\") ? user + "\\" : user;
-            var pr = RunProc(Path.Combine(Sys32, "cmdkey.exe"), "/add:" + host + " /user:\"" + us + "\" /pass:\"" + pw + "\"", true, 180);
+            string pw = ArgQuote(pass);   // 따옴표와 끝의 \ 가 인수를 깨지 않도록 이스케이프해서 감싼다
+            string us = ArgQuote(user);
+            var pr = RunProc(Path.Combine(Sys32, "cmdkey.exe"), "/add:" + host + " /user:" + us + " /pass:" + pw, true, 180);
             Log("  계정 정보 저장 (" + host + "): " + (pr.Code == 0 ? "완료" : "실패 (코드 " + pr.Code + ")"), pr.Code == 0 ? Color.ForestGreen : Color.Red);
         }
         if (letter.Length == 0) {

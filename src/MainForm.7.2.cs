@@ -86,7 +86,7 @@ internal partial class MainForm : Form
         Log("  2) 폴더 권한 설정 (" + (usePw ? acct : "Everyone") + " " + (write ? "수정" : "읽기") + ")");
         // Locale-neutral SID so this works in any language.
         ProcResult ic = RunProc(Path.Combine(Sys32, "icacls.exe"),
-            Q(folder) + " /grant " + (usePw ? acct : "*S-1-1-0") + ":(OI)(CI)" + (write ? "M" : "RX"));
+            Q(folder) + " /grant " + (usePw ? Q(acct) : "*S-1-1-0") + ":(OI)(CI)" + (write ? "M" : "RX"));
         if (ic.Code != 0)
             Log("  NTFS 권한 설정에 실패했습니다. (공유 권한만 적용됩니다)", Color.DarkOrange);
 

@@ -209,7 +209,9 @@ internal partial class MainForm : Form {
       // Clearing saves an empty list. The menu is rebuilt from storage on the next open.
       clear.Click += (s, e) => SaveRecent(new List<Recent.Item>());
     }
-    // The menu opens directly below the anchor, aligned with its left edge.
+    // The menu is rebuilt on every open, so each one is disposed once it has closed (after the
+    // clicked item's handler has run). It opens directly below the anchor, aligned with its left edge.
+    menu.Closed += (s, e) => BeginInvoke((Action)menu.Dispose);
     menu.Show(anchor, new Point(0, anchor.Height));
   }
 

@@ -110,9 +110,9 @@ partial class MainForm : Form
     /// as "[====  45.0%" are dropped. With 10 lines and n = 6, the first 4 are skipped.
     /// </summary>
     void LogTail(string outp, int n) {
-        // 캐리지리턴으로 덮어쓴 줄은 마지막 조각만 보이고, 진행 막대 줄은 뺀다
+        // 줄 끝의 CR(CRLF)은 떼고, 캐리지리턴으로 덮어쓴 줄은 마지막 조각만 보이고, 진행 막대 줄은 뺀다
         List<string> lines = outp.Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries)
-            .Select(l => l.Split(new char[] { '\r' }).Last().Trim()).Where(l => l.Length > 0 && !Regex.IsMatch(l, @"^\[=*\s*[\d\.]+%")).ToList();
+            .Select(l => l.TrimEnd('\r').Split(new char[] { '\r' }).Last().Trim()).Where(l => l.Length > 0 && !Regex.IsMatch(l, @"^\[=*\s*[\d\.]+%")).ToList();
         foreach (string l in lines.Skip(Math.Max(0, lines.Count - n)))
             Log("    " + l, Color.DimGray);
     }
@@ -150,9 +150,10 @@ partial class MainForm : Form
             }
         } catch { }
         finally {
-            // The batch and marker are removed on every path, including the early return with
-            // output.
+            // The batch, output and marker are removed on every path, including the early return
+            // with output (its text is read before this runs).
             try { File.Delete(bat); } catch { }
+            try { File.Delete(outFile); } catch { }
             try { File.Delete(doneFile); } catch { }
         }
         // 일반 권한 실행이 안 되면 관리자 권한으로 직접 실행한다

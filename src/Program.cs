@@ -44,7 +44,7 @@ internal static class Program {
 
     static void ShowCrash(Exception ex, string context) {
         string report = BuildReportBase(ex, context);
-        try { Clipboard.SetText(report.Replace("\n", "\r\n")); } catch { }
+        try { Clipboard.SetText(report.Replace("\r\n", "\n").Replace("\n", "\r\n")); } catch { }
         MessageBox.Show("예상하지 못한 오류가 발생했습니다.\n\n" + (ex == null ? "" : ex.Message)
             + "\n\n오류 내용을 클립보드에 복사했습니다. [오류 보고서 보내기]나 메일로 알려 주세요.", "ShareMedic", MessageBoxButtons.OK, MessageBoxIcon.Error);
     }

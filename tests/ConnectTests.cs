@@ -260,7 +260,10 @@ public class ConnectTests
             Assert.Contains(App.Dialogs, d => d.Type == "DriveDialog" && d.Text.Contains("\\\\10.213.7.2\\docs\n"));
             Assert.Contains("10.213.7.2\tshareuser\tshare-pass-1\t2", App.ReadState("creds.tsv"));
             Assert.Contains("\\\\10.213.7.2\\docs\tZ:", App.ReadState("uses.tsv"));
-            Assert.Contains("연결 요청 완료. 탐색기의 [내 PC]에서 Z: 드라이브를 확인하세요.", App.Log(f));
+            string log = App.Log(f);
+            Assert.Contains("연결 요청 완료. 탐색기의 [내 PC]에서 Z: 드라이브를 확인하세요.", log);
+            // net use's own CRLF output, read back from the unelevated run's file, is logged
+            Assert.Contains("The command completed successfully.", log.Substring(log.LastIndexOf("Z: → ")));
         }
         finally { File.WriteAllText(App.StateFile("uses.tsv"), uses); }
     }

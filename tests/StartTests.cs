@@ -16,6 +16,8 @@ public class StartTests
         foreach (string id in new[] { "provider", "limitblank", "hostscheck", "rpcpriv" })
             Assert.NotEqual("-", App.Ui(() => rows[id].SubItems[2].Text));
         Assert.StartsWith("순서: RDPNP,LanmanWorkstation", App.Ui(() => rows["provider"].SubItems[2].Text));
+        // the linkage lists name the adapter's transports (\Device\Tcpip_<id>), as on Windows
+        Assert.Equal("sm-this0: 클라이언트 O / 파일공유 O", App.Ui(() => rows["bind"].SubItems[2].Text));
         App.Ui(() => f.Close());
     }
 }
