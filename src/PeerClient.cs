@@ -90,7 +90,7 @@ static class PeerClient {
             // Big-endian decoding, for example bytes 0x01,0x00 give 256; only 1 to 1024 is
             // accepted.
             int len = (lb[0] << 8) | lb[1];
-            if (len <= 0 || len > 1024) { error = "상대의 응답 형식이 올바르지 않습니다."; return null; }
+            if (len <= 0 || len > 1024) { kind = "badreply"; error = "상대의 응답 형식이 올바르지 않습니다."; return null; }
             byte[] reply = PeerProto.ReadExact(s, len);
             byte[] rmac = PeerProto.ReadExact(s, 32);
             // The reply MAC uses the same code and nonce, so a wrong code or another program

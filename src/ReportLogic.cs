@@ -72,7 +72,7 @@ static class ReportLogic
         // Line ends are normalized, so any trimmed output uses \n only.
         string[] lines = log.Replace("\r\n", "\n").Split('\n');
         int start = 0;
-        long total = u8.GetByteCount(log);
+        long total = u8.GetByteCount(string.Join("\n", lines));
         // The loop always keeps at least the last line and aims 120 bytes under the cap to leave
         // room for the notice. For example, with a cap of 1000 and a 1500-byte log of 100-byte
         // lines, it drops 7 lines (1500 − 7×101 = 793 ≤ 880).

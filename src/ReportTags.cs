@@ -21,7 +21,7 @@ static class ReportTags
     {
         var set = new SortedSet<int>();
         if (string.IsNullOrEmpty(log)) return new List<int>(set);
-        foreach (Match m in Regex.Matches(log, @"\((\d{2,5})\b|오류\s*(\d{2,5})\b|\b(\d{2,5})\s*=\s*0x"))
+        foreach (Match m in Regex.Matches(log, @"\((\d{1,5})\b|오류\s*(\d{1,5})\b|\b(\d{1,5})\s*=\s*0x"))
         {
             string v = m.Groups[1].Success ? m.Groups[1].Value : (m.Groups[2].Success ? m.Groups[2].Value : m.Groups[3].Value);
             int c;

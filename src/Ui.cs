@@ -196,9 +196,10 @@ internal class UpdateDialog : DlgBase
         // buttons sit at 16, 144, 292 and 390; without it the web button starts at 16 and the
         // others follow at 164 and 262.
         int bx = 16;
+        Button inst = null;
         if (canInstall)
         {
-            Button inst = MakeButton("지금 설치", bx, 292, 120, DialogResult.Yes);
+            inst = MakeButton("지금 설치", bx, 292, 120, DialogResult.Yes);
             inst.Click += delegate { Choice = "install"; };
             bx += 128;
         }
@@ -212,7 +213,7 @@ internal class UpdateDialog : DlgBase
         skip.Click += delegate { Choice = "skip"; };
         // Enter performs a click on the AcceptButton, so Choice becomes whatever that button sets.
         // Escape clicks the later button.
-        AcceptButton = canInstall ? (IButtonControl)skip : (IButtonControl)web;
+        AcceptButton = canInstall ? (IButtonControl)inst : (IButtonControl)web;
         CancelButton = later;
     }
 }

@@ -46,13 +46,18 @@ internal static class Unshare
             if (line.StartsWith("---") || line.StartsWith("===")) continue;
 
             // An indented line is a continuation of the latest item. It becomes that item's path
-            // if the item has none, or is appended when the path ends in a backslash and no remark
-            // was seen. When cur is null, for example after a skipped $ share, the line is
-            // dropped.
+            // and remark, split into columns like a row, if the item has no path yet, or is
+            // appended when the path ends in a backslash and no remark was seen. When cur is null,
+            // for example after a skipped $ share, the line is dropped.
             if (char.IsWhiteSpace(line[0]))
             {
                 // 줄바꿈으로 밀린 경로: 들여쓰기된 줄은 이전 항목의 연장
-                if (cur != null && cur.Path.Length == 0) cur.Path = line.Trim();
+                if (cur != null && cur.Path.Length == 0)
+                {
+                    var cols = Regex.Split(line.Trim(), @"\s{2,}");
+                    cur.Path = cols[0];
+                    cur.Remark = string.Join(" ", cols, 1, cols.Length - 1).Trim();
+                }
                 else if (cur != null && cur.Remark.Length == 0 && cur.Path.EndsWith("\\"))
                     cur.Path += line.Trim();   // 경로가 역슬래시에서 잘린 경우
                 continue;

@@ -272,7 +272,7 @@ static class Theme
 
     /// <summary>
     /// Each font is created once and shared by every control it is assigned to; StyleButton reuses
-    /// Normal and Bold but builds a new 10.5 pt bold font for kind 5.
+    /// Normal, Bold and, for kind 5, Big.
     /// </summary>
     public static readonly Font Normal = new Font("맑은 고딕", 9f);
     public static readonly Font Bold = new Font("맑은 고딕", 9f, FontStyle.Bold);
@@ -292,9 +292,9 @@ static class Theme
         b.FlatStyle = FlatStyle.Flat;
         b.Cursor = Cursors.Hand;
         b.UseVisualStyleBackColor = false;
-        // Kind 0 gets Normal, kind 5 gets its own font, and every other value gets Bold; an
+        // Kind 0 gets Normal, kind 5 gets Big, and every other value gets Bold; an
         // unknown kind such as 6 therefore gets the default colours but bold text.
-        b.Font = kind == 0 ? Normal : (kind == 5 ? new Font("맑은 고딕", 10.5f, FontStyle.Bold) : Bold);
+        b.Font = kind == 0 ? Normal : (kind == 5 ? Big : Bold);
         Color back, fore, border, hover;
         switch (kind)
         {

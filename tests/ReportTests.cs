@@ -408,6 +408,7 @@ public class ReportTests
 
     [Theory]
     [InlineData("CMDKEY 실패 (86)", "86")]
+    [InlineData("net use 액세스 거부 (5)", "5")]
     [InlineData("net use 오류 1219 · 0x80070035", "53,1219")]
     [InlineData("빌드 22621 이상 · PowerShell v5.1 · (1060)", "")]
     public void ReportTagsTakeOnlyKnownErrorCodes(string log, string codes)

@@ -141,6 +141,14 @@ public class ShopTests
     }
 
     [Fact]
+    public void UpdateOfferTakesEnterAsInstallWhenInstallIsAllowed()
+    {
+        App.Reset();
+        App.On(s => s.Type == "UpdateDialog", (d, s) => { ((Button)d.AcceptButton).PerformClick(); return true; });
+        Assert.Equal("install", App.Ui(() => { using (var d = new UpdateDialog("새 버전 v9.0.0", true)) { d.ShowDialog(); return d.Choice; } }));
+    }
+
+    [Fact]
     public void ManualDownloadOpensTheDownloadPage()
     {
         Assert.Equal(Shop + "/download.php", Browser(() => App.Click(App.Form, "웹에서 직접 받기")));
