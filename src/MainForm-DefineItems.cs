@@ -122,16 +122,15 @@ internal partial class MainForm : Form
                     string order = GetReg(@"SYSTEM\CurrentControlSet\Control\NetworkProvider\Order", "ProviderOrder") as string;
                     bool has = order != null && order.Split(',').Any(delegate(string x) { return x.Trim().Equals("LanmanWorkstation", StringComparison.OrdinalIgnoreCase); });
                     const string lmNp = @"SYSTEM\CurrentControlSet\Services\LanmanWorkstation\NetworkProvider";
-                    bool st = GetReg(lmNp, "Name") != null && GetReg(lmNp, "ProviderPath") != null;
+                    bool hasProviderInfo = GetReg(lmNp, "Name") != null && GetReg(lmNp, "ProviderPath") != null;
                     string extra = "순서: " + (order ?? "(없음)");
-                    if (!st) extra += " / 공급자 정보 없음";
-                    return new CheckResult(has && st, extra);
+                    if (!hasProviderInfo) extra += " / 공급자 정보 없음";
+                    return new CheckResult(has && hasProviderInfo, extra);
                 },
                 Fix = delegate {
                     string order = GetReg(@"SYSTEM\CurrentControlSet\Control\NetworkProvider\Order", "ProviderOrder") as string ?? string.Empty;
                     List<string> list = order.Split(',').Select(delegate(string x) { return x.Trim(); }).Where(delegate(string x) { return x.Length > 0; }).ToList();
-                    List<string> cleaned = list.Where(delegate(string x) { return !("LanmanWorkstation".StartsWith(x, StringComparison.OrdinalIgnoreCase) && !x.Equals("LanmanWorkstation", StringComparison.OrdinalIgnoreCase) && !(x.Length < 4)); }).ToList<string>();
-                    list = cleaned;
+                    list = list.Where(delegate(string x) { return !("LanmanWorkstation".StartsWith(x, StringComparison.OrdinalIgnoreCase) && !x.Equals("LanmanWorkstation", StringComparison.OrdinalIgnoreCase) && !(x.Length < 4)); }).ToList<string>();
                     if (list.Count == 0) list = new List<string>(new string[] { "RDPNP", "LanmanWorkstation", "webclient" });
                     else if (!list.Any(delegate(string x) { return x.Equals("LanmanWorkstation", StringComparison.OrdinalIgnoreCase); }))
                     {
@@ -356,7 +355,7 @@ internal partial class MainForm : Form
                 Fix = delegate {
                     SetUserDword(RegInet, "ProxyEnable", 0);
                     using (RegistryKey hk = HKCU)
-                    using (RegistryKey k2 = hk.OpenSubKey(RegInet, true)) { if (k2 != null) k2.DeleteValue("AutoConfigURL", false); }
+                    using (RegistryKey k = hk.OpenSubKey(RegInet, true)) { if (k != null) k.DeleteValue("AutoConfigURL", false); }
                     RunProc(netsh, "winhttp reset proxy", true, 180);
                     Log("  프록시 해제 완료 (현재 로그인한 사용자 기준)", Color.ForestGreen);
                 }
@@ -398,8 +397,7 @@ internal partial class MainForm : Form
                 Name = "인쇄 스풀러 서비스 재시작 (설정 적용 후 필수)",
                 Check = delegate { return CheckServices("Spooler"); },
                 Fix = delegate {
-                    string sc = Path.Combine(Sys32, "sc.exe");
-                    RunProc(sc, "config Spooler start= auto", true, 180);
+                    RunProc(Path.Combine(Sys32, "sc.exe"), "config Spooler start= auto", true, 180);
                     RestartService("Spooler");
                 }
             },

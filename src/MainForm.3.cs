@@ -21,7 +21,7 @@ internal partial class MainForm : System.Windows.Forms.Form {
         // Styles the chosen tab button with 1 and the other with 0, and shows that tab's steps.
         // The call below starts the bar on tab A.
         System.Action<bool> pick = delegate(bool a) {
-            Theme.StyleButton(bA, a ? 1 : 0); Theme.StyleButton(bB, a ? 0 : 1);
+            Theme.StyleButton(bA, a ? Theme.BtnPrimary : 0); Theme.StyleButton(bB, a ? 0 : Theme.BtnPrimary);
             lbl.Text = a ? stepsA : stepsB;
         };
         bA.Click += delegate { pick(true); };

@@ -22,8 +22,8 @@ internal partial class MainForm : Form
         string host = target.Split('\\')[0];
         string share = target.IndexOf('\\') >= 0 ? target.Substring(target.IndexOf('\\') + 1).Trim('\\') : string.Empty;
         // 결과를 보고서 한 장으로 남긴다. 로그만으로는 사용자가 '무엇이 켜졌고 지금 어떤 상태인지'를 나중에 대조하기 어렵다.
-        List<string> R = new List<string>();
-        Action<string> P = delegate(string t) { R.Add(t); };
+        List<string> report = new List<string>();
+        Action<string> P = delegate(string t) { report.Add(t); };
         Log("──── 업데이트 후 공유 복구: " + host + (share.Length > 0 ? "\\" + share : string.Empty) + " ────", Color.Navy);
         string os = Convert.ToString(GetReg(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion", "ProductName"));
         if (Build >= 22000) os = os.Replace("Windows 10", "Windows 11");
@@ -44,7 +44,7 @@ internal partial class MainForm : Form
         {
             P("✖ 상대 PC/NAS에 SMB로 접속할 수 없습니다. 이 PC의 설정 문제가 아니라 상대가 꺼져 있거나, 같은 네트워크가 아니거나, 상대의 공유/방화벽 문제입니다.");
             P("▶ 다른 PC에서는 접속이 잘 되는지, 상대 장치가 켜져 있는지 확인하세요. 자동 복구는 중단합니다.");
-            repairReport = string.Join("\n", R);
+            repairReport = string.Join("\n", report);
             Log("  상대에 접속할 수 없어 중단했습니다 (445/139 모두 닫힘).", Color.Firebrick);
             return;
         }
@@ -57,7 +57,7 @@ internal partial class MainForm : Form
         {
             P("✔ 이미 접속이 됩니다. 이 PC의 SMB 설정은 정상입니다.");
             P("▶ 탐색기에서만 안 열린다면: 탐색기가 먼저 이 PC의 로그인 계정으로 자동 로그인을 시도하기 때문일 수 있습니다. [연결하기]로 계정을 저장하고 여세요.");
-            repairReport = string.Join("\n", R);
+            repairReport = string.Join("\n", report);
             Log("  접속 시험 성공 - 설정 변경 없이 종료.", Color.ForestGreen);
             return;
         }
@@ -84,7 +84,7 @@ internal partial class MainForm : Form
             else
                 P("• 이 PC에서 자동으로 바꿀 설정이 없습니다. (이미 필요한 설정이 되어 있거나, 상대 쪽 원인입니다)");
             foreach (var ln in ExplainRc(code, detail, user.Length > 0)) P(ln.Key);
-            repairReport = string.Join("\n", R);
+            repairReport = string.Join("\n", report);
             Log("  자동으로 바꿀 설정이 없습니다 - 보고서를 확인하세요.", Color.DarkOrange);
             return;
         }
@@ -96,30 +96,30 @@ internal partial class MainForm : Form
         bool guestChanged = false, signChanged = false, activated = true;
         foreach (string id in plan)
         {
-            var st2 = byId[id];
-            Log("  → " + st2.Title + "  [" + st2.Risk + "]", Color.Navy);
+            var step = byId[id];
+            Log("  → " + step.Title + "  [" + step.Risk + "]", Color.Navy);
             bool wasReboot = needReboot;
-            try { st2.Apply(); }
-            catch (Exception e) { Log("    적용 오류: " + e.Message, Color.Red); P("✖ " + st2.Title + " - 적용 오류: " + e.Message); continue; }
-            if (st2.Activates)
+            try { step.Apply(); }
+            catch (Exception e) { Log("    적용 오류: " + e.Message, Color.Red); P("✖ " + step.Title + " - 적용 오류: " + e.Message); continue; }
+            if (step.Activates)
             {
                 needReboot = wasReboot;   // 이 값들은 즉시 활성화를 시도하므로 재부팅 필요로 표시하지 않는다.
                 if (id == "guest") guestChanged = true;
                 if (id == "sign") signChanged = true;
             }
-            if (st2.Reboot) willReboot = true;
-            applied.Add(st2);
+            if (step.Reboot) willReboot = true;
+            applied.Add(step);
 
             // 게스트 허용 뒤에 서명 해제가 이어지면, 활성화는 서명 해제 뒤에 한 번만 한다.
-            bool signGuestPair = st2.Activates && plan.SkipWhile(x => x != id).Skip(1).Any(x => x == "sign" && id == "guest");
-            if (st2.Activates && !signGuestPair)
+            bool signGuestPair = step.Activates && plan.SkipWhile(x => x != id).Skip(1).Any(x => x == "sign" && id == "guest");
+            if (step.Activates && !signGuestPair)
                 activated = ActivateSmbClient(guestChanged, signChanged);
             Thread.Sleep(800);
 
             string d;
             int c = TryAccess(host, share, user, pass, out d);
-            P((c == 0 ? "✔ " : "• ") + st2.Title + "  [" + st2.Risk + "]  → 접속 시험: " + (c == 0 ? "성공" : WithDetail(c, d)));
-            if (c == 0) { fixed_ = true; causeTitle = st2.Title; break; }
+            P((c == 0 ? "✔ " : "• ") + step.Title + "  [" + step.Risk + "]  → 접속 시험: " + (c == 0 ? "성공" : WithDetail(c, d)));
+            if (c == 0) { fixed_ = true; causeTitle = step.Title; break; }
         }
         P(string.Empty);
         P("[4. 결과]");
@@ -142,8 +142,8 @@ internal partial class MainForm : Form
             if ((guestChanged || signChanged) && !activated)
             {
                 activated = ActivateSmbClient(guestChanged, signChanged);
-                string e2; int c2 = TryAccess(host, share, user, pass, out e2);
-                if (c2 == 0) { fixed_ = true; P("✔ 설정을 즉시 적용한 뒤 접속에 성공했습니다."); try { Process.Start("explorer.exe", @"\\" + host + (share.Length > 0 ? @"\" + share : string.Empty)); } catch { } }
+                string retryDetail; int retryCode = TryAccess(host, share, user, pass, out retryDetail);
+                if (retryCode == 0) { fixed_ = true; P("✔ 설정을 즉시 적용한 뒤 접속에 성공했습니다."); try { Process.Start("explorer.exe", @"\\" + host + (share.Length > 0 ? @"\" + share : string.Empty)); } catch { } }
             }
             if (!fixed_)
             {
@@ -153,7 +153,7 @@ internal partial class MainForm : Form
                 P("▶ 마지막 접속 시험 결과를 확인하세요. 설정이 아니라 상대 쪽(공유/계정/권한) 문제일 수 있습니다. 이 보고서를 [복사]해서 보내 주시면 원인을 더 정확히 짚을 수 있습니다.");
             }
         }
-        repairReport = string.Join("\n", R);
+        repairReport = string.Join("\n", report);
         Log(fixed_ ? "  ✔ 복구 완료: " + causeTitle : "  ✖ 자동 복구로 해결되지 않았습니다 - 결과 창을 확인하세요.",
             fixed_ ? Color.ForestGreen : Color.Firebrick);
     }

@@ -102,15 +102,15 @@ internal partial class MainForm : Form
 
     private string BuildErrorReport()
     {
-        string rl = string.Empty;
+        string recentLog = string.Empty;
         try
         {
-            var ln = logBox.Lines;
-            // Keeps at most the last 60 log lines: with 150 lines st is 90, and with 40 lines st
-            // is 0 and all lines are kept. A read failure leaves rl empty, and the section is then
-            // omitted.
-            int st = Math.Max(0, ln.Length - 60);
-            rl = string.Join("\n", ln.Skip(st).ToArray());
+            var lines = logBox.Lines;
+            // Keeps at most the last 60 log lines: with 150 lines start is 90, and with 40 lines
+            // start is 0 and all lines are kept. A read failure leaves recentLog empty, and the
+            // section is then omitted.
+            int start = Math.Max(0, lines.Length - 60);
+            recentLog = string.Join("\n", lines.Skip(start).ToArray());
         }
         catch { }
         var sbr = new StringBuilder(Program.BuildReportBase(null, null));
@@ -120,7 +120,7 @@ internal partial class MainForm : Form
         sbr.AppendLine("[에디션/라이선스] " + (isPro ? ("Pro (" + (lic.Scope == "USB" ? "USB 전용" : (lic.Hwid.Length > 0 ? "PC 전용" : "업체")) + ")") : "무료판") + " · 서명 키 지문 " + Lic.Fingerprint(SafePubKey()));
         // A Build of 0 or less prints a question mark.
         sbr.AppendLine("[Windows 빌드] " + (Build > 0 ? Build.ToString() : "?"));
-        if (rl.Length > 0) { sbr.AppendLine(); sbr.AppendLine("[최근 작업 기록]"); sbr.AppendLine(rl); }
+        if (recentLog.Length > 0) { sbr.AppendLine(); sbr.AppendLine("[최근 작업 기록]"); sbr.AppendLine(recentLog); }
         return sbr.ToString();
     }
 
@@ -378,7 +378,7 @@ internal partial class MainForm : Form
         int rc;
         string detail;
 
-        foreach (KeyValuePair<string, Color> _snl in SmbNegotiationLines(host)) Log(_snl.Key, _snl.Value);
+        foreach (KeyValuePair<string, Color> line in SmbNegotiationLines(host)) Log(line.Key, line.Value);
 
         // 현재 계정(사용자 이름/비밀번호 미입력)으로 시험
         Log("  [SMB 접속 시험] " + ipc + "  (현재 Windows 계정: " + Environment.UserName + ")");

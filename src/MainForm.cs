@@ -440,7 +440,7 @@ partial class MainForm : Form
         try {
             using (System.Net.NetworkInformation.Ping p = new System.Net.NetworkInformation.Ping()) {
                 System.Net.NetworkInformation.PingReply r = p.Send(host, ms);
-                return (int)r.Status == (int)System.Net.NetworkInformation.IPStatus.Success ? r.RoundtripTime : -1;
+                return r.Status == System.Net.NetworkInformation.IPStatus.Success ? r.RoundtripTime : -1;
             }
         } catch { return -1; }
     }
@@ -564,14 +564,14 @@ partial class MainForm : Form
                     // Only ready removable and fixed drives are considered.
                     if (!d.IsReady || (d.DriveType != DriveType.Removable && d.DriveType != DriveType.Fixed)) continue;
                     string serial, label, reason;
-                    bool is64 = UsbId.TryRead(d.RootDirectory.FullName, out serial, out label, out reason);
-                    if (!is64 && d.DriveType == DriveType.Fixed) continue;   // USB 로 읽히지 않는 고정 디스크는 목록에서 뺀다
+                    bool isUsb = UsbId.TryRead(d.RootDirectory.FullName, out serial, out label, out reason);
+                    if (!isUsb && d.DriveType == DriveType.Fixed) continue;   // USB 로 읽히지 않는 고정 디스크는 목록에서 뺀다
                     string name = string.Empty;
                     try { name = d.VolumeLabel; } catch { }
                     if (string.IsNullOrEmpty(name)) name = label ?? string.Empty;
                     rows.Add(new UsbDriveRow {
                         Drive = d.Name.TrimEnd('\\'), Label = name, Size = UsbTool.SizeText(d.TotalSize),
-                        Code = is64 ? UsbId.Pretty(UsbId.Code(serial)) : null, Reason = is64 ? string.Empty : reason });
+                        Code = isUsb ? UsbId.Pretty(UsbId.Code(serial)) : null, Reason = isUsb ? string.Empty : reason });
                 } catch { }
             }
         } catch { }
