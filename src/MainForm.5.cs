@@ -175,29 +175,29 @@ partial class MainForm : Form
 
         // 1) 먼저 '복구 없이' 시험해, 이미 연결된다면 복구하지 않고 결과만 보여준다(무료 체험을 쓰지 않음)
         {
-            string host0 = target.Split('\\')[0];
-            string shareHint0 = target.IndexOf('\\') >= 0 ? target.Substring(target.IndexOf('\\') + 1).Trim('\\') : string.Empty;
-            bool port0 = false; int code0 = -1; string detail0 = string.Empty;
+            string host = target.Split('\\')[0];
+            string shareHint = target.IndexOf('\\') >= 0 ? target.Substring(target.IndexOf('\\') + 1).Trim('\\') : string.Empty;
+            bool portOpen = false; int code = -1; string detail = string.Empty;
             Cursor = Cursors.WaitCursor;
             try
             {
-                // The share is tried only when port 445 answers; otherwise code0 stays -1 and the
+                // The share is tried only when port 445 answers; otherwise code stays -1 and the
                 // plan becomes 'repair' without a login test.
-                port0 = WaitResponsive(() => TcpOpen(host0, 445, 3000), 4000, false);
-                if (port0) code0 = WaitResponsive(() => TryAccess(host0, shareHint0, tu, tp, out detail0), 10000, -1);
+                portOpen = WaitResponsive(() => TcpOpen(host, 445, 3000), 4000, false);
+                if (portOpen) code = WaitResponsive(() => TryAccess(host, shareHint, tu, tp, out detail), 10000, -1);
             }
             finally { Cursor = Cursors.Default; }
-            string svr0 = string.Empty;
-            try { string b; svr0 = NbName(host0, 1200, Oem, out b) ?? string.Empty; } catch { }
+            string machine = string.Empty;
+            try { string b; machine = NbName(host, 1200, Oem, out b) ?? string.Empty; } catch { }
             // A negative code (no result) is passed as uint.MaxValue; the second argument tells
             // RepairPlan whether an account was entered.
-            string plan = port0 ? CredLogic.RepairPlan(code0 < 0 ? uint.MaxValue : (uint)code0, tu.Length > 0) : "repair";
+            string plan = portOpen ? CredLogic.RepairPlan(code < 0 ? uint.MaxValue : (uint)code, tu.Length > 0) : "repair";
             int att = 0;
             // att is 0, 1 and 2 on the passing tests, so there are at most three prompts; each
             // answer replaces tu/tp, which the repair run later uses.
             while (plan == "prompt" && att++ < 3)
             {
-                var cr = AskCredentials(host0, svr0, "복구를 시작하기 전에 먼저 접속을 시험했습니다.\n" + host0 + " 에는 연결할 수 있지만 이 PC의 Windows 계정 " + Environment.UserName + " 으로는 거절되었습니다(오류 1326).\n● 상대가 비밀번호 방식으로 공유했다면 아래에 공유 계정과 비밀번호를 입력하세요.\n● 'Everyone(비밀번호 없음)'으로 공유했다면 계정이 없습니다. [취소]를 누르고 상대 PC에서 게스트 접속을 허용하세요(이 PC의 설정 문제가 아닙니다).", att, 3);
+                var cr = AskCredentials(host, machine, "복구를 시작하기 전에 먼저 접속을 시험했습니다.\n" + host + " 에는 연결할 수 있지만 이 PC의 Windows 계정 " + Environment.UserName + " 으로는 거절되었습니다(오류 1326).\n● 상대가 비밀번호 방식으로 공유했다면 아래에 공유 계정과 비밀번호를 입력하세요.\n● 'Everyone(비밀번호 없음)'으로 공유했다면 계정이 없습니다. [취소]를 누르고 상대 PC에서 게스트 접속을 허용하세요(이 PC의 설정 문제가 아닙니다).", att, 3);
                 // Cancelling ends the tool before any setting is changed or ProGate is reached.
                 if (cr == null)
                 {
@@ -206,15 +206,15 @@ partial class MainForm : Form
                 }
                 tu = cr.Value.Key; tp = cr.Value.Value;
                 FillAccountField(tu);
-                code0 = WaitResponsive(() => TryAccess(host0, shareHint0, tu, tp, out detail0), 10000, -1);
-                plan = CredLogic.RepairPlan(code0 < 0 ? uint.MaxValue : (uint)code0, true);
+                code = WaitResponsive(() => TryAccess(host, shareHint, tu, tp, out detail), 10000, -1);
+                plan = CredLogic.RepairPlan(code < 0 ? uint.MaxValue : (uint)code, true);
             }
             if (plan == "done")
             {
-                MessageBox.Show("이 PC에서 " + host0 + " 에 연결할 수 있습니다. 설정 복구는 필요하지 않습니다.\n\n탐색기를 엽니다. (무료 체험은 사용하지 않았습니다)", "업데이트 후 공유 복구", MessageBoxButtons.OK, MessageBoxIcon.Information);  // 이미 연결 가능
-                Log("──── 업데이트 후 공유 복구: " + host0 + " - 이미 연결 가능하여 복구하지 않았습니다 (무료 체험 미사용) ────", Color.ForestGreen);
-                try { RememberConnection(host0, shareHint0, tu, svr0); } catch { }
-                OpenShareAndOffer(host0, shareHint0, svr0);
+                MessageBox.Show("이 PC에서 " + host + " 에 연결할 수 있습니다. 설정 복구는 필요하지 않습니다.\n\n탐색기를 엽니다. (무료 체험은 사용하지 않았습니다)", "업데이트 후 공유 복구", MessageBoxButtons.OK, MessageBoxIcon.Information);  // 이미 연결 가능
+                Log("──── 업데이트 후 공유 복구: " + host + " - 이미 연결 가능하여 복구하지 않았습니다 (무료 체험 미사용) ────", Color.ForestGreen);
+                try { RememberConnection(host, shareHint, tu, machine); } catch { }
+                OpenShareAndOffer(host, shareHint, machine);
                 return;
             }
             // A plan that is still 'prompt' after three attempts is handled as a login failure, so

@@ -33,13 +33,12 @@ using Microsoft.Win32;
 /// <summary> 메인 창 — 진단·보고서. </summary>
 internal partial class MainForm : Form
 {
-    /// <summary>Count6167 작업.</summary>
-    private int Count6167(out DateTime? last)
+    /// <summary>CountDuplicateSidEvents 작업.</summary>
+    private int CountDuplicateSidEvents(out DateTime? last)
     {
         // The out parameter must be assigned on every path, including the -1 exits, so it starts
         // as null and only gets a real value just before the normal return.
-        DateTime? last0 = null;
-        last = last0;
+        last = null;
         try
         {
             // The event-log reader types are loaded by name from System.Core and used late-bound;
@@ -62,8 +61,7 @@ internal partial class MainForm : Form
             object reader = Activator.CreateInstance(readerType, new object[] { query });
 
             int count = 0;
-            last0 = null;
-            DateTime? latest = last0;
+            DateTime? latest = null;
             MethodInfo readMethod = readerType.GetMethod("ReadEvent", Type.EmptyTypes);
             // The count is capped at 2000: with 2500 matching events it returns 2000, and latest
             // is the newest among those 2000 read.
@@ -498,16 +496,15 @@ internal partial class MainForm : Form
         }
         try
         {
-            // A timeout gives -1, the same value Count6167 uses for its own failures, so the
+            // A timeout gives -1, the same value CountDuplicateSidEvents uses for its own failures, so the
             // report treats both the same way.
-            int _c = WaitResponsive(delegate
+            inp.Events6167 = WaitResponsive(delegate
             {
                 DateTime? last;
-                int r3 = Count6167(out last);
+                int count = CountDuplicateSidEvents(out last);
                 lastSid6167 = last;
-                return r3;
+                return count;
             }, 8000, -1);
-            inp.Events6167 = _c;
             inp.Last6167 = lastSid6167;
         }
         catch
@@ -568,24 +565,24 @@ internal partial class MainForm : Form
             // so the threads never touch the same element.
             for (int idx = 0; idx < hosts.Count; idx++)
             {
-                int i2 = idx;
-                string h2 = hosts[idx];
+                int slot = idx;
+                string host = hosts[idx];
                 Thread th = new Thread(delegate()
                 {
                     try
                     {
                         ReachDiag.Input rin;
-                        string rrep = ReachabilityReport(h2, out rin);
+                        string rrep = ReachabilityReport(host, out rin);
                         // SMB negotiation is probed only when port 445 answered as open; otherwise
                         // the probe stays null.
-                        SmbProbe.Result probe = rin.Tcp445 == ReachDiag.TcpKind.Open ? SmbProbe.Run(h2, 445, 3000) : null;
-                        probes[i2] = probe;
+                        SmbProbe.Result probe = rin.Tcp445 == ReachDiag.TcpKind.Open ? SmbProbe.Run(host, 445, 3000) : null;
+                        probes[slot] = probe;
                         string smb = rin.Tcp445 == ReachDiag.TcpKind.Open ? "445 열림" + (probe != null && probe.Responded ? " · SMB " + probe.Dialect + " 서명 " + (probe.SigningRequired ? "필수" : probe.SigningEnabled ? "지원" : "미지원") : string.Empty)
                             : rin.Tcp445 == ReachDiag.TcpKind.Refused ? "445 즉시 거부(상대는 켜져 있고 Server 서비스 꺼짐)"
                             : rin.Tcp445 == ReachDiag.TcpKind.Timeout ? "445 응답 없음" : rin.Tcp445 == ReachDiag.TcpKind.Unreachable ? "경로 없음(이 PC 쪽)" : "445 확인 불가";
-                        lines[i2] = h2 + ": ping " + (rin.Ping ? "응답" : "무응답") + " · ARP " + (!rin.ArpTried ? "확인불가" : rin.ArpAlive ? "응답" : "무응답") + " · " + smb + " · 이 PC 네트워크 " + (rin.OnLocalSubnet ? "안" : "밖");
+                        lines[slot] = host + ": ping " + (rin.Ping ? "응답" : "무응답") + " · ARP " + (!rin.ArpTried ? "확인불가" : rin.ArpAlive ? "응답" : "무응답") + " · " + smb + " · 이 PC 네트워크 " + (rin.OnLocalSubnet ? "안" : "밖");
                     }
-                    catch (Exception ex) { lines[i2] = h2 + ": 점검 오류 - " + ex.Message; }
+                    catch (Exception ex) { lines[slot] = host + ": 점검 오류 - " + ex.Message; }
                 });
                 // The threads are background threads, so one that is still running after the
                 // deadline does not keep the process alive.
@@ -659,14 +656,14 @@ internal partial class MainForm : Form
         }
         add("  [상대 PC 협상] SMB 방언 " + probe.Dialect + " · 서명 " + (probe.SigningRequired ? "필수" : probe.SigningEnabled ? "지원" : "미지원")
             + (probe.Encryption ? " · 암호화 지원" : string.Empty), Color.SteelBlue);
-        string verdData = SmbProbe.SigningVerdict(clientMust, probe);
+        string verdict = SmbProbe.SigningVerdict(clientMust, probe);
         // The verdict is shown in red when the peer speaks only SMB1, or when this PC requires
         // signing and the peer neither supports nor requires it; otherwise it is green, and an
         // empty verdict adds no line.
-        bool blockData = probe.Smb1Only || (clientMust && !probe.SigningEnabled && !probe.SigningRequired);
-        if (verdData.Length > 0)
+        bool blocked = probe.Smb1Only || (clientMust && !probe.SigningEnabled && !probe.SigningRequired);
+        if (verdict.Length > 0)
         {
-            add("  ▶ " + verdData, blockData ? Color.Firebrick : Color.ForestGreen);
+            add("  ▶ " + verdict, blocked ? Color.Firebrick : Color.ForestGreen);
         }
         return lines;
     }
@@ -801,11 +798,11 @@ internal partial class MainForm : Form
         }
         // No recorded result gives an empty string, 0 gives the success label, and any other code
         // is labeled by NtText.RcLabel.
-        string anonAccepted = lastAnonRc == null ? string.Empty : (lastAnonRc.Value == 0 ? "성공(0)" : NtText.RcLabel(lastAnonRc.Value));
+        string anonResult = lastAnonRc == null ? string.Empty : (lastAnonRc.Value == 0 ? "성공(0)" : NtText.RcLabel(lastAnonRc.Value));
         System.Text.StringBuilder sb = new System.Text.StringBuilder();
-        // thirdParty is true only when peerHost exists and is running.
-        bool thirdParty = peerHost != null && peerHost.Running;
-        foreach (string l in RoleHint.Lines(texForHint, sharesHint, srvRunning, guestEnabled, thirdParty, lastAnonHost, anonAccepted))
+        // peerHostRunning is true only when peerHost exists and is running.
+        bool peerHostRunning = peerHost != null && peerHost.Running;
+        foreach (string l in RoleHint.Lines(texForHint, sharesHint, srvRunning, guestEnabled, peerHostRunning, lastAnonHost, anonResult))
         {
             sb.AppendLine(l);
         }
@@ -992,12 +989,12 @@ internal partial class MainForm : Form
         {
             try
             {
-                string meth, addr, situation, tags, body;
-                // The fields come back in the order they were packed, and meth and addr are passed
+                string contact, note, situation, tags, body;
+                // The fields come back in the order they were packed, and contact and note are passed
                 // to SendReportOnline as its contact and note.
-                ReportLogic.UnpackPending(File.ReadAllText(path, Encoding.UTF8), out meth, out addr, out situation, out tags, out body);
+                ReportLogic.UnpackPending(File.ReadAllText(path, Encoding.UTF8), out contact, out note, out situation, out tags, out body);
                 string msg;
-                string outcome = SendReportOnline(body, meth, addr, out msg, situation, tags);
+                string outcome = SendReportOnline(body, contact, note, out msg, situation, tags);
                 if (outcome == "ok")
                 {
                     sent++;

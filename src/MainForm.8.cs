@@ -397,10 +397,10 @@ internal partial class MainForm
             if (pick != "send") return;
         }
         string hostIp, code;
-        System.Net.IPAddress gw;
+        System.Net.IPAddress parsed;
         // The host field is prefilled only when lastAnonHost parses as an IP address.
         using (PeerSendDialog d = new PeerSendDialog(
-            System.Net.IPAddress.TryParse(lastAnonHost, out gw) ? lastAnonHost : string.Empty))
+            System.Net.IPAddress.TryParse(lastAnonHost, out parsed) ? lastAnonHost : string.Empty))
         {
             if (d.ShowDialog(this) != DialogResult.OK) return;
             hostIp = d.Host;
@@ -414,17 +414,17 @@ internal partial class MainForm
             // Empty account and password make this the anonymous test; ClassifyInt turns the raw
             // result into the code saved for ToolHostRequest and ToolPasswordless.
             int trc = TryAccess(hostIp, "IPC$", string.Empty, string.Empty, out raw);
-            int code0 = NtText.ClassifyInt(trc, raw);
-            lastAnonRc = code0;
+            int anonRc = NtText.ClassifyInt(trc, raw);
+            lastAnonRc = anonRc;
             lastAnonHost = hostIp;
             Log("  이 PC 에서 " + hostIp + " 에 계정 없이 접속해 본 결과: " + (trc == 0 ? "성공" : WithDetail(trc, raw)),
                 Color.DimGray);
             // Any decision other than send ends here, after logging and showing the SendNotice
             // text.
-            string decision = PeerText.SendDecision(code0);
+            string decision = PeerText.SendDecision(anonRc);
             if (decision != "send")
             {
-                string why = PeerText.SendNotice(decision, code0, hostIp);
+                string why = PeerText.SendNotice(decision, anonRc, hostIp);
                 Log("  ▶ " + why.Replace("\n", " "), Color.DarkOrange);
                 Ui(delegate { MessageBox.Show(why, "\uC0C1\uB300 ShareMedic \uC5D0 \uC694\uCCAD \uBCF4\uB0B4\uAE30"); });
                 return;
@@ -433,7 +433,7 @@ internal partial class MainForm
             PeerRequest req = new PeerRequest
             {
                 Name = PeerProto.CleanName(Environment.MachineName),
-                Rc = code0,
+                Rc = anonRc,
                 Build = Build,
                 Edition = PeerProto.CleanEdition(EditionId()),
                 Share = string.Empty
@@ -482,27 +482,27 @@ internal partial class MainForm
                 Color.ForestGreen);
             // 3) 설정되는 동안 자동으로 접속을 시험한다 — 되면 곧바로 안내.
             string share = "\\\\" + hostIp + "\\IPC$";
-            bool ok2 = false;
+            bool connected = false;
             // 18 rounds of 5 seconds give the 90 seconds in the log line; the loop exits early
             // once a connect succeeds.
-            for (int i = 0; i < 18 && !ok2; i++)
+            for (int i = 0; i < 18 && !connected; i++)
             {
                 // The wait comes before each try, and progress is logged on rounds 2, 5, 8 and so
                 // on, once every 15 seconds.
                 System.Threading.Thread.Sleep(5000);
-                string d2;
+                string detail;
                 // Null credentials make this an anonymous connect like the first test; a success
                 // is disconnected right away so no session stays open.
-                int rc = Native.Connect(share, null, null, out d2);
+                int rc = Native.Connect(share, null, null, out detail);
                 if (rc == 0)
                 {
                     Native.Disconnect(share);
-                    ok2 = true;
+                    connected = true;
                 }
                 else if (i % 3 == 2)
                     Log("  … 아직 접속되지 않습니다 (오류 " + rc + "). 상대가 설정하는 중일 수 있습니다.", Color.DimGray);
             }
-            if (ok2)
+            if (connected)
             {
                 // Setting lastAnonRc to 0 makes ToolHostRequest report success later; lastAnonHost
                 // already holds this host.
@@ -524,7 +524,7 @@ internal partial class MainForm
         bool? guestOn = null;
         // guestOn stays null when account collection throws, so the plan sees the guest state as
         // unknown.
-        try { DiagData gd0 = new DiagData(); CollectAccounts(gd0); guestOn = gd0.GuestEnabled; }
+        try { DiagData diag = new DiagData(); CollectAccounts(diag); guestOn = diag.GuestEnabled; }
         catch { }
         string ed = EditionId();
         // The test result is captured once, so every plan built while the dialog is open uses the
