@@ -54,15 +54,15 @@ class PasswordlessDialog : DlgBase
 
         Controls.Add(new Label { Text = "이 PC 의 역할을 고르세요", Location = new Point(16, 110), AutoSize = true,
             Font = new Font("맑은 고딕", 9.5f, FontStyle.Bold) });
-        RadioButton r1 = new RadioButton { Text = "이 PC 가 공유 폴더를 제공한다 (다른 PC 들이 이 PC 에 접속)", Location = new Point(24, 134), Size = new Size(680, 22) };
-        RadioButton r2 = new RadioButton { Text = "이 PC 가 다른 PC(Windows 10 등)/NAS 의 공유에 접속한다   ← 25H2 인 이 PC 에서 접속이 안 될 때", Location = new Point(24, 158), Size = new Size(680, 22), Checked = true };
-        RadioButton r3 = new RadioButton { Text = "둘 다", Location = new Point(24, 182), Size = new Size(680, 22) };
+        RadioButton rHost = new RadioButton { Text = "이 PC 가 공유 폴더를 제공한다 (다른 PC 들이 이 PC 에 접속)", Location = new Point(24, 134), Size = new Size(680, 22) };
+        RadioButton rClient = new RadioButton { Text = "이 PC 가 다른 PC(Windows 10 등)/NAS 의 공유에 접속한다   ← 25H2 인 이 PC 에서 접속이 안 될 때", Location = new Point(24, 158), Size = new Size(680, 22), Checked = true };
+        RadioButton rBoth = new RadioButton { Text = "둘 다", Location = new Point(24, 182), Size = new Size(680, 22) };
         // Each handler acts only on the radio that became checked, so one role switch runs Pick
         // once even though two radios raise CheckedChanged.
-        r1.CheckedChanged += (s, e) => { if (r1.Checked) Pick("host"); };
-        r2.CheckedChanged += (s, e) => { if (r2.Checked) Pick("client"); };
-        r3.CheckedChanged += (s, e) => { if (r3.Checked) Pick("both"); };
-        Controls.Add(r1); Controls.Add(r2); Controls.Add(r3);
+        rHost.CheckedChanged += (s, e) => { if (rHost.Checked) Pick("host"); };
+        rClient.CheckedChanged += (s, e) => { if (rClient.Checked) Pick("client"); };
+        rBoth.CheckedChanged += (s, e) => { if (rBoth.Checked) Pick("both"); };
+        Controls.Add(rHost); Controls.Add(rClient); Controls.Add(rBoth);
 
         box.Location = new Point(16, 212);
         box.Size = new Size(688, 296);
@@ -89,10 +89,10 @@ class PasswordlessDialog : DlgBase
         Controls.Add(bApply); Controls.Add(bGuest); Controls.Add(bClose);
         CancelButton = bClose;
 
-        // r2 is made Checked in its initializer before the handlers are attached, so no event
+        // rClient is made Checked in its initializer before the handlers are attached, so no event
         // fires for it and Pick("client") has to be called directly. Any initialRole other than
-        // "host" starts as client. Setting r1 fires its handler, which calls Pick("host").
-        if (initialRole == "host") r1.Checked = true; else Pick("client");
+        // "host" starts as client. Setting rHost fires its handler, which calls Pick("host").
+        if (initialRole == "host") rHost.Checked = true; else Pick("client");
     }
 
     public PasswordlessPlan.Plan Current { get { return current; } }
@@ -428,10 +428,10 @@ class ShareResultDialog : DlgBase
         Controls.Add(header);
 
         // 바로 해결하기 버튼이 생기면 공유 요약 자리를 줄여 창을 늘린다.
-        int actionHeight = actions == null ? 0 : actions.Count;
+        int actionCount = actions == null ? 0 : actions.Count;
         // When there are actions the summary box loses 40 px so the window doesn't grow quite as
         // much.
-        int bodyH = 358 - (actionHeight > 0 ? 40 : 0);
+        int bodyH = 358 - (actionCount > 0 ? 40 : 0);
         RichTextBox body = new RichTextBox
         {
             Location = new Point(14, 76), Size = new Size(606, bodyH), ReadOnly = true,
@@ -441,7 +441,7 @@ class ShareResultDialog : DlgBase
         Controls.Add(body);
 
         int y = 76 + bodyH + 8;
-        if (actionHeight > 0)
+        if (actionCount > 0)
         {
             Controls.Add(new Label
             {

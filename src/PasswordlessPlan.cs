@@ -233,7 +233,7 @@ static class PasswordlessPlan
         }
 
         // Only the summary for the no-change case below uses this build threshold.
-        bool need24 = build >= 26100; // 24H2 기본값 변경은 24H2+
+        bool is24H2OrLater = build >= ClientPolicy.Build24H2; // 24H2 기본값 변경은 24H2+
         // The scope sentence is chosen by role. For example, "both" with two items gives the count
         // 2 plus the sentence covering both sides.
         if (p.ItemIds.Count > 0)
@@ -262,7 +262,7 @@ static class PasswordlessPlan
         {
             // With no items, the text depends on the build threshold and, at or above it, on
             // whether the edition is Home.
-            p.Summary = need24
+            p.Summary = is24H2OrLater
                 ? "이 PC(" + p.EditionName + ")에서는 바꿀 설정이 없습니다. "
                     + (EditionPolicy.Classify(edition) == "home"
                         ? "Home 에디션은 24H2 이후에도 SMB 서명이 기본 필수가 아닙니다(Microsoft 문서 기준). "
@@ -282,7 +282,7 @@ static class PasswordlessPlan
         // 방금 실제로 접속이 성공했다면 그 사실을 결론에 반영합니다.
         if (measuredRc.HasValue && measuredRc.Value == 0 && p.ItemIds.Count == 0 && clientSide)
             p.Summary = "이 PC(" + p.EditionName + ")는 비밀번호 없이 이미 접속됩니다(마지막 연결 점검 성공). 바꿀 설정이 없습니다.";
-        else if (clientSide && !measuredRc.HasValue && p.ItemIds.Count == 0 && build >= 26100)
+        else if (clientSide && !measuredRc.HasValue && p.ItemIds.Count == 0 && build >= ClientPolicy.Build24H2)
             p.OtherCauses.Insert(0, "이미 필요한 설정이 되어 있는데도 접속이 안 되면, [접속하기]에서 상대 PC 와 공유 이름을 넣고 [연결 점검 (상세)]를 한 뒤 이 창을 다시 여세요. 실제 오류 번호(1272 게스트 차단, 5/86/1326 계정 요구 등)로 원인을 가릅니다.");
 
         // [v1.4.4] 실제 근거가 있는 경우의 결론(가장 사용자에게 주는 정보). 근거 없이 추정으로 단정하지 않습니다.

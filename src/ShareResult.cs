@@ -36,8 +36,8 @@ internal static class ShareResult
         public string Headline = string.Empty;     // 한 줄 요약 (맨 위에 굵게)
         public List<string> ThisPcTodo = new List<string>();
         public List<string> OtherPcNotes = new List<string>();
-        public List<string> Done_ = new List<string>();
-        public List<string> Failed_ = new List<string>();
+        public List<string> DoneSteps = new List<string>();
+        public List<string> FailedSteps = new List<string>();
         public string Address = string.Empty;      // \\이름\공유이름
         public string Account = string.Empty;
         public string DataSafety = string.Empty;   // "어떤 경우에도 폴더/파일은 손대지 않았다"
@@ -61,22 +61,22 @@ internal static class ShareResult
         {
             // Each step goes into exactly one list according to its Ok flag. Detail is read
             // without a null check, so every step's Detail must be non-null.
-            if (s.Ok) v.Done_.Add(s.Name + (s.Detail.Length > 0 ? " - " + s.Detail : string.Empty));
-            else v.Failed_.Add(s.Name + (s.Detail.Length > 0 ? " - " + s.Detail : string.Empty));
+            if (s.Ok) v.DoneSteps.Add(s.Name + (s.Detail.Length > 0 ? " - " + s.Detail : string.Empty));
+            else v.FailedSteps.Add(s.Name + (s.Detail.Length > 0 ? " - " + s.Detail : string.Empty));
         }
 
         // 2) 이 PC에서 할 일 (중복 제거, 순서 유지)
-        var allow = new HashSet<string>();
+        var seen = new HashSet<string>();
         foreach (var t in todo ?? new List<string>())
         {
-            if (string.IsNullOrWhiteSpace(t) || allow.Contains(t)) continue;
-            allow.Add(t);
+            if (string.IsNullOrWhiteSpace(t) || seen.Contains(t)) continue;
+            seen.Add(t);
             v.ThisPcTodo.Add(t);
         }
         foreach (var t in extraTodo ?? new List<string>())
         {
-            if (string.IsNullOrWhiteSpace(t) || allow.Contains(t)) continue;
-            allow.Add(t);
+            if (string.IsNullOrWhiteSpace(t) || seen.Contains(t)) continue;
+            seen.Add(t);
             v.ThisPcTodo.Add(t);
         }
         // Other-PC notes are not de-duplicated; only blank ones are skipped.
@@ -147,11 +147,11 @@ internal static class ShareResult
         }
         // Failed steps are printed only for a failed result. For NeedsAction they stay in the View
         // but are not shown.
-        if (v.Failed_.Count > 0 && v.Level == Fail)
+        if (v.FailedSteps.Count > 0 && v.Level == Fail)
         {
             sb.AppendLine();
             sb.AppendLine("▼ 실패한 단계");
-            foreach (var x in v.Failed_) sb.AppendLine("  ✖ " + x);
+            foreach (var x in v.FailedSteps) sb.AppendLine("  ✖ " + x);
         }
         // The address and account are printed only when the result is not a failure and an address
         // was given.

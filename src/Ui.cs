@@ -190,8 +190,7 @@ internal class UpdateDialog : DlgBase
     /// </summary>
     public UpdateDialog(string body, bool canInstall) : base("업데이트", 600, 360)
     {
-        Label lb = new Label { Text = body, Location = new Point(16, 14), Size = new Size(568, 240), Font = Theme.Normal };
-        Controls.Add(lb);
+        Controls.Add(new Label { Text = body, Location = new Point(16, 14), Size = new Size(568, 240), Font = Theme.Normal });
         // bx is the running left edge, advanced by each button's width plus 8. With canInstall the
         // buttons sit at 16, 144, 292 and 390; without it the web button starts at 16 and the
         // others follow at 164 and 262.
@@ -213,7 +212,7 @@ internal class UpdateDialog : DlgBase
         skip.Click += delegate { Choice = "skip"; };
         // Enter performs a click on the AcceptButton, so Choice becomes whatever that button sets.
         // Escape clicks the later button.
-        AcceptButton = canInstall ? (IButtonControl)inst : (IButtonControl)web;
+        AcceptButton = canInstall ? inst : web;
         CancelButton = later;
     }
 }
@@ -230,9 +229,9 @@ internal class PasteCodeDialog : DlgBase
         Controls.Add(new Label { Text = "공유를 만든 PC에서 받은 접속 코드(SMC1- 로 시작)를 붙여넣으세요.\n메신저 문구 전체를 붙여넣어도 코드를 자동으로 찾습니다.", Location = new Point(14, 12), Size = new Size(490, 40) });
         Box.Location = new Point(14, 58); Box.Size = new Size(492, 120); Box.Multiline = true; Box.ScrollBars = ScrollBars.Vertical;
         Controls.Add(Box);
-        Button b1 = MakeButton("불러오기", 296, 200, 120, DialogResult.OK);
-        Button b2 = MakeButton("취소", 424, 200, 82, DialogResult.Cancel);
-        AcceptButton = b1; CancelButton = b2;
+        Button ok = MakeButton("불러오기", 296, 200, 120, DialogResult.OK);
+        Button cancel = MakeButton("취소", 424, 200, 82, DialogResult.Cancel);
+        AcceptButton = ok; CancelButton = cancel;
     }
 }
 
@@ -257,19 +256,19 @@ internal class CredDialog : DlgBase
             // An entry starts checked only if its type is 2 or 4, which TypeName labels as domain
             // password kinds, and its target matches none of IsSystemTarget's prefixes. A null
             // target counts as a system target and stays unchecked.
-            bool toTby = (c.Type == 2 || c.Type == 4) && !IsSystemTarget(c.Target);
+            bool checkByDefault = (c.Type == 2 || c.Type == 4) && !IsSystemTarget(c.Target);
             // A null or empty user is shown as "-".
             List.Items.Add(string.Format("[{0}]  {1}   (사용자: {2})", TypeName(c.Type), c.Target,
-                string.IsNullOrEmpty(c.User) ? "-" : c.User), toTby);
+                string.IsNullOrEmpty(c.User) ? "-" : c.User), checkByDefault);
         }
         Controls.Add(List);
         ChkNet.Text = "현재 연결된 네트워크 드라이브/공유 연결도 모두 해제  (오류 1219 \"다중 연결\" 해결)";
         // ChkNet starts checked; this dialog only exposes its state and acts on nothing itself.
         ChkNet.Checked = true; ChkNet.Location = new Point(14, 342); ChkNet.Size = new Size(630, 24); Controls.Add(ChkNet);
         Controls.Add(new Label { Text = "저장된 항목 " + creds.Count + "개 발견", Location = new Point(14, 372), AutoSize = true, ForeColor = Color.Gray });
-        Button b1 = MakeButton("선택 항목 정리", 400, 398, 140, DialogResult.OK);
-        Button b2 = MakeButton("취소", 548, 398, 100, DialogResult.Cancel);
-        AcceptButton = b1; CancelButton = b2;
+        Button ok = MakeButton("선택 항목 정리", 400, 398, 140, DialogResult.OK);
+        Button cancel = MakeButton("취소", 548, 398, 100, DialogResult.Cancel);
+        AcceptButton = ok; CancelButton = cancel;
     }
     /// <summary>
     /// Codes outside 1 to 4 fall through to the number itself, so 7 becomes "유형7".
@@ -336,9 +335,9 @@ internal class DriveDialog : DlgBase
         Controls.Add(new Label { Text = "비밀번호", Location = new Point(14, 166), AutoSize = true });
         TxtPass.Location = new Point(14, 188); TxtPass.Size = new Size(490, 24); TxtPass.UseSystemPasswordChar = true;
         Controls.Add(TxtPass);
-        Button b1 = MakeButton("연결", 300, 252, 100, DialogResult.OK);
-        Button b2 = MakeButton("취소", 408, 252, 96, DialogResult.Cancel);
-        AcceptButton = b1; CancelButton = b2;
+        Button ok = MakeButton("연결", 300, 252, 100, DialogResult.OK);
+        Button cancel = MakeButton("취소", 408, 252, 96, DialogResult.Cancel);
+        AcceptButton = ok; CancelButton = cancel;
         FormClosing += delegate(object s, FormClosingEventArgs e)
         {
             if (DialogResult != DialogResult.OK) return;

@@ -58,7 +58,7 @@ class UsbPickDialog : DlgBase
             Text = "이 USB로 구매하기", Location = new Point(248, 352), Size = new Size(190, 34), Enabled = false,
             Font = new Font(this.Font, FontStyle.Bold)
         };
-        Theme.StyleButton(bBuy, 1);
+        Theme.StyleButton(bBuy, Theme.BtnPrimary);
         Button bClose = MakeButton("닫기", 528, 352, 100, DialogResult.Cancel);
         CancelButton = bClose;
         Controls.Add(bRefresh);
