@@ -39,10 +39,10 @@ static class ReportLogic
         // 구버전 라이선스 키·MAC 주소(MAC 은 존재하지 않지만, 로그에 같은 경로가 남아 있을 수 있어 방어)
         t = Regex.Replace(t, @"SM1-[A-Za-z0-9_\-]+\.[A-Za-z0-9_\-]+", "SM1-(라이선스 키 가림)");
         t = Regex.Replace(t, @"SMC1-[A-Za-z0-9_\-]+\.[0-9A-Fa-f]{4}", "SMC1-(접속 코드 가림)");
-        // 2) 명령에 직접 넣은 비밀번호('암호/password/passwd/pwd' 표기), 본문·이미지에 적힌 '비밀번호 :' 식(메모 [견고성] #5).
+        // 2) 명령에 직접 넣은 비밀번호('암호/password/passwd/pwd' 표기), 본문·이미지에 적힌 '비밀번호 :' 식.
         t = Regex.Replace(t, @"((?:비밀번호|암호|password|passwd|pwd|pw)\s*[:=：]\s*)[^\s,;|]+", "$1(가림)", RegexOptions.IgnoreCase);
         // 3) Windows 사용자명(선택). 예: C:\Users\사용자\... / net user "사용자".
-        //    isolatedstorage 경로(C:\Users\<이름>\AppData\Local\IsolatedStorage\...)도 위 경로 패턴에 잡힙니다(메모 [견고성] #5).
+        //    isolatedstorage 경로(C:\Users\<이름>\AppData\Local\IsolatedStorage\...)도 위 경로 패턴에 잡힙니다.
         string user = (windowsUser ?? "").Trim();
         // A name shorter than two characters is never masked, so a single letter is not replaced
         // across the whole text.
@@ -127,7 +127,7 @@ static class ReportLogic
     public static string FileName(DateTime t) { return "오류보고서_" + t.ToString("yyyyMMdd_HHmmss") + ".smr"; }
     /// <summary>
     /// 이 프로그램이 만든 보고서 파일만 인정합니다(정확한 이름 형식). '오류보고서*.smr' 로우난 사용자 파일까지 보내지 않게 함.
-    /// 작업 폴더는 원격 USB/네트워크 경로일 수 있어 시작 자동 전송이 그 파일을 건드릴 수 있으므로(메모 [견고성] #5) 형식을 엄격히 검사합니다.
+    /// 작업 폴더는 원격 USB/네트워크 경로일 수 있어 시작 자동 전송이 그 파일을 건드릴 수 있으므로 형식을 엄격히 검사합니다.
     /// </summary>
     public static bool IsPendingName(string fileName)
     {
@@ -177,11 +177,11 @@ static class ReportLogic
     }
     public static string PackPending(string contact, string note, string situation, string tags, string body)
     {
-        // One turns CR and LF into spaces so each value fills exactly one line. Empty values still
+        // OneLine turns CR and LF into spaces so each value fills exactly one line. Empty values still
         // write their key line.
-        return "#contact=" + One(contact) + "\n#note=" + One(note) + "\n#situation=" + One(situation) + "\n#tags=" + One(tags) + "\n" + body;
+        return "#contact=" + OneLine(contact) + "\n#note=" + OneLine(note) + "\n#situation=" + OneLine(situation) + "\n#tags=" + OneLine(tags) + "\n" + body;
     }
-    static string One(string s) { return (s ?? "").Replace("\n", " ").Replace("\r", " "); }
+    static string OneLine(string s) { return (s ?? "").Replace("\n", " ").Replace("\r", " "); }
 
     /// <summary>
     /// Same as the full overload, with the situation and tag values discarded.
@@ -217,7 +217,7 @@ static class ReportLogic
 ///
 /// [버그 수정] .NET Framework 의 Uri.EscapeDataString 은 30,000바이트 초과 입력에서 UriFormatException 을 던집니다.
 /// UI 에서는 본문이 보통 맨 끝 충돌 이력으로 잘리지만, 거기에 큰 직렬 번호/접속 자료가 들어 있으면 원문이 48KB 를 넘을 수 있어
-/// 전송이 중간에 중단되고 작업 폴더에서 다시 보낼 파일도 남지 않았습니다(GPT 5.7 [버그2]).
+/// 전송이 중간에 중단되고 작업 폴더에서 다시 보낼 파일도 남지 않았습니다.
 ///
 /// [버그 수정 2] 조각을 16KB 로 나누면 바이트로는 30,000 이하라도 문자 15,000개를 넘을 수 있습니다. 전송은 Prepare()가 먼저 줄여 호출하지만,
 /// 공개 함수가 규약을 지키지 않아도 예외 없이(서버 기준 32,768문자까지) 처리하도록 30,000으로 줄였습니다.

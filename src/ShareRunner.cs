@@ -115,9 +115,9 @@ internal class ShareRunner
         end("코드 " + cc);
         // Success needs both a zero code and the share being present afterwards. A zero exit with
         // no visible share still counts as a failure.
-        bool created2 = cc == 0 && h.ShareExists(name);
-        steps.Add(new ShareLogic.Step("공유 생성", created2, true, created2 ? "만들어짐" : "실패"));
-        if (!created2)
+        bool shareCreated = cc == 0 && h.ShareExists(name);
+        steps.Add(new ShareLogic.Step("공유 생성", shareCreated, true, shareCreated ? "만들어짐" : "실패"));
+        if (!shareCreated)
         {
             string why = ShareLogic.ExplainShareError(cc, createOut);
             if (why.Length > 0) todo.Add(why);

@@ -39,9 +39,9 @@ internal static class Unshare
 
         // Line endings are normalised so that splitting on newline works for both CRLF and LF
         // input. Null output yields an empty list.
-        foreach (var line0 in (output ?? string.Empty).Replace("\r\n", "\n").Split('\n'))
+        foreach (var rawLine in (output ?? string.Empty).Replace("\r\n", "\n").Split('\n'))
         {
-            var line = line0.TrimEnd();
+            var line = rawLine.TrimEnd();
             if (line.Length == 0) continue;
             if (line.StartsWith("---") || line.StartsWith("===")) continue;
 
