@@ -204,7 +204,7 @@ internal partial class MainForm : Form {
                     bool already;
                     // The check also covers synth, so an address found through two overlapping
                     // ranges is added once.
-                    lock (lk) already = found.Any(x1 => x1.Ip == kv.Key) || synth.Any(x1 => x1.Ip == kv.Key);
+                    lock (lk) already = found.Any(x => x.Ip == kv.Key) || synth.Any(x => x.Ip == kv.Key);
                     if (already) continue;
                     // These hosts were never pinged, so Rtt is -1 and Ping false; ShowGuide then
                     // reports them as seen only through ARP.
@@ -279,45 +279,45 @@ internal partial class MainForm : Form {
         object lk = new object(); int pass2Ping = 0, pass2Tcp = 0;
         Ui(() => { lblScan.Text = "2차 확인 중... (처음에 응답이 없던 " + missed.Count + "개 주소를 다시 확인합니다)"; });
         Log("  [2차 확인] 처음에 응답이 없던 " + missed.Count + "개 주소를 더 오래 기다리며 한 번 더 확인합니다 (약 " + ScanRetry.EstimateSeconds(missed.Count) + "초)...", Color.SteelBlue);
-        int idx2 = -1;
+        int idx = -1;
         // 처음 검사보다 응답하는 주소를 더 넉넉히 기다리고 동시 접속 수를 줄인다.
-        ThreadStart worker2 = () => {
+        ThreadStart worker = () => {
             while (true) {
-                int slot = Interlocked.Increment(ref idx2);
+                int slot = Interlocked.Increment(ref idx);
                 if (slot >= missed.Count) break;
-                string ip2 = FromU(missed[slot]).ToString();
+                string ip = FromU(missed[slot]).ToString();
                 try {
                     // ping 응답 또는 SMB 포트 응답이 있는 주소만 다시 붙잡는다.
-                    bool p2Ping = PingMs(ip2, 1200) >= 0;
+                    bool p2Ping = PingMs(ip, 1200) >= 0;
                     bool p2Tcp = false;
-                    if (!p2Ping) p2Tcp = TcpOpen(ip2, 445, 1000) || TcpOpen(ip2, 139, 1000);
+                    if (!p2Ping) p2Tcp = TcpOpen(ip, 445, 1000) || TcpOpen(ip, 139, 1000);
                     // Addresses that still do not answer are skipped and stay in scanMissed.
                     if (!(p2Ping || p2Tcp)) continue;
-                    HostInfo h = new HostInfo { Ip = ip2, Measured = true, Alive = true, IsSelf = false, IsGateway = ip2 == gw };
-                    h.Rtt = PingMs(ip2, 800);
+                    HostInfo h = new HostInfo { Ip = ip, Measured = true, Alive = true, IsSelf = false, IsGateway = ip == gw };
+                    h.Rtt = PingMs(ip, 800);
                     h.Ping = h.Rtt >= 0;
-                    h.P445 = TcpOpen(ip2, 445, 700);
-                    h.P139 = TcpOpen(ip2, 139, 700);
-                    string wg2; h.Name = NbName(ip2, 800, Oem, out wg2); h.Workgroup = wg2;
-                    if (h.Name == null) h.Name = ReverseDns(ip2, 1500);
+                    h.P445 = TcpOpen(ip, 445, 700);
+                    h.P139 = TcpOpen(ip, 139, 700);
+                    string wg; h.Name = NbName(ip, 800, Oem, out wg); h.Workgroup = wg;
+                    if (h.Name == null) h.Name = ReverseDns(ip, 1500);
                     // The counters grow only when the host is really new, split by whether ping or
                     // a port revealed it.
-                    lock (lk) if (!found.Any(x1 => x1.Ip == ip2)) { found.Add(h); if (p2Ping) Interlocked.Increment(ref pass2Ping); else Interlocked.Increment(ref pass2Tcp); }
+                    lock (lk) if (!found.Any(x => x.Ip == ip)) { found.Add(h); if (p2Ping) Interlocked.Increment(ref pass2Ping); else Interlocked.Increment(ref pass2Tcp); }
                 } catch { }
             }
         };
-        List<Thread> ts2 = new List<Thread>();
+        List<Thread> ts = new List<Thread>();
         // 32 threads instead of 96 lowers the number of simultaneous probes.
-        for (int i = 0; i < 32; i++) { Thread th = new Thread(worker2); th.IsBackground = true; th.Start(); ts2.Add(th); }
+        for (int i = 0; i < 32; i++) { Thread th = new Thread(worker); th.IsBackground = true; th.Start(); ts.Add(th); }
         // 전체 약 40초 안에서 스레드가 끝나기를 기다린 뒤에만 결과를 합친다.
         System.Diagnostics.Stopwatch pass2Sw = System.Diagnostics.Stopwatch.StartNew();
         // All joins share one 40-second budget: if 38 s have passed, the next join waits at most 2
         // s, and never less than 1 ms.
-        foreach (Thread th in ts2) { int w = (int)Math.Max(1, 40000 - pass2Sw.ElapsedMilliseconds); th.Join(w); }
+        foreach (Thread th in ts) { int w = (int)Math.Max(1, 40000 - pass2Sw.ElapsedMilliseconds); th.Join(w); }
         // Any later Increment now exceeds missed.Count, so remaining threads stop after their
         // current address; each then gets 1.5 s more.
-        Interlocked.Exchange(ref idx2, 1073741823); // 아직 남은 스레드가 새 주소를 집지 않게 한다.
-        foreach (Thread th in ts2) th.Join(1500);
+        Interlocked.Exchange(ref idx, 1073741823); // 아직 남은 스레드가 새 주소를 집지 않게 한다.
+        foreach (Thread th in ts) th.Join(1500);
         lock (lk) scanHosts = found.OrderBy(x => ToU(IPAddress.Parse(x.Ip))).ToList();
         HashSet<string> nowFound = new HashSet<string>(scanHosts.Select(x => x.Ip));
         // scanMissed shrinks to the addresses still silent, so another pass checks fewer.
@@ -374,10 +374,10 @@ internal partial class MainForm : Form {
         // A test result is used only when its Host string equals the selected IP; otherwise it is
         // ignored.
         bool sameHost = t != null && h != null && t.Host == h.Ip;          // 측정 결과가 지금 선택과 같은 PC 것인가?
-        bool hm = h != null && h.Measured;
+        bool measured = h != null && h.Measured;
         // A host measured in the list wins; an unmeasured one, such as an address typed by hand,
         // falls back to a matching test result; otherwise null means unknown.
-        bool? p445 = hm ? (bool?)h.P445 : sameHost ? (bool?)t.P445 : null; // SMB 포트(목록에서 받은 측정값이 우선하고, 없으면 접속 시험 결과)
+        bool? p445 = measured ? (bool?)h.P445 : sameHost ? (bool?)t.P445 : null; // SMB 포트(목록에서 받은 측정값이 우선하고, 없으면 접속 시험 결과)
 
         // Three states: true gives ✔, false gives ✖, null gives ·, with matching colours from
         // colFrom.
@@ -392,7 +392,7 @@ internal partial class MainForm : Form {
 
         // --- 측정 결과(문제의 윤곽을 잡는 자료 — 원인의 확정이 아님) ---
         add("[ 측정 결과 ]", head, true);
-        if (hm) {
+        if (measured) {
             // A missing ping reply is shown orange, not red, because the host was still found.
             add(mark(h.Ping) + (h.Ping ? "ping 응답 (" + h.Rtt + "ms)" : "ping 응답 없음 (ARP로만 확인 - 방화벽이 ping을 막는 중)"),
                 h.Ping ? ok : Color.DarkOrange, false);
@@ -413,9 +413,9 @@ internal partial class MainForm : Form {
         add("", Color.Black, false);
 
         // --- 체크리스트 ---
-        bool? l1 = hm ? (bool?)true : null;           // 1: 대상이 응답하는가(측정)
+        bool? l1 = measured ? (bool?)true : null;     // 1: 대상이 응답하는가(측정)
         bool? lFirewall = p445;                       // 3: 445 포트 응답(공유 차단 여부)
-        bool? l8 = p445;                              // 4: 같은 원인(Server 중지/서비스 차단) 신호는 445 포트
+        bool? lServer = p445;                         // 4: 같은 원인(Server 중지/서비스 차단) 신호는 445 포트
         // 6: 같은 PC에 대한 접속 시험 결과
         bool? l6 = null;
         if (sameHost) {
@@ -429,7 +429,7 @@ internal partial class MainForm : Form {
         add(mark(l1) + "1. 같은 공유기(네트워크)에 연결되고 켜져 있음", colFrom(l1), false);
         add(mark(null) + "2. 네트워크 프로필이 '개인(Private)'  (공용이면 공유가 막힙니다)", unk, false);
         add(mark(lFirewall) + "3. '파일 및 프린터 공유'·'네트워크 검색' 켜짐 (방화벽)", colFrom(lFirewall), false);
-        add(mark(l8) + "4. Server 서비스 실행 + 어댑터의 'Microsoft 네트워크용 파일 및 프린터 공유' 켜짐", colFrom(l8), false);
+        add(mark(lServer) + "4. Server 서비스 실행 + 어댑터의 'Microsoft 네트워크용 파일 및 프린터 공유' 켜짐", colFrom(lServer), false);
         add(mark(null) + "5. 공유 폴더가 있고 권한이 맞음 (공유 권한 + NTFS 권한)", unk, false);
         // Without a matching test, Item6TitleSafe gets 0 and false.
         add(mark(l6) + GuideLogic.Item6TitleSafe(sameHost, sameHost ? (uint)t.Rc : 0, sameHost && t.HadUser), colFrom(l6), false);

@@ -139,9 +139,9 @@ partial class MainForm : Form
         catch (Exception ex) { add("  조회 실패: " + ex.Message); }
         add("");
         add("[hosts 파일 사용자 항목]");
-        List<string> he = HostsEntries();
+        List<string> entries = HostsEntries();
         // At most 50 hosts entries are written, to keep the report short.
-        if (he.Count == 0) add("  없음"); else foreach (string h in he.Take(50)) add("  " + h);
+        if (entries.Count == 0) add("  없음"); else foreach (string h in entries.Take(50)) add("  " + h);
         // The file name carries a timestamp down to the second, so repeated reports do not
         // overwrite each other.
         string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
@@ -267,12 +267,12 @@ partial class MainForm : Form
             if (pass.Length == 0)
                 Log("  ※ 비밀번호가 비어 있으면 Windows가 네트워크 접속을 차단합니다 (계정 제한).", Color.DarkOrange);
             // 비밀번호/계정 안의 따옴표와 끝의 역슬래시가 인수를 깨지 않도록 이스케이프해서 감싼다
-            string kpw = ArgQuote(pass);
-            string kuser = ArgQuote(user);
+            string quotedPass = ArgQuote(pass);
+            string quotedUser = ArgQuote(user);
             // Credentials are stored for the host with cmdkey, with each value escaped by
             // ArgQuote.
             var r = RunProc(Path.Combine(Sys32, "cmdkey.exe"),
-                            "/add:" + ArgQuote(host) + " /user:" + kuser + " /pass:" + kpw, true, 180);
+                            "/add:" + ArgQuote(host) + " /user:" + quotedUser + " /pass:" + quotedPass, true, 180);
             Log("  계정 정보 저장 (" + host + "): " + (r.Code == 0 ? "완료" : "실패 (코드 " + r.Code + ")"),
                 r.Code == 0 ? Color.ForestGreen : Color.Red);
         }
@@ -474,14 +474,14 @@ partial class MainForm : Form
                 Thread.Sleep(5000);
                 try
                 {
-                    string name2 = trace.Current;
+                    string step = trace.Current;
                     double sec = trace.CurrentSeconds;
                     // The note key is the step name plus the bucket number: at 23 s bucket 1 is
                     // logged, at 28 s nothing, at 43 s bucket 2.
-                    if (watching && name2.Length > 0 && sec >= 20 && name2 + ((int)(sec / 20)) != lastNote)
+                    if (watching && step.Length > 0 && sec >= 20 && step + ((int)(sec / 20)) != lastNote)
                     {
-                        lastNote = name2 + ((int)(sec / 20));
-                        Log("    …'" + name2 + "' 단계가 " + ((int)sec) + "초째 진행 중입니다. (기록: 바탕화면 ShareMedic 폴더의 share_steps.txt)", Color.DimGray);
+                        lastNote = step + ((int)(sec / 20));
+                        Log("    …'" + step + "' 단계가 " + ((int)sec) + "초째 진행 중입니다. (기록: 바탕화면 ShareMedic 폴더의 share_steps.txt)", Color.DimGray);
                     }
                 }
                 catch { }
@@ -493,7 +493,7 @@ partial class MainForm : Form
         ShareRunner.Result result;
         // Changes recorded between BeginSession and EndSession form the set that AutoRollback can
         // undo.
-        var cl = ChangeLog.BeginSession();   // 실패 시 이번 공유 설정만 되돌리는 좁은 실행 스냅샷
+        var session = ChangeLog.BeginSession();   // 실패 시 이번 공유 설정만 되돌리는 좁은 실행 스냅샷
         try
         {
             // The finally block stops the watcher and closes the session even when Run throws.
@@ -507,9 +507,9 @@ partial class MainForm : Form
         {
             // Rollback happens only when the run failed and no share was created; with no recorded
             // changes, only a note is logged.
-            if (cl.Count > 0)
+            if (session.Count > 0)
             {
-                AutoRollback(cl, "공유 만들기 실패");
+                AutoRollback(session, "공유 만들기 실패");
             }
             else Log("  공유 만들기가 실패했습니다. 바꾼 설정이 없어 되돌릴 것은 없습니다.", Color.DimGray);
             // A share account newly created during a failed run is kept, and the log says so.
@@ -546,9 +546,7 @@ partial class MainForm : Form
     }
 
     // ShareRunner에서 쓰는 MainForm 형태의 얇은 위임자
-    void LogEx(string text, Color c) { Log(text, c); }
     void LogTailEx(string outp, int n) { LogTail(outp ?? string.Empty, n); }
-    Encoding OemEncoding { get { return Oem; } }
     /// <summary>
     /// Both process wrappers use a timeout of 180; RunProcEx returns only the exit code.
     /// </summary>
@@ -567,22 +565,22 @@ partial class MainForm : Form
         }
     }
 
-    void HideAccountAndFixGuestModel(string a)
+    void HideAccountAndFixGuestModel(string acct)
     {
         // 로그인 화면에서 계정 숨김 (SpecialAccounts\UserList) — 표시에만 영향
         try
         {
             // A DWORD of 0 under UserList for the account name hides it from the sign-in screen; a
             // failure here is logged and the method goes on.
-            SetDword(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Winlogon\SpecialAccounts\UserList", a, 0);
+            SetDword(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Winlogon\SpecialAccounts\UserList", acct, 0);
             Log("  ✔ Windows 로그인 화면에서 계정 숨김");
         }
         catch (Exception ex) { Log("  (로그인 화면 숨김 실패: " + ex.Message + ")", Color.DarkOrange); }
         // 보안 모델 변경: '게스트만'이면 로컬 계정 인증으로 바꿔 올바른 계정/비밀번호가 로컬 계정으로 인증되게 한다
-        int? fg = GetRegInt(@"SYSTEM\CurrentControlSet\Control\Lsa", "forceguest");
+        int? forceGuest = GetRegInt(@"SYSTEM\CurrentControlSet\Control\Lsa", "forceguest");
         // Only a forceguest value of exactly 1 is changed; a missing value or any other value is
         // left alone.
-        if (fg == 1)
+        if (forceGuest == 1)
         {
             // Setting it to 0 flags that a reboot is needed.
             SetDword(@"SYSTEM\CurrentControlSet\Control\Lsa", "forceguest", 0);

@@ -198,7 +198,7 @@ partial class MainForm : Form
         private const uint UF_NORMAL_ACCOUNT = 0x0200;
         private const uint UF_DONT_EXPIRE_PASSWD = 0x10000;
 
-        private readonly MainForm f;
+        private readonly MainForm form;
         private readonly string folder;
         private readonly string acct;
         private readonly string pw;
@@ -209,13 +209,13 @@ partial class MainForm : Form
         private string remote;
         public bool ShareCreated;
 
-        public WinShareHost(MainForm f, string folder, string acct, string pw)
+        public WinShareHost(MainForm form, string folder, string acct, string pw)
         {
-            this.f = f;
+            this.form = form;
             this.folder = folder;
             this.acct = acct;
             this.pw = pw;
-            net = Path.Combine(f.Sys32, "net.exe");
+            net = Path.Combine(form.Sys32, "net.exe");
             // Built-in groups are looked up by SID so the names used in net share grants match the
             // system's language. When a lookup returns null, the English name is used.
             admins = MainForm.AccountOf("S-1-5-32-544") ?? "Administrators";
@@ -227,7 +227,7 @@ partial class MainForm : Form
         {
             // Errors get a cross mark in red; everything else is black. All lines are indented two
             // spaces under the step header.
-            f.LogEx("  " + (e ? "✖ " : "") + t, e ? Color.Red : Color.Black);
+            form.Log("  " + (e ? "✖ " : "") + t, e ? Color.Red : Color.Black);
         }
 
         public bool IsAdmin()
@@ -248,14 +248,14 @@ partial class MainForm : Form
             }, 8000, false, out timedOut, out error);
             if (timedOut || error != null)
             {
-                f.LogEx("  ⚠ Server 서비스 상태를 확인하지 못했습니다: " + (error ?? "응답 없음") + " → 서비스 관리자(services.msc)에서 'Server'가 실행 중인지 확인하세요.", Color.DarkOrange);
+                form.Log("  ⚠ Server 서비스 상태를 확인하지 못했습니다: " + (error ?? "응답 없음") + " → 서비스 관리자(services.msc)에서 'Server'가 실행 중인지 확인하세요.", Color.DarkOrange);
             }
             return running;
         }
 
         public void FixRequiredSettings()
         {
-            f.RunRequiredShareSettings();
+            form.RunRequiredShareSettings();
         }
 
         public bool DriveReady(string p)
@@ -304,20 +304,20 @@ partial class MainForm : Form
             int code = Native.EnsureLocalUser(a, p, out created);
             if (code != 0)
             {
-                f.LogEx("  ✖ 계정 생성/변경 실패 (코드 " + code + "): "
+                form.Log("  ✖ 계정 생성/변경 실패 (코드 " + code + "): "
                     + (code == 2245 ? "비밀번호가 Windows 암호 정책(최소 길이/복잡도)에 맞지 않습니다. 더 길고 복잡한 비밀번호로 다시 시도하세요."
                         : code == 5 ? "관리자 권한이 필요합니다." : MainForm.SmbCodeText(code)), Color.Red);
                 return code;
             }
-            f.LogEx(created ? "  ✔ 계정 생성 완료 (비밀번호 만료 없음)" : "  ✔ 기존 계정의 비밀번호 변경 완료", Color.ForestGreen);
+            form.Log(created ? "  ✔ 계정 생성 완료 (비밀번호 만료 없음)" : "  ✔ 기존 계정의 비밀번호 변경 완료", Color.ForestGreen);
             // The results of net user, the Users group add and SetUserFlags do not change the
             // return value. Once the account exists, the method returns 0 even if flagCode is
             // nonzero, which is only shown in the log.
-            f.RunProcEx(net, "user " + MainForm.Q(a) + " /active:yes /expires:never /passwordreq:yes /logonpasswordchg:no", true);
+            form.RunProcEx(net, "user " + MainForm.Q(a) + " /active:yes /expires:never /passwordreq:yes /logonpasswordchg:no", true);
             int flagCode = Native.SetUserFlags(a, UF_SCRIPT | UF_NORMAL_ACCOUNT | UF_DONT_EXPIRE_PASSWD);
-            f.LogEx("  ✔ 계정 상태 확인: 사용함 · 만료 없음 · 다음 로그인 때 비밀번호 변경 없음" + (flagCode == 0 ? "" : " (플래그 설정 코드 " + flagCode + ")"), Color.ForestGreen);
-            f.RunProcEx(net, "localgroup " + MainForm.Q(usersGrp) + " " + MainForm.Q(a) + " /add", true);
-            f.HideAccountAndFixGuestModel(a);
+            form.Log("  ✔ 계정 상태 확인: 사용함 · 만료 없음 · 다음 로그인 때 비밀번호 변경 없음" + (flagCode == 0 ? "" : " (플래그 설정 코드 " + flagCode + ")"), Color.ForestGreen);
+            form.RunProcEx(net, "localgroup " + MainForm.Q(usersGrp) + " " + MainForm.Q(a) + " /add", true);
+            form.HideAccountAndFixGuestModel(a);
             return 0;
         }
 
@@ -326,7 +326,7 @@ partial class MainForm : Form
             // A name starting with "*" is passed unquoted and logged as Everyone; other names are
             // quoted.
             string shown = who.StartsWith("*") ? "Everyone" : who;
-            f.LogEx("  폴더 권한 설정 (" + shown + " " + (write ? "수정" : "읽기") + ") - " + p, Color.Black);
+            form.Log("  폴더 권한 설정 (" + shown + " " + (write ? "수정" : "읽기") + ") - " + p, Color.Black);
             // (OI)(CI) makes the grant inherit to files and subfolders. The right is M when write
             // is true, otherwise RX, giving arguments like path /grant who:(OI)(CI)M.
             string args = MainForm.Q(p) + " /grant " + (who.StartsWith("*") ? who : MainForm.Q(who)) + ":(OI)(CI)" + (write ? "M" : "RX");
@@ -337,14 +337,14 @@ partial class MainForm : Form
             {
                 // The callback logs elapsed seconds while icacls is still running. A failure to
                 // start returns -1.
-                code = ShareLogic.RunWithPatience(Path.Combine(f.Sys32, "icacls.exe"), args, f.OemEncoding, 30, 5, sec =>
+                code = ShareLogic.RunWithPatience(Path.Combine(form.Sys32, "icacls.exe"), args, form.Oem, 30, 5, sec =>
                 {
-                    f.LogEx("    …권한을 하위 파일까지 적용하는 중입니다 (" + sec + "초 경과). 파일이 많으면 오래 걸립니다.", Color.DimGray);
+                    form.Log("    …권한을 하위 파일까지 적용하는 중입니다 (" + sec + "초 경과). 파일이 많으면 오래 걸립니다.", Color.DimGray);
                 }, out output);
             }
             catch (Exception ex)
             {
-                f.LogEx("  ✖ icacls 를 실행하지 못했습니다: " + ex.Message, Color.Red);
+                form.Log("  ✖ icacls 를 실행하지 못했습니다: " + ex.Message, Color.Red);
                 return -1;
             }
             double seconds = (DateTime.Now - started).TotalSeconds;
@@ -352,16 +352,16 @@ partial class MainForm : Form
             // without the output tail, and the log says icacls continues in the background.
             if (code == 259)
             {
-                f.LogEx("  ⚠ 권한 적용이 30초 넘게 끝나지 않아 기다리지 않고 다음 단계로 넘어갑니다. 권한 적용은 백그라운드에서 계속됩니다.", Color.DarkOrange);
+                form.Log("  ⚠ 권한 적용이 30초 넘게 끝나지 않아 기다리지 않고 다음 단계로 넘어갑니다. 권한 적용은 백그라운드에서 계속됩니다.", Color.DarkOrange);
                 return code;
             }
-            f.LogTailEx(output, 4);
+            form.LogTailEx(output, 4);
             // A nonzero exit is only a warning, because the share can still be made; users may
             // then be denied by NTFS after connecting.
             if (code != 0)
-                f.LogEx("  ⚠ NTFS 권한 설정에 실패했습니다 (코드 " + code + "). 공유 권한만 적용되어 접속 후 '액세스 거부'가 날 수 있습니다.", Color.DarkOrange);
+                form.Log("  ⚠ NTFS 권한 설정에 실패했습니다 (코드 " + code + "). 공유 권한만 적용되어 접속 후 '액세스 거부'가 날 수 있습니다.", Color.DarkOrange);
             else
-                f.LogEx("  ✔ 폴더 권한 적용 완료 (" + seconds.ToString("0.#") + "초)", Color.ForestGreen);
+                form.Log("  ✔ 폴더 권한 적용 완료 (" + seconds.ToString("0.#") + "초)", Color.ForestGreen);
             return code;
         }
 
@@ -369,10 +369,10 @@ partial class MainForm : Form
         {
             string output;
             // Any nonzero exit, including the 259 wait-out, counts as the share not existing.
-            int code = ShareLogic.RunWithPatience(Path.Combine(f.Sys32, "net.exe"), "share " + MainForm.Q(n), f.OemEncoding, 15, 15, null, out output);
+            int code = ShareLogic.RunWithPatience(Path.Combine(form.Sys32, "net.exe"), "share " + MainForm.Q(n), form.Oem, 15, 15, null, out output);
             if (code == 259)
             {
-                f.LogEx("  ⚠ 'net share' 응답이 없어 공유 존재 여부를 확인하지 못했습니다.", Color.DarkOrange);
+                form.Log("  ⚠ 'net share' 응답이 없어 공유 존재 여부를 확인하지 못했습니다.", Color.DarkOrange);
                 return false;
             }
             return code == 0;
@@ -381,7 +381,7 @@ partial class MainForm : Form
         public string SharePath(string n)
         {
             string output;
-            int code = ShareLogic.RunWithPatience(Path.Combine(f.Sys32, "net.exe"), "share " + MainForm.Q(n), f.OemEncoding, 15, 15, null, out output);
+            int code = ShareLogic.RunWithPatience(Path.Combine(form.Sys32, "net.exe"), "share " + MainForm.Q(n), form.Oem, 15, 15, null, out output);
             // Null on any failure; otherwise the path ShareLogic.ParseSharePath extracts from the
             // net share output.
             return code == 0 ? ShareLogic.ParseSharePath(output) : null;
@@ -389,13 +389,13 @@ partial class MainForm : Form
 
         public int DeleteShare(string n)
         {
-            f.LogEx("  기존 공유 '" + n + "' 교체 (실패하면 원래대로 복원합니다)", Color.Black);
+            form.Log("  기존 공유 '" + n + "' 교체 (실패하면 원래대로 복원합니다)", Color.Black);
             string output;
             // Returns the raw net share code. Putting the old share back after a later failure is
             // done through RestoreShare by the caller.
-            int code = ShareLogic.RunWithPatience(net, "share " + MainForm.Q(n) + " /delete /y", f.OemEncoding, 30, 30, null, out output);
+            int code = ShareLogic.RunWithPatience(net, "share " + MainForm.Q(n) + " /delete /y", form.Oem, 30, 30, null, out output);
             if (code == 259)
-                f.LogEx("  ⚠ 기존 공유 삭제가 30초 넘게 응답하지 않았습니다.", Color.DarkOrange);
+                form.Log("  ⚠ 기존 공유 삭제가 30초 넘게 응답하지 않았습니다.", Color.DarkOrange);
             return code;
         }
 
@@ -409,25 +409,25 @@ partial class MainForm : Form
                 ? " \"/GRANT:" + a + "," + right + "\" \"/GRANT:" + admins + ",FULL\""
                 : " \"/GRANT:" + everyone + "," + right + "\"";
             string text;
-            int code = ShareLogic.RunWithPatience(net, "share " + MainForm.Q(n) + "=" + MainForm.Q(p) + grants + " /REMARK:\"ShareMedic\"", f.OemEncoding, 30, 30, null, out text);
+            int code = ShareLogic.RunWithPatience(net, "share " + MainForm.Q(n) + "=" + MainForm.Q(p) + grants + " /REMARK:\"ShareMedic\"", form.Oem, 30, 30, null, out text);
             output = text;
             if (code == 259)
             {
-                f.LogEx("  ✖ 'net share' 가 30초 넘게 응답하지 않았습니다. (Server 서비스나 보안 프로그램이 막고 있을 수 있습니다)", Color.Red);
+                form.Log("  ✖ 'net share' 가 30초 넘게 응답하지 않았습니다. (Server 서비스나 보안 프로그램이 막고 있을 수 있습니다)", Color.Red);
                 return code;
             }
-            f.LogTailEx(text, 4);
+            form.LogTailEx(text, 4);
             // ShareCreated is set only on exit 0. Failures are explained by ExplainShareError,
             // falling back to pointing at the output when it returns an empty string.
             if (code == 0)
             {
                 ShareCreated = true;
-                f.LogEx("  ✔ 공유 생성 완료: \\\\" + Environment.MachineName + "\\" + n, Color.ForestGreen);
+                form.Log("  ✔ 공유 생성 완료: \\\\" + Environment.MachineName + "\\" + n, Color.ForestGreen);
             }
             else
             {
                 string why = ShareLogic.ExplainShareError(code, text);
-                f.LogEx("  ✖ 공유 생성 실패" + (why.Length > 0 ? ": " + why : " - 위 메시지를 확인하세요."), Color.Red);
+                form.Log("  ✖ 공유 생성 실패" + (why.Length > 0 ? ": " + why : " - 위 메시지를 확인하세요."), Color.Red);
             }
             return code;
         }
@@ -437,7 +437,7 @@ partial class MainForm : Form
             string output;
             // Recreates share n on path p granting only Everyone read access, and returns the net
             // share code.
-            return ShareLogic.RunWithPatience(net, "share " + MainForm.Q(n) + "=" + MainForm.Q(p) + " \"/GRANT:" + everyone + ",READ\"", f.OemEncoding, 30, 30, null, out output);
+            return ShareLogic.RunWithPatience(net, "share " + MainForm.Q(n) + "=" + MainForm.Q(p) + " \"/GRANT:" + everyone + ",READ\"", form.Oem, 30, 30, null, out output);
         }
 
         public bool Port445Open()
@@ -466,13 +466,13 @@ partial class MainForm : Form
             }, 25000, -2, out timedOut, out error);
             if (timedOut)
             {
-                f.LogEx("  ⚠ 이 PC 에서 자기 공유로의 접속 시험이 25초 넘게 응답하지 않아 중단했습니다. (공유 자체는 만들어졌습니다. 다른 PC 에서 접속해 확인하세요)", Color.DarkOrange);
+                form.Log("  ⚠ 이 PC 에서 자기 공유로의 접속 시험이 25초 넘게 응답하지 않아 중단했습니다. (공유 자체는 만들어졌습니다. 다른 PC 에서 접속해 확인하세요)", Color.DarkOrange);
                 return 1231;
             }
             if (code == 0)
-                f.LogEx("  ✔ 검증 성공: 계정/비밀번호로 공유에 접속됩니다.", Color.ForestGreen);
+                form.Log("  ✔ 검증 성공: 계정/비밀번호로 공유에 접속됩니다.", Color.ForestGreen);
             else
-                f.LogEx("  ✖ 검증 실패: " + MainForm.WithDetail(code, detail), Color.Red);
+                form.Log("  ✖ 검증 실패: " + MainForm.WithDetail(code, detail), Color.Red);
             return code;
         }
 
@@ -489,11 +489,11 @@ partial class MainForm : Form
                 return true;
             }, 15000, false, out timedOut, out error);
             if (timedOut)
-                f.LogEx("  ⚠ 이 PC 에서 공유 폴더 열기가 15초 넘게 응답하지 않아 기다리지 않았습니다. 다른 PC 에서 접속해 확인하세요.", Color.DarkOrange);
+                form.Log("  ⚠ 이 PC 에서 공유 폴더 열기가 15초 넘게 응답하지 않아 기다리지 않았습니다. 다른 PC 에서 접속해 확인하세요.", Color.DarkOrange);
             else if (ok)
-                f.LogEx("  ✔ 공유 폴더 목록을 읽을 수 있습니다.", Color.ForestGreen);
+                form.Log("  ✔ 공유 폴더 목록을 읽을 수 있습니다.", Color.ForestGreen);
             else
-                f.LogEx("  ⚠ 공유 폴더를 열지 못했습니다: " + (error ?? "알 수 없음"), Color.DarkOrange);
+                form.Log("  ⚠ 공유 폴더를 열지 못했습니다: " + (error ?? "알 수 없음"), Color.DarkOrange);
             return ok;
         }
 
@@ -509,17 +509,17 @@ partial class MainForm : Form
                 // thrown as IOException so its detail reaches error through Guard.
                 probe = WriteProbe.Run(folderUnc, WriteProbe.RandomSuffix, WriteProbe.CreateNewFile, p => File.Delete(p), 4);
                 if (probe.Detail.Length > 0 && probe.CanWrite && !probe.Deleted)
-                    f.LogEx("  ⚠ " + probe.Detail, Color.DarkOrange);
+                    form.Log("  ⚠ " + probe.Detail, Color.DarkOrange);
                 if (!probe.CanWrite)
                     throw new IOException(probe.Detail.Length > 0 ? probe.Detail : "쓰기 실패");
                 return true;
             }, 15000, false, out timedOut, out error);
             if (timedOut)
-                f.LogEx("  ⚠ 공유 폴더 쓰기 시험이 15초 넘게 응답하지 않아 기다리지 않았습니다.", Color.DarkOrange);
+                form.Log("  ⚠ 공유 폴더 쓰기 시험이 15초 넘게 응답하지 않아 기다리지 않았습니다.", Color.DarkOrange);
             else if (ok)
-                f.LogEx("  ✔ 공유 폴더에 파일을 쓸 수 있습니다.", Color.ForestGreen);
+                form.Log("  ✔ 공유 폴더에 파일을 쓸 수 있습니다.", Color.ForestGreen);
             else
-                f.LogEx("  ✖ 접속은 되지만 폴더에 쓰지 못했습니다: " + (error ?? "알 수 없음"), Color.Red);
+                form.Log("  ✖ 접속은 되지만 폴더에 쓰지 못했습니다: " + (error ?? "알 수 없음"), Color.Red);
             // Disconnect runs whatever the write result was, but only if ConnectLocal set remote.
             // Its errors are ignored.
             try
