@@ -102,12 +102,11 @@ static class ElevateLogic
             case "cancel":
                 return "ShareMedic 은 Windows 설정(서비스, 방화벽, 레지스트리, 공유)을 바꾸기 때문에 관리자 권한이 필요합니다.\n\n방금 '사용자 계정 컨트롤' 창에서 [아니요]를 눌러 취소하셨습니다.\n\n[다시 시도]를 누르면 관리자 권한을 다시 요청합니다. 그 창에서 [예]를 누르세요.";
             case "notfound":
-                string where = locationKind == "mapped" || locationKind == "unc"
+                return locationKind == "mapped" || locationKind == "unc"
                     ? "이 프로그램이 네트워크 드라이브(또는 네트워크 경로)에 있습니다. 관리자 권한으로 실행하면 그 드라이브를 볼 수 없어 파일을 찾지 못합니다.\n→ ShareMedic.exe 를 이 PC 의 폴더(예: 바탕화면)나 USB 로 복사한 뒤 실행하세요."
                     : locationKind == "archive"
                     ? "이 프로그램이 압축 파일 안이나 임시 폴더에서 실행되고 있습니다. 관리자 권한으로 다시 실행할 때 그 임시 파일이 사라져 있을 수 있습니다.\n→ 압축을 풀어 ShareMedic.exe 를 바탕화면 같은 폴더에 둔 뒤 실행하세요."
                     : "관리자 권한으로 다시 실행하려는 파일을 찾지 못했습니다.\n→ ShareMedic.exe 를 바탕화면 같은 일반 폴더에 두고 다시 실행하세요.";
-                return where;
             case "denied":
                 return "관리자 권한으로 실행할 수 없는 위치이거나 보안 프로그램이 막았습니다.\n→ ShareMedic.exe 를 바탕화면 같은 일반 폴더에 두고, 마우스 오른쪽 버튼 → [관리자 권한으로 실행]으로 열어 보세요.\n→ 보안 프로그램(백신)이 실행을 막고 있다면 잠시 예외로 허용하세요.";
             case "stuck":

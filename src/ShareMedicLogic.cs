@@ -377,8 +377,7 @@ internal static class EditionPolicy
     {
         // Enterprise/Education 은 1709(16299)부터, 그 밖의 에디션은 24H2(26100)부터 기본 차단으로 본다.
         string low = (edition ?? string.Empty).Trim().ToLowerInvariant();
-        string cls = Classify(edition);
-        if (cls == Home) return false;
+        if (Classify(edition) == Home) return false;
         bool enterpriseClass = low.Contains("enterprise") || low.Contains("education") || low.Contains("workstation");
         if (enterpriseClass) return build >= 16299;
         return build >= 26100;

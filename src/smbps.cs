@@ -64,15 +64,15 @@ static class SmbProbe
         for (int i = 0; i < 16; i++) body.Add((byte)(0xA0 + i)); // ClientGuid (임의값이어도 무방)
         int dialectBytes = dialects.Length * 2;
         // 컨텍스트는 SMB2 헤더(64) + 고정부(36) + 방언 목록 뒤, 8바이트 정렬 위치에서 시작한다
-        int contextOffset8 = 100 + dialectBytes;
-        while (contextOffset8 % 8 != 0) contextOffset8++;
+        int contextOffset = 100 + dialectBytes;
+        while (contextOffset % 8 != 0) contextOffset++;
         // The offset is written before the dialects exist, so it must agree with the padding added
         // after them. 64 + 36 + 10 = 110, which is rounded up to 112, and the padding loop below
         // brings the body from 46 to 48 bytes so the first context lands exactly there.
-        w32((uint)contextOffset8);        // NegotiateContextOffset
+        w32((uint)contextOffset);         // NegotiateContextOffset
         // Must equal the number of addCtx calls below, which is two.
         w16(2);                           // NegotiateContextCount
-        w16((ushort)0);                   // Reserved2
+        w16(0);                           // Reserved2
         foreach (var d in dialects) w16(d);
         // 컨텍스트 시작은 8바이트 정렬이어야 한다. SMB2 헤더 64바이트 뒤의 패딩을 먼저 맞춘다.
         while ((64 + body.Count) % 8 != 0) body.Add(0);
@@ -207,11 +207,11 @@ static class SmbProbe
                 // resp.Length for its size checks.
                 byte[] resp = new byte[n];
                 Array.Copy(buf, resp, n);
-                var parsedV2 = Parse(resp);
+                var parsed = Parse(resp);
                 // Reached is forced true again because Parse leaves it false for a reply under 8
                 // bytes, even though the connection did succeed.
-                parsedV2.Reached = true;
-                return parsedV2;
+                parsed.Reached = true;
+                return parsed;
             }
         }
         catch (Exception ex) { res.Error = ex.Message; return res; }
