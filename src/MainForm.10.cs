@@ -197,8 +197,8 @@ partial class MainForm : Form
         // The result is an ordered list of (text, colour) lines: the problem in Firebrick,
         // remedies in DimGray, and context notes in Black. The caller prints each line through
         // SetStatus.
-        var L = new List<KeyValuePair<string, Color>>();
-        Action<string, Color> add = delegate(string t, Color c) { L.Add(new KeyValuePair<string, Color>(t, c)); };
+        var lines = new List<KeyValuePair<string, Color>>();
+        Action<string, Color> add = delegate(string t, Color c) { lines.Add(new KeyValuePair<string, Color>(t, c)); };
         Color bad = Color.Firebrick, fix = Color.DimGray;
         switch (rc)
         {
@@ -279,7 +279,7 @@ partial class MainForm : Form
                 add("   → [연결 점검(상세)]를 눌러 자세한 진단을 확인하세요.", fix);
                 break;
         }
-        return L;
+        return lines;
     }
 
     // 일상 경로: 쉬운 연결하기 (접속 시험 → 자격 증명 저장 → 탐색기로 열기)
@@ -462,10 +462,10 @@ partial class MainForm : Form
             // If a "bind" item is registered, its check is re-run. A missing item gives null, and
             // the note then relies on rc alone.
             var bindC = itemById.ContainsKey("bind") ? itemById["bind"].Check() : null;
-            bool? wormP3 = bindC == null ? (bool?)null : bindC.Ok;
+            bool? bindOk = bindC == null ? (bool?)null : bindC.Ok;
             // A non-null note means the bind check and the connect result disagree. Any exception
             // in this block is swallowed, so the note can never change the connect outcome.
-            string bNote = BindLogic.ContradictionNote(wormP3, (uint)rc);
+            string bNote = BindLogic.ContradictionNote(bindOk, (uint)rc);
             if (bNote != null)
             {
                 SetStatus("", Color.Black);
@@ -535,7 +535,7 @@ partial class MainForm : Form
 
     #endregion
 
-    #region 공유폴더만 (안 A)
+    #region 공유폴더만
 
     // 마지막 공유의 접속 주소/계정을 사람이 읽을 형태로 표시
     void UpdateShareInfo()

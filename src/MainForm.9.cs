@@ -492,7 +492,7 @@ internal partial class MainForm : Form {
       // The log is loaded again inside the work, so the revert uses the stored state at run time,
       // not the preview list.
       List<Undo.Entry> entries = ChangeLog.Load();
-      List<Undo.Outcome> results = Undo.Revert(entries, new Func<Undo.Entry, string>(ReadCurrent), new Action<Undo.Entry, string>(WriteBack), false);
+      List<Undo.Outcome> results = Undo.Revert(entries, ReadCurrent, WriteBack, false);
       foreach (Undo.Outcome r in results) {
         // restored is shown green, failed red, and skipped or changed orange. Any state other than
         // the three named ones is marked as failed.
