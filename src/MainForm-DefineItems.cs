@@ -427,7 +427,7 @@ internal partial class MainForm : Form
         itemById["guesthost"] = new FixItem {
             Id = "guesthost", Group = "계정", Warn = warnMitigation,
             Name = "공유 제공 PC: 게스트 접속 허용 (Guest 계정 켜기 · 네트워크 액세스 거부 목록에서 Guest 빼기, 접속 시험으로 확인)",
-            Fix = FixGuest
+            Fix = GuestOpenFix
         };
     }
 

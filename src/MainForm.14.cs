@@ -46,13 +46,13 @@ internal partial class MainForm
         {
             try
             {
-                FwDisc.Rule rr = ToFwRule(r);
+                FwDisc.Rule rule = ToFwRule(r);
                 // This is a bitmask test: a rule is kept when any of its profile bits overlaps the
                 // current profile's bit. A rule covering two profiles, one of them current,
                 // passes. A rule covering only other profiles gives 0 and is skipped.
-                if ((rr.Profiles & prof) == 0) continue;
-                if (rr.Enabled) continue;
-                FwDisc.Kind k = FwDisc.Classify(rr);
+                if ((rule.Profiles & prof) == 0) continue;
+                if (rule.Enabled) continue;
+                FwDisc.Kind k = FwDisc.Classify(rule);
                 if (k != FwDisc.Kind.NameResolution && k != FwDisc.Kind.Discovery) continue;      // 보안 규칙은 켜지 않습니다
                 // 설정 원복을 위해 꺼져 있던 규칙을 켠다고 기록합니다
                 try { ChangeLog.Note("fw", Convert.ToString(Prop(r, "Name")), "False", "True"); } catch { }
@@ -258,11 +258,6 @@ internal partial class MainForm
     /// for it.
     /// </summary>
     void FixBlankPwd() { SetDword(@"SYSTEM\CurrentControlSet\Control\Lsa", "LimitBlankPasswordUse", 0); needReboot = true; Log("  빈 암호 계정의 네트워크 로그인 허용 완료 (재부팅 권장)", Color.ForestGreen); }
-    void FixGuest()
-    {
-        GuestOpenFix();
-    }
-
     /// <summary>
     /// Only IP-enabled adapter configurations with TcpipNetbiosOptions equal to 2 are changed, to
     /// 1. Configurations with a null value or any other value are left alone. Return codes 0 and 1
@@ -275,8 +270,7 @@ internal partial class MainForm
         {
             if (mo["TcpipNetbiosOptions"] == null) continue;
             if (Convert.ToInt32(mo["TcpipNetbiosOptions"]) != 2) continue;
-            object ret = mo.InvokeMethod("SetTcpipNetbios", new object[] { (uint)1 });
-            int code = Convert.ToInt32(ret);
+            int code = Convert.ToInt32(mo.InvokeMethod("SetTcpipNetbios", new object[] { (uint)1 }));
             Log("  - " + mo["Description"] + " : NetBIOS 사용 설정 " + (code == 0 || code == 1 ? "완료" : "실패(코드 " + code + ")"), (code == 0 || code == 1) ? Color.ForestGreen : Color.Red);
         }
     }
@@ -302,7 +296,7 @@ internal partial class MainForm
     /// Only enables physical adapters whose ConfigManagerErrorCode is 22, the Config Manager code
     /// for a disabled device. Adapters that are running are not restarted here.
     /// </summary>
-    void RestartAdapterSelected()
+    void EnableDisabledAdapters()
     {
         int done = 0;
         using (ManagementObjectSearcher s = new ManagementObjectSearcher("SELECT * FROM Win32_NetworkAdapter WHERE PhysicalAdapter = TRUE"))
@@ -387,13 +381,13 @@ internal partial class MainForm
         // 설정 원복 목록에 남습니다 — 스풀러를 '자동 시작'으로 바꾸므로, 되돌릴 때 원래 값으로 돌리기 위해 먼저 읽어 둡니다
         try
         {
-            string sp0 = null; bool run = false;
+            string oldStart = null; bool run = false;
             using (RegistryKey lm = HKLM)
             using (RegistryKey k = lm.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\Spooler"))
-            { if (k != null) sp0 = Convert.ToString(k.GetValue("Start")); }
-            using (System.ServiceProcess.ServiceController sc0 = new System.ServiceProcess.ServiceController("Spooler"))
-            { run = sc0.Status == System.ServiceProcess.ServiceControllerStatus.Running; }
-            ChangeLog.Note("svc", "Spooler", (sp0 ?? "?") + "/" + (run ? "Running" : "Stopped"), "2/Running");
+            { if (k != null) oldStart = Convert.ToString(k.GetValue("Start")); }
+            using (System.ServiceProcess.ServiceController sc = new System.ServiceProcess.ServiceController("Spooler"))
+            { run = sc.Status == System.ServiceProcess.ServiceControllerStatus.Running; }
+            ChangeLog.Note("svc", "Spooler", (oldStart ?? "?") + "/" + (run ? "Running" : "Stopped"), "2/Running");
         }
         catch { }
         // sc.exe needs the space after "start=". The service is then restarted so a stopped
@@ -443,8 +437,8 @@ internal partial class MainForm
     /// <summary>
     /// Both advanced shortcuts switch to page 3, then select the matching sub-tab.
     /// </summary>
-    void NavAdvFirst() { Nav(3); tabAdv.SelectedTab = tp1; }
-    void NavAdvSecond() { Nav(3); tabAdv.SelectedTab = tp2; }
+    void NavInternetRepair() { Nav(3); tabAdv.SelectedTab = tp1; }
+    void NavPrinter() { Nav(3); tabAdv.SelectedTab = tp2; }
 
     /// <summary>
     /// All three diagnose buttons run the same DoDiagnose. The apply and toggle buttons pass the
@@ -550,13 +544,13 @@ internal partial class MainForm
     void OnConnectClick(object s, EventArgs e)
     {
         if (!InputOk()) return;
-        string h = TargetHost();
-        string tu = txtUser.Text.Trim();
-        string tp = txtPass.Text;
-        string sh = txtShare.Text.Trim().Trim('\\');
+        string host = TargetHost();
+        string user = txtUser.Text.Trim();
+        string pass = txtPass.Text;
+        string share = txtShare.Text.Trim().Trim('\\');
         // The control values are read on the UI thread before RunWork. The stored machine name is
         // reused only when the target still equals the picked IP or name.
-        string mach = (pickedIp == h || pickedMachine == h) ? pickedMachine : "";
+        string mach = (pickedIp == host || pickedMachine == host) ? pickedMachine : "";
         RunWork(() =>
         {
             string m = mach;
@@ -564,10 +558,10 @@ internal partial class MainForm
             {
                 // Without a known name, a NetBIOS name lookup is tried. A null result or any
                 // exception leaves the name empty, and the connection goes ahead anyway.
-                try { string ignored; m = NbName(h, 1200, Oem, out ignored) ?? ""; }
+                try { string ignored; m = NbName(host, 1200, Oem, out ignored) ?? ""; }
                 catch { m = ""; }
             }
-            ConnectEasy(h, tu, tp, sh, m);
+            ConnectEasy(host, user, pass, share, m);
         }, null);
     }
     void OnRecentClick(object s, EventArgs e) { ShowRecentMenu(bRecent); }

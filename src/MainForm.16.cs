@@ -80,7 +80,7 @@ internal partial class MainForm : Form
     private Label lblHow;
     private Button bConnect, bRecent, bRescan, bAbort;
     private TabPage tp0, tp1, tp2;
-    private be view;
+    private MainView view;
     private int workSeq;
     private DateTime workStarted;
     private List<uint> scanMissed = new List<uint>();
@@ -217,9 +217,9 @@ internal partial class MainForm : Form
         for (int k = 0; k < 32; k++) if ((m & (1u << k)) != 0) bits++;
         if (bits < 24) { m = 0xFFFFFF00; bits = 24; }
         if (bits >= 31) return false;
-        uint sa = u & m;
-        first = sa + 1;
-        last = (sa | ~m) - 1;
+        uint network = u & m;
+        first = network + 1;
+        last = (network | ~m) - 1;
         prefix = bits;
         return true;
     }

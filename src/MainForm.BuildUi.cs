@@ -1,9 +1,9 @@
 /*
  * Builds the main window: the sidebar with the four page buttons and the licence badge, the four
  * pages (connect, share, troubleshoot, advanced with its three setting lists and the tools tab),
- * and the shared log card, and wires every control to its handler on the form or on be. be holds
- * the controls of the troubleshoot page, the tools tab and the log card, and the symptom entries
- * that the troubleshoot page shows.
+ * and the shared log card, and wires every control to its handler on the form or on MainView.
+ * MainView holds the controls of the troubleshoot page, the tools tab and the log card, and the
+ * symptom entries that the troubleshoot page shows.
  */
 using System;
 using System.Collections.Generic;
@@ -12,14 +12,14 @@ using System.Threading;
 using System.Windows.Forms;
 
 internal partial class MainForm : Form {
-    private sealed partial class be {
+    private sealed partial class MainView {
         // 증상 하나: 목록 제목, 안내문, 실행 버튼 글과 동작(없으면 버튼을 숨긴다)
         internal sealed class Sym {
             public string Title, Text, ActionLabel;
             public Action Action;
         }
 
-        readonly MainForm ur;
+        readonly MainForm form;
         internal Panel flow, cHelp, logCard;
         internal TabPage tp3;
         internal ToolTip toolTip = new ToolTip();
@@ -34,23 +34,19 @@ internal partial class MainForm : Form {
         internal Button bSymAct;
         internal Sym[] syms;
 
-        internal be(MainForm ur) {
-            this.ur = ur;
+        internal MainView(MainForm form) {
+            this.form = form;
             layoutTools = LayoutToolButtons;
             refreshSym = delegate { syms = BuildSyms(); ShowSymptom(); };
             syms = BuildSyms();
         }
-
-        string targetHost() { return ur.TargetHost(); }
-        bool inputOk() { return ur.InputOk(); }
-        internal Button FBT(string text, string tip) { return ToolButton(text, tip); }
 
         // 진단 목록의 현재 상태 한 줄씩 (✔ 정상 / ✖ 조치 필요 / • 참고)
         string State(params string[] ids) {
             List<string> lines = new List<string>();
             foreach (string id in ids) {
                 ListViewItem li;
-                if (!ur.lvItems.TryGetValue(id, out li) || li.SubItems[2].Text == "-") continue;
+                if (!form.lvItems.TryGetValue(id, out li) || li.SubItems[2].Text == "-") continue;
                 string mark = li.ForeColor == Color.ForestGreen ? "✔ " : li.ForeColor == Color.Firebrick ? "✖ " : "• ";
                 lines.Add(mark + li.Text + ": " + li.SubItems[2].Text);
             }
@@ -63,7 +59,7 @@ internal partial class MainForm : Form {
 
         // 증상 목록. 진단 결과와 마지막 연결 점검을 다시 읽어 안내문에 넣는다.
         Sym[] BuildSyms() {
-            TestSummary t = ur.lastTest;
+            TestSummary t = form.lastTest;
             string test = t == null ? "" : "[마지막 연결 점검] " + t.Host + " → " + SmbCodeText(t.Rc) + "\n\n";
             return new Sym[] {
                 S("0x80070035 네트워크 경로를 찾을 수 없음",
@@ -105,23 +101,23 @@ internal partial class MainForm : Form {
                 S("네트워크에서 PC 가 안 보임",
                   State("firewall", "profile", "netbios") +
                   "탐색기의 '네트워크'에 PC 가 안 보여도 주소로는 열 수 있습니다.\n▶ [네트워크 PC 찾기]는 같은 공유기의 주소를 직접 하나씩 확인해 PC 를 찾습니다.",
-                  "네트워크 PC 찾기 화면으로", ur.NavHome),
+                  "네트워크 PC 찾기 화면으로", form.NavHome),
                 S("인터넷이 안 됨",
                   State("inetcheck", "ipreset", "proxy", "hostscheck") +
                   "게이트웨이·DNS·프록시·hosts 파일 순서로 확인합니다.\n▶ [고급 설정 > 인터넷 복구]에서 진단하고 필요한 항목만 적용하세요.",
-                  "인터넷 복구 화면으로", ur.NavAdvFirst),
+                  "인터넷 복구 화면으로", form.NavInternetRepair),
                 S("프린터 공유 오류 0x0000011b · 0x00000709 · 0x00000bcb",
                   State("rpcpriv", "pnp", "defprn", "spooler", "spoolclear") +
                   "Windows 보안 업데이트 뒤 공유 프린터 연결이 막히는 오류입니다.\n▶ [고급 설정 > 프린터]에서 오류 번호에 맞는 버튼을 누르세요.",
-                  "프린터 화면으로", ur.NavAdvSecond),
+                  "프린터 화면으로", form.NavPrinter),
             };
         }
     }
 
     // 메인 창의 모든 컨트롤을 만들고 이벤트를 연결한다. 생성자에서 LoadLicense 다음에 한 번 부른다.
     void BuildUi() {
-        view = new be(this);
-        be v = view;
+        view = new MainView(this);
+        MainView v = view;
         SuspendLayout();
         Font = Theme.Normal;
         BackColor = Theme.Bg;
@@ -206,7 +202,7 @@ internal partial class MainForm : Form {
     }
 
     void BuildConnectPage(Panel p) {
-        be v = view;
+        MainView v = view;
         MakeCaseBar(p, CaseText.ConnNewTab, CaseText.ConnOldTab, CaseText.ConnNewSteps, CaseText.ConnOldSteps);
         Panel c = MakeCard(p, 0, 48, 470, 398, "연결할 공유");
         AddBtn(c, "접속 코드 붙여넣기", 14, 38, 200).Click += OnPasteCodeClick;
@@ -249,7 +245,7 @@ internal partial class MainForm : Form {
         h.Controls.Add(lvHosts);
     }
 
-    void BuildSharePage(Panel p, be v) {
+    void BuildSharePage(Panel p, MainView v) {
         MakeCaseBar(p, CaseText.ShareNewTab, CaseText.ShareOldTab, CaseText.ShareNewSteps, CaseText.ShareOldSteps);
         Panel c = MakeCard(p, 0, 48, 470, 398, "이 PC 의 폴더 공유");
         NewBtn(c, "① 비밀번호로 공유 (권장)", 14, 38, 442, 40, 1).Click += v.OnSharePasswordClick;
@@ -275,9 +271,9 @@ internal partial class MainForm : Form {
         AddBtn(v.cHelp, "다른 PC 에서 접속하는 방법", 14, 350, 220).Click += v.OnHowClick;
     }
 
-    void BuildTroublePage(Panel p, be v) {
+    void BuildTroublePage(Panel p, MainView v) {
         v.lbSym = new ListBox { Location = new Point(0, 0), Size = new Size(300, 446), Font = Theme.Normal, IntegralHeight = false, BorderStyle = BorderStyle.FixedSingle };
-        foreach (be.Sym s in v.syms) v.lbSym.Items.Add(s.Title);
+        foreach (MainView.Sym s in v.syms) v.lbSym.Items.Add(s.Title);
         v.lbSym.SelectedIndexChanged += delegate { v.ShowSymptom(); };
         p.Controls.Add(v.lbSym);
         v.rtSym = new RichTextBox { Location = new Point(310, 0), Size = new Size(640, 396), ReadOnly = true, BackColor = Color.White, BorderStyle = BorderStyle.FixedSingle };
@@ -289,7 +285,7 @@ internal partial class MainForm : Form {
         v.lbSym.SelectedIndex = 0;
     }
 
-    void BuildAdvancedPage(Panel p, be v) {
+    void BuildAdvancedPage(Panel p, MainView v) {
         tabAdv = new TabControl { Location = new Point(0, 0), Size = new Size(960, 446) };
         p.Controls.Add(tabAdv);
         tp0 = new TabPage("공유 설정 목록"); tp1 = new TabPage("인터넷 복구"); tp2 = new TabPage("프린터"); v.tp3 = new TabPage("도구");
@@ -319,35 +315,35 @@ internal partial class MainForm : Form {
         v.flow.Resize += v.OnFlowResize;
         v.tp3.Controls.Add(v.flow);
         v.tp3.VisibleChanged += v.OnToolPageVisible;
-        v.FBT("공유 폴더 만들기", "폴더를 골라 비밀번호 계정 또는 Everyone 으로 공유합니다").Click += v.OnShareToolClick;
-        v.FBT("공유 해제하기", "이 PC 의 공유를 골라 해제합니다").Click += v.OnUnshareToolClick;
-        v.FBT("내 공유 목록 / IP 보기", null).Click += v.OnListSharesToolClick;
-        v.FBT("공유 접속 진단 (이 PC)", "이 PC 에서 자기 공유에 접속해 보고 원인을 알려 줍니다").Click += v.OnShareDiagToolClick;
-        v.FBT("비밀번호 없는 공유 복구", "게스트(비밀번호 없는) 접속에 필요한 설정을 역할별로 맞춥니다").Click += v.OnPasswordlessClick;
-        v.FBT("다른 PC 의 요청 받기", "15분 동안 다른 PC 의 ShareMedic 요청을 받습니다").Click += v.OnPeerHostToolClick;
-        v.FBT("네트워크 드라이브 연결", null).Click += v.OnDriveToolClick;
-        v.FBT("저장된 연결 정리", "저장된 자격 증명과 연결을 지웁니다").Click += v.OnCredsClick;
-        v.FBT("자격 증명 관리자 열기", null).Click += v.OnCredentialManagerClick;
-        v.FBT("내 계정 비밀번호 점검", "이 PC 계정의 비밀번호가 비어 있는지 확인합니다").Click += v.OnPwCheckClick;
-        v.FBT("상대 PC 안내문 복사", "상대 PC 에 보낼 설정 요청 글을 복사합니다").Click += v.OnHostRequestClick;
-        v.FBT("상대 ShareMedic 에 요청 보내기", null).Click += v.OnPeerSendToolClick;
-        v.FBT("진단 리포트 저장", "진단 결과를 바탕화면에 텍스트로 저장합니다").Click += v.OnSaveReportClick;
-        v.FBT("호환성 점검 보고서", null).Click += v.OnCompatReportClick;
-        v.FBT("오류 보고서 보내기", null).Click += v.OnSendReportClick;
-        v.FBT("오류 보고서 복사", null).Click += v.OnCopyErrorReportClick;
-        v.FBT("로그 저장", null).Click += v.OnSaveLogClick;
-        v.FBT("원래대로 되돌리기", "ShareMedic 이 바꾼 설정을 기록대로 되돌립니다").Click += v.OnUndoClick;
-        v.FBT("SID 중복 검사 해제", null).Click += v.OnSidKirClick;
-        v.FBT("완전 네트워크 초기화", "모든 네트워크 어댑터를 지우고 다시 설치합니다 (재부팅 필요)").Click += v.OnNetworkResetClick;
-        v.FBT("재부팅", null).Click += v.OnRebootClick;
-        v.FBT("네트워크 설정 열기", null).Click += v.OnNetworkSettingsClick;
-        v.FBT("hosts 파일 열기", null).Click += v.OnHostsFileClick;
-        v.FBT("백업 폴더 열기", null).Click += v.OnBackupFolderClick;
-        v.FBT("이 USB 의 코드 확인", null).Click += v.OnUsbCodeClick;
-        v.FBT("USB용 묶음 만들기", null).Click += v.OnUsbBundleClick;
-        v.FBT("이 PC 활성화", null).Click += v.OnActivateClick;
-        v.FBT("증표 직접 입력", null).Click += v.OnActivateManualClick;
-        v.FBT("업데이트 확인", null).Click += v.OnCheckUpdateClick;
-        v.FBT("웹에서 직접 받기", null).Click += v.OnManualDownloadClick;
+        v.ToolButton("공유 폴더 만들기", "폴더를 골라 비밀번호 계정 또는 Everyone 으로 공유합니다").Click += v.OnShareToolClick;
+        v.ToolButton("공유 해제하기", "이 PC 의 공유를 골라 해제합니다").Click += v.OnUnshareToolClick;
+        v.ToolButton("내 공유 목록 / IP 보기", null).Click += v.OnListSharesToolClick;
+        v.ToolButton("공유 접속 진단 (이 PC)", "이 PC 에서 자기 공유에 접속해 보고 원인을 알려 줍니다").Click += v.OnShareDiagToolClick;
+        v.ToolButton("비밀번호 없는 공유 복구", "게스트(비밀번호 없는) 접속에 필요한 설정을 역할별로 맞춥니다").Click += v.OnPasswordlessClick;
+        v.ToolButton("다른 PC 의 요청 받기", "15분 동안 다른 PC 의 ShareMedic 요청을 받습니다").Click += v.OnPeerHostToolClick;
+        v.ToolButton("네트워크 드라이브 연결", null).Click += v.OnDriveToolClick;
+        v.ToolButton("저장된 연결 정리", "저장된 자격 증명과 연결을 지웁니다").Click += v.OnCredsClick;
+        v.ToolButton("자격 증명 관리자 열기", null).Click += v.OnCredentialManagerClick;
+        v.ToolButton("내 계정 비밀번호 점검", "이 PC 계정의 비밀번호가 비어 있는지 확인합니다").Click += v.OnPwCheckClick;
+        v.ToolButton("상대 PC 안내문 복사", "상대 PC 에 보낼 설정 요청 글을 복사합니다").Click += v.OnHostRequestClick;
+        v.ToolButton("상대 ShareMedic 에 요청 보내기", null).Click += v.OnPeerSendToolClick;
+        v.ToolButton("진단 리포트 저장", "진단 결과를 바탕화면에 텍스트로 저장합니다").Click += v.OnSaveReportClick;
+        v.ToolButton("호환성 점검 보고서", null).Click += v.OnCompatReportClick;
+        v.ToolButton("오류 보고서 보내기", null).Click += v.OnSendReportClick;
+        v.ToolButton("오류 보고서 복사", null).Click += v.OnCopyErrorReportClick;
+        v.ToolButton("로그 저장", null).Click += v.OnSaveLogClick;
+        v.ToolButton("원래대로 되돌리기", "ShareMedic 이 바꾼 설정을 기록대로 되돌립니다").Click += v.OnUndoClick;
+        v.ToolButton("SID 중복 검사 해제", null).Click += v.OnSidKirClick;
+        v.ToolButton("완전 네트워크 초기화", "모든 네트워크 어댑터를 지우고 다시 설치합니다 (재부팅 필요)").Click += v.OnNetworkResetClick;
+        v.ToolButton("재부팅", null).Click += v.OnRebootClick;
+        v.ToolButton("네트워크 설정 열기", null).Click += v.OnNetworkSettingsClick;
+        v.ToolButton("hosts 파일 열기", null).Click += v.OnHostsFileClick;
+        v.ToolButton("백업 폴더 열기", null).Click += v.OnBackupFolderClick;
+        v.ToolButton("이 USB 의 코드 확인", null).Click += v.OnUsbCodeClick;
+        v.ToolButton("USB용 묶음 만들기", null).Click += v.OnUsbBundleClick;
+        v.ToolButton("이 PC 활성화", null).Click += v.OnActivateClick;
+        v.ToolButton("증표 직접 입력", null).Click += v.OnActivateManualClick;
+        v.ToolButton("업데이트 확인", null).Click += v.OnCheckUpdateClick;
+        v.ToolButton("웹에서 직접 받기", null).Click += v.OnManualDownloadClick;
     }
 }
