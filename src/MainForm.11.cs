@@ -131,7 +131,7 @@ internal partial class MainForm : Form {
             while (true) {
                 int i = Interlocked.Increment(ref idx);
                 if (i >= targets.Count) break;
-                IPAddress a = FromU(targets[i]); string ip = a.ToString();
+                IPAddress a = FromUInt(targets[i]); string ip = a.ToString();
                 try {
                     // The PC's own addresses count as alive without any probe.
                     bool self = selfIps.Contains(ip);
@@ -227,13 +227,13 @@ internal partial class MainForm : Form {
             }
         } catch { /* arp.exe 실패: 조용히 생략 */ }
         if (arpCacheFound > 0) Log("  [ARP 캐시] Windows ARP 캐시에서 응답이 늦었던 PC " + arpCacheFound + "대를 추가로 찾았습니다.", Color.SteelBlue);
-        lock (lk) scanHosts = found.OrderBy(x => ToU(IPAddress.Parse(x.Ip))).ToList();
+        lock (lk) scanHosts = found.OrderBy(x => ToUInt(IPAddress.Parse(x.Ip))).ToList();
 
         // 응답이 없던(즉, scanHosts에 없는) 주소만 기억해 둔다. 2차 검색(SECOND PASS)은 이 목록만 조사한다.
         HashSet<string> foundIps = new HashSet<string>(scanHosts.Select(x => x.Ip));
         // scanMissed holds every probed address that is neither found nor this PC; ScanSecondPass
         // and bRescan both depend on it.
-        scanMissed = targets.Where(tg => { string id = FromU(tg).ToString(); return !foundIps.Contains(id) && !selfIps.Contains(id); }).ToList();
+        scanMissed = targets.Where(tg => { string id = FromUInt(tg).ToString(); return !foundIps.Contains(id) && !selfIps.Contains(id); }).ToList();
         scanGw = gw;
         if (!arpOk[0]) Log("  (이 PC에서 ARP 검색을 쓸 수 없어 ping/포트 방식으로 대신 검색했습니다. 방화벽이 켜진 PC는 빠질 수 있습니다.)", Color.DarkOrange);
         Log("  [검색 방식별 발견] ARP " + seenBy[0] + "대 · ARP 에는 없었지만 ping 으로 찾음 " + seenBy[1] + "대 · ping 도 없었지만 SMB 포트로 찾음 " + seenBy[2] + "대" +
@@ -285,7 +285,7 @@ internal partial class MainForm : Form {
             while (true) {
                 int slot = Interlocked.Increment(ref idx);
                 if (slot >= missed.Count) break;
-                string ip = FromU(missed[slot]).ToString();
+                string ip = FromUInt(missed[slot]).ToString();
                 try {
                     // ping 응답 또는 SMB 포트 응답이 있는 주소만 다시 붙잡는다.
                     bool p2Ping = PingMs(ip, 1200) >= 0;
@@ -318,10 +318,10 @@ internal partial class MainForm : Form {
         // current address; each then gets 1.5 s more.
         Interlocked.Exchange(ref idx, 1073741823); // 아직 남은 스레드가 새 주소를 집지 않게 한다.
         foreach (Thread th in ts) th.Join(1500);
-        lock (lk) scanHosts = found.OrderBy(x => ToU(IPAddress.Parse(x.Ip))).ToList();
+        lock (lk) scanHosts = found.OrderBy(x => ToUInt(IPAddress.Parse(x.Ip))).ToList();
         HashSet<string> nowFound = new HashSet<string>(scanHosts.Select(x => x.Ip));
         // scanMissed shrinks to the addresses still silent, so another pass checks fewer.
-        scanMissed = missed.Where(tg => !nowFound.Contains(FromU(tg).ToString())).ToList();
+        scanMissed = missed.Where(tg => !nowFound.Contains(FromUInt(tg).ToString())).ToList();
         if (pass2Ping + pass2Tcp > 0)
             Log("  [2차 확인] 처음에 놓친 PC 를 추가로 찾았습니다: ping " + pass2Ping + "대 · SMB 포트 " + pass2Tcp + "대. (처음 검사가 너무 짧게 기다려 놓친 장치입니다)", Color.SteelBlue);
         else

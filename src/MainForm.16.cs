@@ -212,7 +212,7 @@ internal partial class MainForm : Form
     private static bool RangeOf(IPAddress ip, IPAddress mask, out uint first, out uint last, out int prefix)
     {
         first = last = 0; prefix = 0;
-        uint u = ToU(ip), m = ToU(mask);
+        uint u = ToUInt(ip), m = ToUInt(mask);
         int bits = 0;
         for (int k = 0; k < 32; k++) if ((m & (1u << k)) != 0) bits++;
         if (bits < 24) { m = 0xFFFFFF00; bits = 24; }

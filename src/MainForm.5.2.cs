@@ -332,7 +332,7 @@ internal partial class MainForm : Form
             {
                 int i = Interlocked.Increment(ref idx);
                 if (i >= targets.Count) break;
-                IPAddress addr = FromU(targets[i]);
+                IPAddress addr = FromUInt(targets[i]);
                 string ip = addr.ToString();
                 try
                 {
@@ -382,7 +382,7 @@ internal partial class MainForm : Form
             Ui(delegate { lblScan.Text = "검색 중... " + Math.Min(d, targets.Count) + "/" + targets.Count + "  (발견 " + fc + "대)"; });
         }
 
-        lock (lk) scanHosts = found.OrderBy(x => ToU(IPAddress.Parse(x.Ip))).ToList();
+        lock (lk) scanHosts = found.OrderBy(x => ToUInt(IPAddress.Parse(x.Ip))).ToList();
         if (!arpOk[0])
             Log("  (이 PC에서 ARP 검색을 쓸 수 없어 ping/포트 방식으로 대신 검색했습니다. 방화벽이 켜진 PC는 빠질 수 있습니다.)", Color.DarkOrange);
         Log("  검색 완료: " + scanHosts.Count + "대 발견 (초록색 = SMB 공유 가능). 목록에서 PC를 선택하세요.", Color.ForestGreen);

@@ -213,7 +213,7 @@ internal partial class MainForm : Form
         }
         // The target is turned into a uint so it can be compared against each local address and
         // mask in ReachDiag.InSubnet.
-        uint t = ToU(target);
+        uint t = ToUInt(target);
         List<string> mine = new List<string>();
         bool onLocal = false;
         bool hasGateway = false;
@@ -250,7 +250,7 @@ internal partial class MainForm : Form
                         continue;
                     }
                     int bits = 0;
-                    uint m = ToU(ua.IPv4Mask);
+                    uint m = ToUInt(ua.IPv4Mask);
                     for (int i = 0; i < 32; i++)
                     {
                         if ((m & (1u << i)) != 0)
@@ -261,7 +261,7 @@ internal partial class MainForm : Form
                     mine.Add(nic.Name + " " + ua.Address + "/" + bits);
                     // onLocal becomes true if the subnet of any usable address contains the
                     // target.
-                    if (ReachDiag.InSubnet(t, ToU(ua.Address), m))
+                    if (ReachDiag.InSubnet(t, ToUInt(ua.Address), m))
                     {
                         onLocal = true;
                     }

@@ -212,7 +212,7 @@ partial class MainForm : Form
             // mark.
             string mark = o.State == "restored" ? "✔ 복원" : o.State == "skipped" ? "· 이미 원래 값"
                         : o.State == "changed" ? "⚠ 건너뜀" : "✖ 실패";
-            Log("  " + mark + "  " + Undo.Describe(o.E) + (o.Detail.Length > 0 ? "   (" + o.Detail + ")" : ""), c);
+            Log("  " + mark + "  " + Undo.Describe(o.Entry) + (o.Detail.Length > 0 ? "   (" + o.Detail + ")" : ""), c);
         }
         // The summary line turns red if even one entry failed.
         Log("  " + Undo.Session.Summary(r), r.Any(o => o.State == "failed") ? Color.Red : Color.ForestGreen);
@@ -222,7 +222,7 @@ partial class MainForm : Form
             Log("  못 되돌린 항목은 변경 기록에 남아 있습니다. [고급 설정 > 도구 > 원래대로 되돌리기]로 이어서 시도할 수 있습니다.", Color.DarkOrange);
         // Only a restored entry of kind "reg" sets needReboot; restored account or user-right
         // entries do not.
-        if (r.Any(o => o.State == "restored" && o.E.Kind == "reg")) needReboot = true;
+        if (r.Any(o => o.State == "restored" && o.Entry.Kind == "reg")) needReboot = true;
 
         // 되돌린 설정이 SMB 클라이언트(LanmanWorkstation)에 닿으면 1회 재기동해 실제로 반영한다
         // (되돌리기만 하고 두면, 되돌렸는데도 바꾸기 전 접속 오류가 그대로 남았습니다).
@@ -231,7 +231,7 @@ partial class MainForm : Form
             // Targets of the restored registry entries go to NeedsWorkstationRefresh. When it says
             // yes, ApplySmbClientSettings restarts the client; if that throws, needReboot is set
             // instead.
-            if (ApplyPlan.NeedsWorkstationRefresh(r.Where(o => o.State == "restored" && o.E.Kind == "reg").Select(o => o.E.Target)))
+            if (ApplyPlan.NeedsWorkstationRefresh(r.Where(o => o.State == "restored" && o.Entry.Kind == "reg").Select(o => o.Entry.Target)))
             {
                 Log("  SMB 클라이언트 설정을 복원했으므로 Workstation 서비스를 다시 시작해 실제로 반영합니다...", Color.DimGray);
                 ApplySmbClientSettings();

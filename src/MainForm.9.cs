@@ -498,7 +498,7 @@ internal partial class MainForm : Form {
         // the three named ones is marked as failed.
         Color c = r.State == "restored" ? Color.ForestGreen : r.State == "failed" ? Color.Red : Color.DarkOrange;
         string mark = r.State == "restored" ? "✔ 복원" : r.State == "skipped" ? "· 이미 원래 값" : r.State == "changed" ? "⚠ 건너뜀" : "✖ 실패";
-        Log("  " + mark + "  " + Undo.Describe(r.E) + (r.Detail.Length > 0 ? "   (" + r.Detail + ")" : string.Empty), c);
+        Log("  " + mark + "  " + Undo.Describe(r.Entry) + (r.Detail.Length > 0 ? "   (" + r.Detail + ")" : string.Empty), c);
       }
       // Prune removes entries according to the results. The saved list is what remains, and it is
       // retried on the next run.
@@ -507,7 +507,7 @@ internal partial class MainForm : Form {
       Log(Undo.Summary(results), results.Any(o => o.State == "failed") ? Color.Red : Color.ForestGreen);
       if (entries.Count > 0)
         Log("  남은 기록 " + entries.Count + "개: 건너뛴 항목은 직접 바꾸신 값이라 그대로 두었습니다. 다시 실행하면 이어서 시도합니다.", Color.DarkOrange);
-      if (results.Any(o => o.State == "restored" && o.E.Kind == "reg")) needReboot = true;
+      if (results.Any(o => o.State == "restored" && o.Entry.Kind == "reg")) needReboot = true;
       // Diagnosis runs again after the revert, and AskReboot is passed as the completion step.
       DoDiagnose();
     }, AskReboot);

@@ -351,8 +351,8 @@ partial class MainForm : Form
 
     // ------------------------------------------------------------ 자동으로 찾기
 
-    static uint ToU(IPAddress a) { byte[] b = a.GetAddressBytes(); return ((uint)b[0] << 24) | ((uint)b[1] << 16) | ((uint)b[2] << 8) | b[3]; }
-    static IPAddress FromU(uint u) { return new IPAddress(new byte[] { (byte)(u >> 24), (byte)(u >> 16), (byte)(u >> 8), (byte)u }); }
+    static uint ToUInt(IPAddress a) { byte[] b = a.GetAddressBytes(); return ((uint)b[0] << 24) | ((uint)b[1] << 16) | ((uint)b[2] << 8) | b[3]; }
+    static IPAddress FromUInt(uint u) { return new IPAddress(new byte[] { (byte)(u >> 24), (byte)(u >> 16), (byte)(u >> 8), (byte)u }); }
 
     static AdapterPick.Nic ToNic(NetworkInterface n) {
         // Converts a live adapter into the plain record that AdapterPick.Decide reasons over.
@@ -404,14 +404,14 @@ partial class MainForm : Form
                 if (ip.Address.ToString().StartsWith("169.254.")) { report.Add(label + " → 건너뜀 (자동 사설 주소: DHCP 를 받지 못함)"); continue; }
                 // ScanPlan.Make works on uint addresses and may narrow a large prefix; an invalid
                 // plan is reported with its note and skipped.
-                ScanPlan.Plan p = ScanPlan.Make(ToU(ip.Address), ToU(ip.IPv4Mask));
+                ScanPlan.Plan p = ScanPlan.Make(ToUInt(ip.Address), ToUInt(ip.IPv4Mask));
                 if (!p.Valid) { report.Add(label + " → 건너뜀 (" + p.Note + ")"); continue; }
                 // Ranges are de-duplicated on First and Prefix, so two adapters on the same subnet
                 // yield one range.
                 string key = p.First + "/" + p.Prefix;
                 if (!seen.Add(key)) { report.Add(label + " → 같은 범위가 이미 있어 건너뜀"); continue; }
                 report.Add(label + " → 검색 범위 /" + p.Prefix + (p.Narrowed ? " (원래 /" + p.OriginalPrefix + " 를 좁힘)" : string.Empty) + " · " + ch.Reason);
-                list.Add(new NetRange { First = p.First, Last = p.Last, Prefix = p.Prefix, Text = FromU(p.First - 1u) + "/" + p.Prefix, Narrowed = p.Narrowed, Note = p.Note, Adapter = n.Name });
+                list.Add(new NetRange { First = p.First, Last = p.Last, Prefix = p.Prefix, Text = FromUInt(p.First - 1u) + "/" + p.Prefix, Narrowed = p.Narrowed, Note = p.Note, Adapter = n.Name });
             }
         }
         // Stored in a static field, so each call replaces the previous report.

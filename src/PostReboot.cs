@@ -28,7 +28,7 @@ internal static class PostReboot
     /// <summary>State: "ok" 바꾼 값 그대로, "reverted" 바꾸기 전 값으로 돌아감, "changed" 다른 값, "unknown" 읽지 못함.</summary>
     public class Result
     {
-        public Undo.Entry E;
+        public Undo.Entry Entry;
         public string State = string.Empty;
         public string Now;                      // 지금 값(읽지 못했으면 null)
     }
@@ -77,7 +77,7 @@ internal static class PostReboot
         var results = new List<Result>();
         foreach (Undo.Entry e in targets)
         {
-            var r = new Result { E = e };
+            var r = new Result { Entry = e };
             // A read that throws is treated like a value that could not be read.
             try { r.Now = read(e); } catch { r.Now = null; }
             if (r.Now == null) r.State = "unknown";
@@ -130,7 +130,7 @@ internal static class PostReboot
         if (part.Count == 0) return;
         sb.AppendLine(head + " (" + part.Count + "개)");
         foreach (Result r in part)
-            sb.AppendLine("  • " + Undo.Describe(r.E) + (state == "changed" ? "  → 지금 값 " + r.Now : string.Empty));
+            sb.AppendLine("  • " + Undo.Describe(r.Entry) + (state == "changed" ? "  → 지금 값 " + r.Now : string.Empty));
         if (note != null) sb.AppendLine("    " + note);
         sb.AppendLine();
     }

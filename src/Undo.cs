@@ -42,7 +42,7 @@ static class Undo
     /// </summary>
     public class Outcome
     {
-        public Entry E;
+        public Entry Entry;
         public string State = string.Empty;
         public string Detail = string.Empty;
     }
@@ -113,7 +113,7 @@ static class Undo
         for (int i = entries.Count - 1; i >= 0; i--)
         {
             Entry e = entries[i];
-            var o = new Outcome { E = e };
+            var o = new Outcome { Entry = e };
             try
             {
                 string now = read(e);
@@ -143,7 +143,7 @@ static class Undo
     public static void Prune(List<Entry> entries, List<Outcome> results)
     {
         foreach (Outcome o in results)
-            if (o.State == "restored" || o.State == "skipped") entries.Remove(o.E);
+            if (o.State == "restored" || o.State == "skipped") entries.Remove(o.Entry);
     }
 
     public static string Summary(List<Outcome> results)
@@ -231,10 +231,10 @@ static class Undo
             foreach (Outcome o in outcomes)
             {
                 if (o.State != "restored" && o.State != "skipped") continue;
-                Entry j = Find(journal, o.E.Kind, o.E.Target);
+                Entry j = Find(journal, o.Entry.Kind, o.Entry.Target);
                 if (j == null) continue;
-                if (j.Before == o.E.Before) journal.Remove(j);
-                else { j.After = o.E.Before; j.When = DateTime.Now; }
+                if (j.Before == o.Entry.Before) journal.Remove(j);
+                else { j.After = o.Entry.Before; j.When = DateTime.Now; }
             }
         }
 
