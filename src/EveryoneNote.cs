@@ -22,6 +22,6 @@ internal static class EveryoneNote
     public static bool IsStrictBuild(int build)
     {
         // Build 26100 itself counts as strict, and 26099 does not.
-        return build >= 26100;
+        return build >= ClientPolicy.Build24H2;
     }
 }

@@ -28,7 +28,7 @@ internal partial class MainForm : Form
         string os = Convert.ToString(GetReg(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion", "ProductName"));
         if (Build >= 22000) os = os.Replace("Windows 10", "Windows 11");
         P("[업데이트 후 공유 복구 보고서]");
-        P("이 PC: " + os + " (빌드 " + Build + ")" + (Build >= 26100 ? "   ※ 24H2 이후: 게스트 접속 차단 / SMB 서명 필수가 기본값" : string.Empty));
+        P("이 PC: " + os + " (빌드 " + Build + ")" + (Build >= ClientPolicy.Build24H2 ? "   ※ 24H2 이후: 게스트 접속 차단 / SMB 서명 필수가 기본값" : string.Empty));
         P("최근 설치된 업데이트: " + RecentUpdatesText());
         P("대상: " + host + (share.Length > 0 ? "\\" + share : string.Empty) + "   계정: " + (user.Length > 0 ? user : "(현재 Windows 계정으로 자동 시도)"));
         P(string.Empty);

@@ -624,7 +624,7 @@ internal partial class MainForm : Form
         // Whether this PC must sign is computed from the build, the edition, and both the policy
         // and service registry values.
         bool clientMust = EditionPolicy.ClientSigningRequired(Build, EditionId(), wksPol, wksSvc);
-        add("  [이 PC] Windows 빌드 " + Build + (Build >= 26100 ? " (24H2 이상)" : string.Empty)
+        add("  [이 PC] Windows 빌드 " + Build + (Build >= ClientPolicy.Build24H2 ? " (24H2 이상)" : string.Empty)
             + " · " + EditionPolicy.DescribeClient(Build, EditionId(), wksPol, wksSvc), Color.DimGray);
         SmbProbe.Result probe = null;
         try
@@ -672,7 +672,7 @@ internal partial class MainForm : Form
     private void ToolSidKir()
     {
         // Builds below 26100 get only a message and nothing is written.
-        if (Build < 26100)
+        if (Build < ClientPolicy.Build24H2)
         {
             MessageBox.Show("이 PC(빌드 " + Build + ")는 Windows 11 24H2 보다 낮아 SID 중복 검사가 적용되지 않습니다."
                 + " 이 설정은 필요하지 않습니다.", "SID 중복 검사 임시 해제");

@@ -11,7 +11,7 @@ using System.IO;
 using System.Net.Sockets;
 
 /// <summary>
-/// 상대 PC 의 PeerServer 에 요청을 보내는 클라이언트.
+/// 상대 PC 의 PeerHost 에 요청을 보내는 클라이언트.
 ///  · 연결 코드를 그대로 보내지 않고 MAC 으로 증명한다.
 ///  · 성공은 "상대가 설정을 바꿨다"가 아니라 "상대가 요청을 받았다" 뿐이다.
 ///  · 실패를 모두 '거절됨'으로 뭉뚱그리지 않고 종류(KindOf)를 함께 돌려준다.

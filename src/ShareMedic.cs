@@ -368,7 +368,7 @@ internal static class SidLogic
         }
         if (kirApplied.HasValue)
             lines.Add("SID 중복 검사 임시 해제(Known Issue Rollback): " + (kirApplied.Value ? "적용됨 (재부팅 후 유효)" : "적용 안 됨"));
-        if (build < 26100)
+        if (build < ClientPolicy.Build24H2)
             lines.Add("이 PC 는 24H2 보다 낮은 빌드(" + build + ")라 이 검사가 적용되지 않습니다.");
         return lines.ToArray();
     }

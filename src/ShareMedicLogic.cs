@@ -336,7 +336,7 @@ internal static class EditionPolicy
         // edition at 26100 or later counts as required because it is not Home.
         if (policy.HasValue) return policy.Value != 0;
         if (service.HasValue) return service.Value != 0;
-        if (build < 26100) return false;                     // 24H2 미만은 운영체제가 필수로 바꾸지 않았다
+        if (build < ClientPolicy.Build24H2) return false;    // 24H2 미만은 운영체제가 필수로 바꾸지 않았다
         return Classify(edition) != Home;                    // 24H2 Home 은 필수 아님, 그 밖의 에디션은 필수로 본다
     }
 
@@ -347,7 +347,7 @@ internal static class EditionPolicy
         // the policy and service values passed in differ.
         if (policy.HasValue) return policy.Value != 0;
         if (service.HasValue) return service.Value != 0;
-        if (build < 26100) return false;
+        if (build < ClientPolicy.Build24H2) return false;
         return Classify(edition) != Home;
     }
 
@@ -361,7 +361,7 @@ internal static class EditionPolicy
         // Pro at 26100 is blocked, and Home at 26100 is unknown.
         if (policy.HasValue) return policy.Value != 0 ? GuestAllowed : GuestBlocked;
         if (service.HasValue) return service.Value != 0 ? GuestAllowed : GuestBlocked;
-        if (Classify(edition) == Home) return build >= 26100 ? GuestUnknown : GuestAllowed;  // 24H2 Home 기본은 문서화되지 않음
+        if (Classify(edition) == Home) return build >= ClientPolicy.Build24H2 ? GuestUnknown : GuestAllowed;  // 24H2 Home 기본은 문서화되지 않음
         return GuestBlockedByDefault(build, edition) ? GuestBlocked : GuestAllowed;
     }
 
@@ -380,7 +380,7 @@ internal static class EditionPolicy
         if (Classify(edition) == Home) return false;
         bool enterpriseClass = low.Contains("enterprise") || low.Contains("education") || low.Contains("workstation");
         if (enterpriseClass) return build >= 16299;
-        return build >= 26100;
+        return build >= ClientPolicy.Build24H2;
     }
 
     /// <summary>
@@ -416,7 +416,7 @@ internal static class EditionPolicy
         // service, build below 26100, Home, Pro, other), so the two must change together.
         string src = policy.HasValue ? "정책(" + policy.Value + ")"
             : service.HasValue ? "서비스 설정(" + service.Value + ")"
-            : (build < 26100 ? "설정 없음 → 기본값(필수 아님)"
+            : (build < ClientPolicy.Build24H2 ? "설정 없음 → 기본값(필수 아님)"
                 : (cls == Home ? "설정 없음 → Home 은 기본 필수 아님"
                    : (cls == Pro ? "설정 없음 → 24H2 이상 Pro/Enterprise/Education 은 기본 필수"
                       : "설정 없음 → 에디션을 확인하지 못해 필수로 봄")));
@@ -429,7 +429,7 @@ internal static class EditionPolicy
         string cls = Classify(edition);
         string src = policy.HasValue ? "정책(" + policy.Value + ")"
             : service.HasValue ? "서비스 설정(" + service.Value + ")"
-            : (build < 26100 ? "설정 없음 → 기본값(필수 아님)"
+            : (build < ClientPolicy.Build24H2 ? "설정 없음 → 기본값(필수 아님)"
                 : (cls == Home ? "설정 없음 → Home 은 기본 필수 아님"
                    : (cls == Pro ? "설정 없음 → 24H2 이상 Pro/Enterprise/Education 은 기본 필수"
                       : "설정 없음 → 에디션을 확인하지 못해 필수로 봄")));

@@ -521,7 +521,7 @@ static class CompatReport
         sb.AppendLine("[ShareMedic 호환성 점검 보고서]");
         // 빌드/에디션은 서명/게스트 판단의 근거이므로 맨 앞에 둔다.
         sb.AppendLine("Windows: " + i.WindowsName + " " + i.Edition + " (빌드 " + i.Build + ")" +
-            (i.Build >= 26100
+            (i.Build >= ClientPolicy.Build24H2
                 ? (EditionPolicy.Classify(i.EditionId) == "home"
                     ? "   ※ 24H2 이후이지만 Home 에디션은 SMB 서명이 기본 필수가 아닙니다"
                     : "   ※ 24H2 이후: Pro/Enterprise/Education 은 SMB 서명이 보내는/받는 연결 모두 기본 필수, 게스트 접속이 기본 차단")
@@ -538,7 +538,7 @@ static class CompatReport
         bool srvReq = EditionPolicy.ServerSigningRequired(i.Build, i.EditionId, null, i.SrvSignService);
         sb.AppendLine("  " + EditionPolicy.DescribeClient(i.Build, i.EditionId, i.SignPolicy, i.SignService));
         sb.AppendLine("  " + EditionPolicy.DescribeServer(i.Build, i.EditionId, null, i.SrvSignService) +
-            (srvReq && i.Build >= 26100 ? "   ※ 이 PC 가 공유를 제공할 때 비밀번호 없는(게스트) 접속이 거절되는 원인이 됩니다" : ""));
+            (srvReq && i.Build >= ClientPolicy.Build24H2 ? "   ※ 이 PC 가 공유를 제공할 때 비밀번호 없는(게스트) 접속이 거절되는 원인이 됩니다" : ""));
         // The raw guest policy and service values are printed beside the verdict, with a 'none'
         // label for missing ones.
         sb.AppendLine("  " + EditionPolicy.DescribeGuest(i.Build, i.EditionId, i.GuestPolicy, i.GuestService) +
@@ -627,7 +627,7 @@ static class CompatReport
         if (i.RebootPending)
             sb.AppendLine("  " + (++cnt) + ") 설정을 바꾼 뒤 재부팅하지 않았습니다. 재부팅 후 다시 시험하세요.");
         // 컴퓨터 SID 중복 의심(LsaSrv 6167) — 같은 이미지로 설치된 PC 의 인증이 거부되는 원인
-        if (i.Events6167 > 0 && i.Build >= 26100)
+        if (i.Events6167 > 0 && i.Build >= ClientPolicy.Build24H2)
         {
             // A true KirApplied becomes 0, while false or null becomes null, before
             // SidLogic.KirApplied is asked. The cause is added only when that call returns false.
@@ -649,7 +649,7 @@ static class CompatReport
                 ")이 설치되어 있습니다. 재설치한 깨끗한 Windows 에는 없던 차이이므로 해당 프로그램의 네트워크/공유 차단 설정을 확인하세요.");
         }
         // 설정값 없이 24H2 기본값으로만 판단했고 상대도 확인하지 못했으면 단정할 수 없음을 밝힌다
-        if (needReq && i.Build >= 26100 && !i.SignPolicy.HasValue && !i.SignService.HasValue)
+        if (needReq && i.Build >= ClientPolicy.Build24H2 && !i.SignPolicy.HasValue && !i.SignService.HasValue)
         {
             // This hedged cause appears only when the requirement came from the build default
             // alone and the peer gave no SMB answer.
@@ -661,7 +661,7 @@ static class CompatReport
         {
             // Build is checked alongside the call, so this default-based server cause appears only
             // on build 26100 and later.
-            if (EditionPolicy.ServerSigningRequired(i.Build, i.EditionId, null, i.SrvSignService) && i.Build >= 26100)
+            if (EditionPolicy.ServerSigningRequired(i.Build, i.EditionId, null, i.SrvSignService) && i.Build >= ClientPolicy.Build24H2)
                 sb.AppendLine("  " + (++cnt) + ") 이 PC 가 공유를 제공할 때, 받는 연결의 SMB 서명이 기본 필수입니다(24H2 이상 Pro/Enterprise/Education). 서명을 할 수 없는 비밀번호 없는(게스트) 접속과 구형 PC/NAS 는 이 PC 의 공유에 접속하지 못합니다. [문제 해결]의 '서버측 SMB 서명 요구 해제'(보안 낮춤)로 이 PC 한 대만 바꾸면 접속하는 PC 는 건드리지 않아도 됩니다.");
         }
         if (cnt == 0) sb.AppendLine("  측정값에서 뚜렷한 원인이 발견되지 않았습니다. 연결하기 로그(오류 코드)와 이 보고서를 함께 보내 주세요.");
