@@ -74,7 +74,7 @@ internal partial class MainForm : Form {
                 S("\\\\PC이름 으로는 안 열리고 IP 로만 열림",
                   State("netbios", "provider", "firewall") +
                   "이름 해석(NetBIOS/LLMNR)이나 네트워크 공급자 순서 문제입니다.\n▶ 급하면 \\\\IP주소\\공유이름 으로 여세요.\n▶ 아래 버튼으로 연결 설정을 복구한 뒤 재부팅하세요.",
-                  "연결 설정 복구 적용", FixConnectionSettingsAgain),
+                  "연결 설정 복구 적용", FixConnectionSettings),
                 S("Windows 업데이트 후 공유 폴더가 안 열림",
                   test + State("sign", "guest", "smb1") +
                   "24H2 이후 Windows 는 게스트(비밀번호 없는) 접속을 막고 SMB 서명을 필수로 요구합니다.\n" +
@@ -97,7 +97,7 @@ internal partial class MainForm : Form {
                   "공유 폴더 만들기", OpenShareTool),
                 S("공유 폴더가 읽기 전용 · 쓰기가 안 됨",
                   "공유를 '읽기'로 만들었거나 폴더 권한(NTFS)에 쓰기가 없습니다.\n▶ 공유를 '읽기+쓰기'로 다시 만들면 공유 권한과 폴더 권한을 함께 맞춥니다.",
-                  "공유 다시 만들기", OpenShareToolAgain),
+                  "공유 다시 만들기", OpenShareTool),
                 S("네트워크에서 PC 가 안 보임",
                   State("firewall", "profile", "netbios") +
                   "탐색기의 '네트워크'에 PC 가 안 보여도 주소로는 열 수 있습니다.\n▶ [네트워크 PC 찾기]는 같은 공유기의 주소를 직접 하나씩 확인해 PC 를 찾습니다.",

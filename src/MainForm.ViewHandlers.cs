@@ -87,11 +87,9 @@ internal partial class MainForm : Form {
         internal void GoUpdateRepair() { form.Nav(0); form.ToolUpdateRepair(); }
         internal void GoHome() { form.Nav(0); }
         internal void FixConnectionSettings() { form.ApplyFixes(form.Preset("base"), "연결 설정 복구"); }
-        internal void FixConnectionSettingsAgain() { form.ApplyFixes(form.Preset("base"), "연결 설정 복구"); }
         internal void OpenShareTool() { form.ToolShare(null); }
         internal void OpenShareDiag() { form.ToolShareDiag(); }
         internal void OpenCreds() { form.ToolCreds(); }
-        internal void OpenShareToolAgain() { form.ToolShare(null); }
         internal void FixLegacyDevices() { form.ApplyFixes(form.Preset("legacy"), "구형 장치 호환 설정"); }
         /// <summary>
         /// The selected index of lbSym is used directly as an index into syms, so both must hold
