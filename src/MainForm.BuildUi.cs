@@ -142,7 +142,7 @@ internal partial class MainForm : Form {
         side.Controls.Add(navBar);
         lblEdition = new Label { Location = new Point(18, 320), Size = new Size(170, 36), Font = Theme.Small };
         side.Controls.Add(lblEdition);
-        bLic = NewBtn(side, "라이선스", 18, 360, 164, 32, 1);
+        bLic = NewBtn(side, "라이선스", 18, 360, 164, 32, Theme.BtnPrimary);
         bLic.Click += OnLicenseClick;
         string[] links = { "gallabex.com", "오류 보고서 보내기", "정보" };
         EventHandler[] linkActs = { OnSiteClick, OnReportClick, OnAboutClick };
@@ -177,7 +177,7 @@ internal partial class MainForm : Form {
             BorderStyle = BorderStyle.None, Font = Theme.Mono, WordWrap = true };
         v.logCard.Controls.Add(logBox);
         bAbort = new Button { Text = "작업 중단", Location = new Point(820, 10), Size = new Size(130, 34), Visible = false };
-        Theme.StyleButton(bAbort, 2);
+        Theme.StyleButton(bAbort, Theme.BtnWarn);
         bAbort.Click += v.OnAbortClick;
         v.logCard.Controls.Add(bAbort);
         AddBtn(v.logCard, "기록 지우기", 820, 112, 130).Click += v.OnClearLogClick;
@@ -222,7 +222,7 @@ internal partial class MainForm : Form {
         txtUser = NewBox(c, 110, 157, 346);
         NewLabel(c, "비밀번호", 14, 190, 100, 20);
         txtPass = NewBox(c, 110, 187, 346, true);
-        bConnect = NewBtn(c, "연결하기", 14, 222, 140, 38, 1);
+        bConnect = NewBtn(c, "연결하기", 14, 222, 140, 38, Theme.BtnPrimary);
         bConnect.Click += OnConnectClick;
         AddBtn(c, "연결 점검 (상세)", 160, 222, 146, 38).Click += v.OnTestClick;
         AddBtn(c, "공유 폴더 열기", 312, 222, 144, 38).Click += v.OnDriveClick;
@@ -248,7 +248,7 @@ internal partial class MainForm : Form {
     void BuildSharePage(Panel p, MainView v) {
         MakeCaseBar(p, CaseText.ShareNewTab, CaseText.ShareOldTab, CaseText.ShareNewSteps, CaseText.ShareOldSteps);
         Panel c = MakeCard(p, 0, 48, 470, 398, "이 PC 의 폴더 공유");
-        NewBtn(c, "① 비밀번호로 공유 (권장)", 14, 38, 442, 40, 1).Click += v.OnSharePasswordClick;
+        NewBtn(c, "① 비밀번호로 공유 (권장)", 14, 38, 442, 40, Theme.BtnPrimary).Click += v.OnSharePasswordClick;
         NewLabel(c, CaseText.MakeNote, 14, 82, 442, 34, Theme.Small, Theme.Muted);
         AddBtn(c, "비밀번호 없이 공유 (Everyone)", 14, 118, 442, 30).Click += v.OnShareOpenClick;
         AddBtn(c, "② 접속 코드 복사", 14, 156, 220).Click += v.OnCopyShareCodeClick;
@@ -278,7 +278,7 @@ internal partial class MainForm : Form {
         p.Controls.Add(v.lbSym);
         v.rtSym = new RichTextBox { Location = new Point(310, 0), Size = new Size(640, 396), ReadOnly = true, BackColor = Color.White, BorderStyle = BorderStyle.FixedSingle };
         p.Controls.Add(v.rtSym);
-        v.bSymAct = NewBtn(p, "", 310, 404, 300, 40, 1);
+        v.bSymAct = NewBtn(p, "", 310, 404, 300, 40, Theme.BtnPrimary);
         v.bSymAct.Click += v.OnSymActionClick;
         AddBtn(p, "안내문 복사", 620, 404, 160, 40).Click += v.OnCopyGuideClick;
         AddBtn(p, "다시 확인", 790, 404, 160, 40).Click += v.OnRefreshSymClick;
@@ -296,12 +296,12 @@ internal partial class MainForm : Form {
         AddBtn(tp0, "기본 복구", 92, y, 110).Click += OnFixBaseClick;
         AddBtn(tp0, "업데이트 후 호환 설정", 208, y, 170).Click += OnFixCompatClick;
         AddBtn(tp0, "구형 장치 호환 설정", 384, y, 160).Click += OnFixLegacyClick;
-        NewBtn(tp0, "선택 항목 적용", 550, y, 140, 34, 1).Click += OnApplyShareCheckedClick;
+        NewBtn(tp0, "선택 항목 적용", 550, y, 140, 34, Theme.BtnPrimary).Click += OnApplyShareCheckedClick;
         AddBtn(tp0, "전체 선택 / 해제", 696, y, 130).Click += OnToggleShareClick;
         MakeList(tp1, 1, 338);
         AddBtn(tp1, "진단", 6, y, 80).Click += OnDiagnoseInetClick;
         AddBtn(tp1, "인터넷 연결 일괄 복구", 92, y, 180).Click += OnFixInetClick;
-        NewBtn(tp1, "선택 항목 적용", 278, y, 140, 34, 1).Click += OnApplyInetCheckedClick;
+        NewBtn(tp1, "선택 항목 적용", 278, y, 140, 34, Theme.BtnPrimary).Click += OnApplyInetCheckedClick;
         AddBtn(tp1, "전체 선택 / 해제", 424, y, 130).Click += OnToggleInetClick;
         MakeList(tp2, 2, 338);
         AddBtn(tp2, "진단", 6, y, 80).Click += OnDiagnosePrintClick;
@@ -309,7 +309,7 @@ internal partial class MainForm : Form {
         AddBtn(tp2, "0x00000709 해결", 238, y, 140).Click += OnFix709Click;
         AddBtn(tp2, "0x00000bcb 해결", 384, y, 140).Click += OnFixBcbClick;
         AddBtn(tp2, "프린터 보안 설정 원복", 530, y, 170).Click += OnRestorePrinterSecurityClick;
-        NewBtn(tp2, "선택 항목 적용", 706, y, 140, 34, 1).Click += OnApplyPrintCheckedClick;
+        NewBtn(tp2, "선택 항목 적용", 706, y, 140, 34, Theme.BtnPrimary).Click += OnApplyPrintCheckedClick;
 
         v.flow = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = Theme.Bg };
         v.flow.Resize += v.OnFlowResize;

@@ -17,7 +17,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows.Forms;
 using Microsoft.Win32;
-using WinDrawing = System.Drawing;
 
 partial class MainForm : Form
 {

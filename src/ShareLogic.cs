@@ -470,7 +470,7 @@ internal static class ShareLogic
                 // The note about port 445 is added only for Partial.
                 return "⚠ 공유는 만들어졌지만 접속 시험이 끝까지 확인되지 않았습니다. 아래 '확인할 것'을 먼저 해 보세요." + (portOk ? "" : " (이 PC가 445 포트를 열고 있지 않습니다)");
             default:
-                return "✖ 공유를 만들지 못했습니다. 아래 원인을 먼저 해결하세요." + (setupTried ? "" : "");
+                return "✖ 공유를 만들지 못했습니다. 아래 원인을 먼저 해결하세요.";
         }
     }
 
