@@ -496,8 +496,8 @@ internal partial class MainForm : Form
         }
         try
         {
-            // A timeout gives -1, the same value CountDuplicateSidEvents uses for its own failures, so the
-            // report treats both the same way.
+            // A timeout gives -1, the same value CountDuplicateSidEvents uses for its own failures, so
+            // the report treats both the same way.
             inp.Events6167 = WaitResponsive(delegate
             {
                 DateTime? last;
