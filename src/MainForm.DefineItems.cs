@@ -165,9 +165,8 @@ internal partial class MainForm : Form
                     {
                         n++;
                         // 목록에는 어댑터에 묶인 전송 장치(\Device\Tcpip_{ID} 등)가 있으므로 ID 를 포함하는지 본다
-                        string dev = ni.Id;
-                        bool c = wks.Any(delegate(string x) { return x != null && x.IndexOf(dev, StringComparison.OrdinalIgnoreCase) >= 0; });
-                        bool s = svr.Any(delegate(string x) { return x != null && x.IndexOf(dev, StringComparison.OrdinalIgnoreCase) >= 0; });
+                        bool c = BindLogic.Judge(wks, null, null, ni.Id).Bound == true;
+                        bool s = BindLogic.Judge(svr, null, null, ni.Id).Bound == true;
                         if (!c || !s) ok = false;
                         detail.Add(ni.Name + ": 클라이언트 " + (c ? "O" : "X") + " / 파일공유 " + (s ? "O" : "X"));
                     }
